@@ -1,0 +1,51 @@
+using System;
+
+namespace Valvavel.Device.JamMan
+{
+    /// <summary>
+    /// Defines flags that reflect various update states of a JamPak, Patch or Phrase.
+    /// For our purposes, unknown file access errors are not accounted for, so the
+    /// states as defined here are mutually exclusive and straight forward.
+    /// </summary>
+    [Flags]
+    public enum ModifiedStates : byte
+    {
+        /// <summary>
+        /// 0x00: Default value before a value is calculated.
+        /// </summary>
+        DefaultEmpty = 0x00,
+
+        /// <summary>
+        /// 0x01: The object is new. No settings were loaded and no audio files are available.
+        /// </summary>
+        New = 0x01,
+
+        /// <summary>
+        /// 0x02: The object was loaded, but has not been modified.
+        /// </summary>
+        Unmodified = 0x02,
+
+        /// <summary>
+        /// 0x04: The object was loaded, but has not been modified, but its settings file is
+        /// modified.
+        /// </summary>
+        SettingsModified = 0x04,
+
+        /// <summary>
+        /// 0x08: The object was loaded, but has not been modified, but its audio files are
+        /// modified.
+        /// </summary>
+        AudioModified = 0x08,
+
+        /// <summary>
+        /// 0x0c: The object was loaded, but has not been modified, but its settings file as well as
+        /// one of its audio files are modified.
+        /// </summary>
+        SettingsAndAudioModified = 0x0c,
+
+        /// <summary>
+        /// 0x0d: The file is new or has been modified.
+        /// </summary>
+        NewOrModified = 0x0d,
+    }
+}
