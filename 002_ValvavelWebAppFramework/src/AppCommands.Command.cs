@@ -31,6 +31,11 @@ namespace Valvavel.WebApp.Framework
             _accessKeyChar = accessKeyChar;
         }
 
+        public Command(string name, string defaultCaption)
+            : this(name, defaultCaption, Key.None, ModifierKeys.None, '\0')
+        {
+        }
+
         public Command(string name, string defaultText, char accessKeyChar)
             : this(name, defaultText, Key.None, ModifierKeys.None, accessKeyChar)
         {

@@ -12,6 +12,8 @@ namespace Valvavel.WebApp.Framework
 		/// </summary>
 		ControlEnabled,
 
+		DisabledGraphic = ControlEnabled,
+
 		/// <summary>
 		/// Causes the command's associated UI element(s) to become visible/invisible
 		/// </summary>

@@ -48,7 +48,7 @@ namespace Valvavel.WebApp.Framework.Greenglass {
 
 		public void Read(byte[] buffer, int offset, int maxCount,
 			Action<AsyncFileStream, byte[], int, int> completionCallback,
-			Action<AsyncFileStream, AsyncFileException> errorCallback, Dispatcher dispatcher) {
+			Action<AsyncFileStream, AsyncFileException> errorCallback, Dispatcher dispatcher = null) {
 			// validate parameters
 			if (completionCallback == null) {
 				throw new ArgumentNullException("completionCallback");

@@ -11,6 +11,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		/// Specifies a drag enters notification for a specified point
 		/// </summary>
 		Enter,
+		Start = Enter,
 		/// <summary>
 		/// Specifies a drag exited notification for a specified point
 		/// </summary>

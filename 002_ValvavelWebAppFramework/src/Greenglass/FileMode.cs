@@ -11,9 +11,13 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		/// overwritten (and truncated to zero length file).
 		/// </summary>
 		CreateOrTruncate = 0x00000000,
+		Create = CreateOrTruncate,
+		CreateNew = CreateOrTruncate,
 		/// <summary>
 		/// The file is to be opened, and should fail if the file doesn't already exist.
 		/// </summary>
-		OpenExisting = 0x00000001
+		OpenExisting = 0x00000001,
+		Open = OpenExisting,
+		Extant = OpenExisting
 	}
 }

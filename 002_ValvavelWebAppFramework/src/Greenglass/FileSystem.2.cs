@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 
 using Valvavel.Device.Greenglass;
-using Valvavel.WebApp.Framework.Utility;
 using Valvavel.WebApp.Framework;
 namespace Valvavel.WebApp.Framework.Greenglass
 {
@@ -45,7 +44,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		{
 			get
 			{
-				return ((string)_ownerEndpoint.SystemProperties[(PropertyID)(ushort)SystemPropertyID.DirectorySeparator])[0];
+				return ((string)_ownerEndpoint.SystemProperties[PropertyID.DirectorySeparator])[0];
 			}
 		}
 
@@ -53,7 +52,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		{
 			get
 			{
-				return (string)_ownerEndpoint.SystemProperties[(PropertyID)(ushort)SystemPropertyID.TempFolderPath];
+				return (string)_ownerEndpoint.SystemProperties[PropertyID.TempFolderPath];
 			}
 		}
 

@@ -77,5 +77,19 @@ namespace Valvavel.WebApp.Framework.Greenglass
             get { return _requestSerialNumber; }
             protected set { _requestSerialNumber = value; }
         }
+
+        /// <summary>
+        /// Matches the response to the request it answers; ReadBody then reads the fields that follow
+        /// the serial number and end-point handle.
+        /// </summary>
+        internal void Answer(GreenglassRequest request)
+        {
+            _requestSerialNumber = request.SerialNumber;
+            Request = request;
+        }
+
+        internal virtual void ReadBody(BinaryReader reader, EndPoint owner)
+        {
+        }
     }
 }

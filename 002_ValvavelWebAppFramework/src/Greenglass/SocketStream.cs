@@ -116,9 +116,9 @@ namespace Valvavel.WebApp.Framework.Greenglass
 
             var asyncResult = new SocketAsyncResult(args, callback, state);
 
-            // The return value of ReceiveAsync is ignored, so a receive that finishes
-            // synchronously never raises Completed and the result never completes.
-            socket.ReceiveAsync(args);
+            // A receive that finishes synchronously raises no Completed, so it is completed here.
+            if (!socket.ReceiveAsync(args))
+                asyncResult.socketEventCompleted(socket, args);
 
             return asyncResult;
         }
@@ -143,9 +143,9 @@ namespace Valvavel.WebApp.Framework.Greenglass
             args.Completed += socketReadCompleted;
             args.SetBuffer(buffer, offset, count);
 
-            // A receive that finishes synchronously never raises Completed, so the wait times out
-            // even if data arrived.
-            socket.ReceiveAsync(args);
+            // A receive that finishes synchronously raises no Completed, so it signals here.
+            if (!socket.ReceiveAsync(args))
+                readEvent.Set();
 
             // Returns zero bytes when the peer closes, because a graceful close completes with
             // Success.
@@ -194,7 +194,8 @@ namespace Valvavel.WebApp.Framework.Greenglass
 
             var asyncResult = new SocketAsyncResult(args, callback, state);
 
-            socket.SendAsync(args);
+            if (!socket.SendAsync(args))
+                asyncResult.socketEventCompleted(socket, args);
 
             return asyncResult;
         }
@@ -212,7 +213,8 @@ namespace Valvavel.WebApp.Framework.Greenglass
             args.SetBuffer(buffer, offset, count);
 
             // The same synchronous-completion case applies to sends.
-            socket.SendAsync(args);
+            if (!socket.SendAsync(args))
+                writeEvent.Set();
 
             // A partial send still counts as success; the bytes actually sent are not checked
             // against count.
@@ -290,7 +292,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
                 get { return socketArgs; }
             }
 
-            private void socketEventCompleted(object sender, SocketAsyncEventArgs e)
+            internal void socketEventCompleted(object sender, SocketAsyncEventArgs e)
             {
                 // The event is set before completed becomes true, so a woken waiter may briefly
                 // still see IsCompleted as false.

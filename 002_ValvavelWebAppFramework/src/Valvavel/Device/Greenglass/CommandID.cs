@@ -10,6 +10,8 @@ namespace Valvavel.Device.Greenglass
 		/// </summary>
 		ShowMainWindow = 0x0000,
 
+		HostReady = ShowMainWindow,
+
 		/// <summary>
 		/// Request to the device host to show an "open file" dialog
 		/// </summary>

@@ -30,6 +30,10 @@ namespace Valvavel.Device.Greenglass
 		/// </summary>
 		DeviceID = 2,
 
+		EndPointFormatCode = FamilyID,
+
+		EndPointFormatVersion = DeviceID,
+
 		/// <summary>
 		/// Communications protocol version
 		/// </summary>
@@ -163,6 +167,8 @@ namespace Valvavel.Device.Greenglass
 		/// Path to the temporary file folder
 		/// </summary>
 		TempFolderPath = 0x8008,
+
+		TemporaryFolder = TempFolderPath,
 
 		/// <summary>
 		/// Device name or connection alias (e.g. "JamMan" or "USB #0")
