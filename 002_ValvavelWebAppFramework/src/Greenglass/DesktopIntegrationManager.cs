@@ -192,6 +192,11 @@ namespace Valvavel.WebApp.Framework.Greenglass
         {
             var serial = reader.ReadUInt32();
             var handle = reader.ReadInt64();
+            if (id == MessageID.EndPointConnectedNotification)
+            {
+                AddDeviceEndPoint(handle);
+                return;
+            }
             var endPoint = FindEndPoint(handle);
             if (endPoint == null)
                 return;
@@ -234,9 +239,6 @@ namespace Valvavel.WebApp.Framework.Greenglass
                     break;
                 case MessageID.EventNotification:
                     endPoint.OnEvent(new GreenglassEventArgs { Event = (EventID)reader.ReadUInt16(), Argument = reader.ReadInt64() });
-                    break;
-                case MessageID.EndPointConnectedNotification:
-                    AddDeviceEndPoint(handle);
                     break;
                 case MessageID.EndPointDisconnectedNotification:
                     RemoveDeviceEndPoint(endPoint);
