@@ -40,5 +40,10 @@ namespace Valvavel.Device.JamMan
         /// doesn't exist.
         /// </summary>
         CopyAllAsUnique,
+
+        /// <summary>
+        /// Copies the properties, and the audio only where the source's audio was updated or is new.
+        /// </summary>
+        CopySelectivelyWithAudio,
     }
 }

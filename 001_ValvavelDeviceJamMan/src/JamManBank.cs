@@ -419,6 +419,59 @@ namespace Valvavel.Device.JamMan
 
     /// <summary>
     /// Size is fixed once construction or deserialization has finished. After that, inserts throw,
+    /// while removal and clearing always throw. Replacing an item by index is still allowed. The
+    /// items are held without being owned.
+    /// </summary>
+    [CollectionDataContract(IsReference = true)]
+    public class FixedSizeObservableCollection<T> : ObservableCollection<T>, System.Collections.IList
+    {
+        private bool _initialized;
+
+        public FixedSizeObservableCollection()
+        { }
+
+        public FixedSizeObservableCollection(int count, Func<int, T> itemFactory)
+        {
+            if (itemFactory == null)
+                throw new ArgumentNullException("itemFactory");
+
+            for (int i = 0; i < count; i++)
+                this.Add(itemFactory(i));
+
+            _initialized = true;
+        }
+
+        internal void OnDeserialized(StreamingContext context)
+        {
+            _initialized = true;
+        }
+
+        protected override void InsertItem(int index, T item)
+        {
+            if (_initialized)
+                throw new InvalidOperationException("Items cannot be added or removed from the collection");
+
+            base.InsertItem(index, item);
+        }
+
+        protected override void ClearItems()
+        {
+            throw new InvalidOperationException("Items cannot be added or removed from the collection");
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            throw new InvalidOperationException("Items cannot be added or removed from the collection");
+        }
+
+        bool System.Collections.IList.IsFixedSize
+        {
+            get { return true; }
+        }
+    }
+
+    /// <summary>
+    /// Size is fixed once construction or deserialization has finished. After that, inserts throw,
     /// while removal and clearing always throw. Replacing an item by index is still allowed.
     /// </summary>
     [CollectionDataContract(IsReference = true)]

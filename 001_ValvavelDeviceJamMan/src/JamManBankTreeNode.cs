@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using Valvavel.WebApp.Framework;
-using Valvavel.WebApp.Framework.Greenglass.PlaybackFile;
 
 namespace Valvavel.Device.JamMan
 {

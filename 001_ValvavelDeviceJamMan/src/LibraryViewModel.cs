@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using Valvavel.WebApp.Framework;
 using Valvavel.WebApp.Framework.Greenglass;
-using Valvavel.WebApp.Framework.Greenglass.PlaybackFile;
 
 namespace Valvavel.Device.JamMan
 {

@@ -5,7 +5,7 @@ using Valvavel.WebApp.Framework;
 
 namespace Valvavel.Device.JamMan
 {
-	public class LocalLibraryTreeNode : IPatchContainerTreeNode
+	public class LocalLibraryTreeNode : IPatchContainerTreeNode, ICommandTarget
 	{
 		private LocalLibrary _model;
 		/// <summary>

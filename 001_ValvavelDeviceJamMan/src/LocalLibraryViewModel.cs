@@ -1,7 +1,5 @@
 using Microsoft.Expression.Interactivity.Core;
 using Valvavel.WebApp.Framework;
-using Valvavel.Device.JamMan.Command;
-using Valvavel.Device.JamMan.MachineDrum;
 
 namespace Valvavel.Device.JamMan
 {

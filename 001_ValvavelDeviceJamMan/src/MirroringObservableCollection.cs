@@ -14,6 +14,20 @@ namespace Valvavel.Device.JamMan
 	{
 		INotifyCollectionChanged _sourceCollection;
 		Func<TSourceItem, TItem> _itemFactory;
+
+		/// <summary>
+		/// Starts with a mirror of the items already in the source, then follows its changes.
+		/// </summary>
+		public MirroringObservableCollection(ObservableCollection<TSourceItem> sourceCollection, Func<TSourceItem, TItem> itemFactory)
+		{
+			_sourceCollection = sourceCollection;
+			_itemFactory = itemFactory;
+			foreach (var sourceItem in sourceCollection)
+			{
+				this.Add(itemFactory(sourceItem));
+			}
+			_sourceCollection.CollectionChanged += _sourceCollection_CollectionChanged;
+		}
                          
 		/// <summary>
 		/// Keeps this collection index-aligned with the source by applying each change at the same

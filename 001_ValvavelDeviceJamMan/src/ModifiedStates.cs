@@ -47,5 +47,48 @@ namespace Valvavel.Device.JamMan
         /// 0x0d: The file is new or has been modified.
         /// </summary>
         NewOrModified = 0x0d,
+
+        /// <summary>
+        /// 0x10: A sync of the object with the library is under way; the flag outlives a status
+        /// recompute.
+        /// </summary>
+        SyncActive = 0x10,
+
+        /// <summary>
+        /// 0x20: The phrase was renamed; a later settings change does not overwrite it.
+        /// </summary>
+        NameModified = 0x20,
+
+        /// <summary>
+        /// 0x40: The object was removed.
+        /// </summary>
+        Removed = 0x40,
+
+        /// <summary>
+        /// The flags that only phrases carry.
+        /// </summary>
+        PhraseMask = NameModified | AudioModified,
+
+        /// <summary>
+        /// The object was added or imported, i.e. it is new.
+        /// </summary>
+        Added = New,
+        Imported = New,
+
+        /// <summary>
+        /// The object's settings differ from its counterpart's.
+        /// </summary>
+        Modified = SettingsModified,
+
+        /// <summary>
+        /// The object's settings were saved by the device (settings version above 0).
+        /// </summary>
+        UnmodifiedWithSettings = SettingsModified,
+
+        /// <summary>
+        /// The object's audio was changed (audio version above 0).
+        /// </summary>
+        ModifiedAudio = AudioModified,
+        AudioUpdated = AudioModified,
     }
 }

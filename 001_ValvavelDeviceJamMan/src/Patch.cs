@@ -50,7 +50,7 @@ namespace Valvavel.Device.JamMan
 	/// </summary>
 	[KnownType(typeof(Phrase))]
 	[DataContract(IsReference=true)]
-	public class Patch : HierarchyMemberBase, IPatch
+	public class Patch : HierarchyMemberBase, IPatch, IOwnable<IPatchContainer>
 	{
 		public const string DefaultNewPatchName = "Loop";
 		public const string ClipboardDataFormatMultiple = "Valvavel.Device.JamMan.Patch-Multi";
@@ -369,6 +369,8 @@ namespace Valvavel.Device.JamMan
 					return ModifiedStates.Unmodified;
 				}
 			}
+			// The status follows from the ID here, so it cannot be set.
+			set { throw new NotSupportedException(); }
 		}
 
 		public virtual ModifiedStates DeepModifiedStatus

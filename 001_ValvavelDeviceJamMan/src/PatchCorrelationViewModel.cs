@@ -114,11 +114,11 @@ namespace Valvavel.Device.JamMan
 			get
 			{
 				// New takes priority; a new patch never also shows the audio-changed line.
-				if ((_correlation.DeviceObject.DeepModifiedStatus & DeepModifiedStatus.New) == DeepModifiedStatus.New) 
+				if ((_correlation.DeviceObject.DeepModifiedStatus & ModifiedStates.New) == ModifiedStates.New) 
 				{
 					yield return new System.Windows.Controls.TextBlock { Text = "New" };
 				}
-				else if ((_correlation.DeviceObject.DeepModifiedStatus & DeepModifiedStatus.ContainsModifiedAudio) == DeepModifiedStatus.ContainsModifiedAudio) 
+				else if ((_correlation.DeviceObject.DeepModifiedStatus & ModifiedStates.AudioModified) == ModifiedStates.AudioModified) 
 				{
 					var txt = new System.Windows.Controls.TextBlock();
 					txt.Inlines.Add(new System.Windows.Documents.Run { Text = "Audio", FontWeight = System.Windows.FontWeights.Bold, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red) });

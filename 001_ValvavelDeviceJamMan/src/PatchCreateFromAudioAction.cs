@@ -120,7 +120,7 @@ namespace Valvavel.Device.JamMan
 						{
 							OriginalAudioFileName = fileName,
 							Description = "Imported loop from " + fileName,
-							RepeatMode = Valvavel.WebApp.Framework.RepeatMode.Loop
+							RepeatMode = RepeatMode.Loop
 						};
 
 						newPatch.Phrases.Clear();

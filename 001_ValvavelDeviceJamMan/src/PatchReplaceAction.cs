@@ -159,7 +159,7 @@ namespace Valvavel.Device.JamMan
 				{
 					// Without backup, the user is asked only when the target has unsaved changes
 					// and the container is not a jam list.
-					if (targetPatch.ShallowModifiedStatus == ModifiedStatus.Unmodified ||
+					if (targetPatch.ShallowModifiedStatus == ModifiedStates.Unmodified ||
 						PatchContainer is JamListViewModel ||
 						MessageBox.Show("Are you sure you want to permanently delete the loop " + targetPatch.Name.Quoted() + "?", "Undo Unavailable", MessageBoxButton.OKCancel)
 							== MessageBoxResult.OK)

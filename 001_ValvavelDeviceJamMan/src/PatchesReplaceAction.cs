@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valvavel.WebApp.Framework;
-using Valvavel.WebApp.Framework.EditableData;
 using Valvavel.WebApp.Framework.Greenglass;
 using System.Windows;
 
@@ -105,7 +104,7 @@ namespace Valvavel.Device.JamMan
 
                             PatchContainer.ReplacePatchAsync(targetIndex, sourcePatchCopy,
                                 sourcePatch.GetActualPhraseAudioFilePaths(), AudioFileTransferOp.ConvertAndCopy,
-                                false, delegate
+                                new AudioFormat(), false, delegate
                                 {
                                     dlg.ProgressValue += 1;
                                     // cont() is called only on success, so a failure stops the
@@ -197,7 +196,7 @@ namespace Valvavel.Device.JamMan
                 // moved the files since the backup.
                 var filesystemPaths = patchMemento.CachedFileInfos.Select(c => c.GetCurrentFsPath(null));
                 PatchContainer.ReplacePatchAsync(targetPatchIndex, originalPatch,
-                     filesystemPaths.ToArray(), AudioFileTransferOp.Restore, false,
+                     filesystemPaths.ToArray(), AudioFileTransferOp.Restore, new AudioFormat(), false,
                     delegate
                     {
                         dlg.ProgressValue += 1;
@@ -222,9 +221,9 @@ namespace Valvavel.Device.JamMan
     /// <summary>
     /// Helper for asynchronous operations using files.
     /// </summary>
-    public struct AsyncFileSystemPath
+    public struct FileSystemPath
     {
-        private AsyncFileSystem _fileSystem;
+        private FileSystem _fileSystem;
         private string _path;
 
         public bool IsNull
@@ -234,13 +233,13 @@ namespace Valvavel.Device.JamMan
             get { return _fileSystem == null || string.IsNullOrEmpty(_path); }
         }
 
-        public AsyncFileSystemPath(AsyncFileSystem fileSystem, string path)
+        public FileSystemPath(FileSystem fileSystem, string path)
         {
             _fileSystem = fileSystem;
             _path = path;
         }
 
-        public AsyncFileSystem FileSystem
+        public FileSystem FileSystem
         {
             get { return _fileSystem; }
         }
@@ -250,14 +249,14 @@ namespace Valvavel.Device.JamMan
             get { return _path; }
         }
 
-        public AsyncFileSystemPath AppendPath(string pathSegment)
+        public FileSystemPath AppendPath(string pathSegment)
         {
             // Combining needs a file system, so a null path cannot be extended.
             if (IsNull) throw new InvalidOperationException("The object contains a null path");
 
-            return new AsyncFileSystemPath(FileSystem, FileSystem.CombinePaths(Path, pathSegment));
+            return new FileSystemPath(FileSystem, FileSystem.CombinePaths(Path, pathSegment));
         }
 
-        public static AsyncFileSystemPath Null = new AsyncFileSystemPath();
+        public static FileSystemPath Null = new FileSystemPath();
     }
 }

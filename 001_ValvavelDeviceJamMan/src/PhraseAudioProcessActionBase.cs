@@ -124,7 +124,7 @@ namespace Valvavel.Device.JamMan
 						var undoMemento = new PatchTransferInfo
 						{
 							OriginalPatch = patch,
-							OriginalAncestry = patch.GetAncestryIDs(false).ToArray(),
+							OriginalAncestry = ((IHierarchyMember)patch).GetAncestryIDs(false).ToArray(),
 							CachedFileInfos = fileCachePairsArray
 						};
 

@@ -54,7 +54,7 @@ namespace Valvavel.Device.JamMan
 			{
 				var jmp = (JamManPatch)_bank.Patches[i];
 
-				if (jmp.DeepModifiedStatus != DeepModifiedStatus.Unmodified)
+				if (jmp.DeepModifiedStatus != ModifiedStates.Unmodified)
 				{
 					var correlation = jmp.CreateLibraryPatchCorrelation();
 					yield return new PatchCorrelationViewModel(this, correlation, i);

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -62,6 +64,24 @@ namespace Valvavel.WebApp.Framework
                     return match;
             }
             return null;
+        }
+
+        /// <summary>All the visual descendants of the type.</summary>
+        public static IEnumerable<T> GetVisualDescendentsOfType<T>(this DependencyObject o) where T : DependencyObject
+        {
+            return o.GetVisualDescendants().OfType<T>();
+        }
+
+        /// <summary>Whether the keyboard focus is on the element or below it.</summary>
+        public static bool ContainsFocus(this UIElement element)
+        {
+            var focused = FocusManager.GetFocusedElement() as DependencyObject;
+            for (; focused != null; focused = VisualTreeHelper.GetParent(focused))
+            {
+                if (focused == element)
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>

@@ -170,11 +170,6 @@ namespace System.Windows.Media
         AcquiringLicense = 7
     }
 
-    /// <summary>A source of media samples for MediaElement.SetSource.</summary>
-    public abstract class MediaStreamSource
-    {
-    }
-
     public static class VisualTreeHelper
     {
         public static DependencyObject GetParent(DependencyObject reference)

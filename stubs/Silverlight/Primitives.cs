@@ -196,3 +196,11 @@ namespace System.Windows.Automation
     {
     }
 }
+
+namespace Microsoft.Expression.Interactivity.Core
+{
+    /// <summary>Placeholder: the namespace (of the designer's interactivity library) is imported, none of its types are used.</summary>
+    public static class InteractivityPlaceholder
+    {
+    }
+}

@@ -6,10 +6,11 @@ using Silverlight.Hosting;
 using Valvavel.WebApp.Framework;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JamManager.Tests
 {
     /// <summary>The command and undo rules every job's keys and clicks rest on.</summary>
-    [Collection("Serial")]
     public class FrameworkRulesTests
     {
         /// <summary>An undoable action that adds one to a shared count.</summary>
@@ -138,10 +139,5 @@ namespace JamManager.Tests
                 history.MaximumActionCount = 50;
             }
         }
-    }
-
-    [CollectionDefinition("Serial", DisableParallelization = true)]
-    public class SerialCollection
-    {
     }
 }

@@ -42,8 +42,13 @@ namespace JamManager.Tests
         }
     }
 
-    [Collection("Serial")]
-    public class HostProtocolTests : IClassFixture<ConnectedHost>
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<ConnectedHost>
+    {
+    }
+
+    [Collection("Host")]
+    public class HostProtocolTests
     {
         private readonly ConnectedHost _host;
 
@@ -53,7 +58,7 @@ namespace JamManager.Tests
         }
 
         /// <summary>Calls an asynchronous operation with its callbacks and waits for the outcome.</summary>
-        private static T Call<T>(Action<Action<T>, Action<Exception>> operation)
+        internal static T Call<T>(Action<Action<T>, Action<Exception>> operation)
         {
             var outcome = new TaskCompletionSource<T>();
             operation(v => outcome.TrySetResult(v), e => outcome.TrySetException(e));
@@ -61,7 +66,7 @@ namespace JamManager.Tests
             return outcome.Task.Result;
         }
 
-        private static void Call(Action<Action, Action<Exception>> operation)
+        internal static void Call(Action<Action, Action<Exception>> operation)
         {
             Call<bool>((done, fail) => operation(() => done(true), fail));
         }
