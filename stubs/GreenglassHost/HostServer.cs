@@ -57,12 +57,10 @@ namespace GreenglassHost
             _options = options;
             _host = new EndPointFiles(0, null, HostProperties(options.Root));
             _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
-        public int Port
-        {
-            get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
-        }
+        public int Port { get; private set; }
 
         /// <summary>Raised when the client has asked to disconnect or has gone.</summary>
         public event Action Ended;
@@ -116,6 +114,12 @@ namespace GreenglassHost
                 { PropertyID.BitDepth, o.Bits },
                 { (PropertyID)0x8019, "/Update" }
             };
+        }
+
+        /// <summary>Stops listening: the port stays known, with nothing behind it.</summary>
+        public void Stop()
+        {
+            _listener.Stop();
         }
 
         /// <summary>Accepts the plug-in's connection and serves it on a thread of its own.</summary>
@@ -439,9 +443,8 @@ namespace GreenglassHost
         private void FileDialog(bool open)
         {
             var caption = _host.Properties.TryGetValue(PropertyID.FileDialogCaption, out var c) ? c : string.Empty;
-            Program.Print((open ? "[OpenFileDialog] " : "[SaveFileDialog] ") + caption);
-            Program.Print(open ? "[answer: file paths separated by |, or empty to cancel]" : "[answer: file path, or empty to cancel]");
-            var answer = (Program.ReadAnswer() ?? string.Empty).Trim();
+            var answer = (Program.Ask((open ? "[OpenFileDialog] " : "[SaveFileDialog] ") + caption + "\n" +
+                (open ? "[answer: file paths separated by |, or empty to cancel]" : "[answer: file path, or empty to cancel]")) ?? string.Empty).Trim();
             string names = answer;
             if (open && answer.Length > 0)
             {

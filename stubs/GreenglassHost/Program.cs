@@ -18,6 +18,8 @@ namespace GreenglassHost
         public int Firmware = 0x1002;
         public Guid DeviceGuid = new Guid("6A0C1E52-3B1D-4F57-9D0A-2C64B7E1F001");
         public bool CardIn = true;
+        public bool Serve = true;
+        public bool PlugIn = true;
         public int Channels = 2;
         public int SampleRate = 44100;
         public int Bits = 16;
@@ -35,6 +37,8 @@ namespace GreenglassHost
                     case "--product": o.Product = Number(next()); break;
                     case "--firmware": o.Firmware = Number(next()); break;
                     case "--card": o.CardIn = next() == "in"; break;
+                    case "--no-serve": o.Serve = false; break;
+                    case "--no-plugin": o.PlugIn = false; break;
                     case "--format":
                         var f = next().Split(',').Select(Number).ToArray();
                         o.Channels = f[0];
@@ -45,7 +49,7 @@ namespace GreenglassHost
                 }
             }
             if (o.Root == null)
-                throw new ArgumentException("usage: GreenglassHost --root <folder> [--device <folder>] [--product N] [--firmware 0xNNNN] [--card in|out] [--format ch,rate,bits]");
+                throw new ArgumentException("usage: GreenglassHost --root <folder> [--device <folder>] [--product N] [--firmware 0xNNNN] [--card in|out] [--format ch,rate,bits] [--no-serve] [--no-plugin]");
             Directory.CreateDirectory(o.Root);
             return o;
         }
@@ -58,29 +62,36 @@ namespace GreenglassHost
 
     internal static class Program
     {
-        private static readonly object _printLock = new object();
         private static readonly BlockingCollection<string> _answers = new BlockingCollection<string>();
         private static int _waiting;
 
         public static void Print(string line)
         {
-            lock (_printLock)
-                Console.Out.WriteLine(line);
+            Silverlight.Hosting.PlugIn.Output.WriteLine(line);
         }
 
-        /// <summary>Waits for the user's next line, which answers a dialog; null once input ended.</summary>
-        public static string ReadAnswer()
+        /// <summary>Shows the prompt and waits for the user's next line, which answers it; null once input ended.</summary>
+        public static string Ask(string prompt)
         {
             Interlocked.Increment(ref _waiting);
-            try
+            Print(prompt);
+            string answer;
+            return _answers.TryTake(out answer, Timeout.Infinite) ? answer : null;
+        }
+
+        /// <summary>Takes the line as the answer to a prompt that waits for one, if there is such a prompt.</summary>
+        private static bool Answer(string line)
+        {
+            int waiting;
+            do
             {
-                string answer;
-                return _answers.TryTake(out answer, Timeout.Infinite) ? answer : null;
+                waiting = Volatile.Read(ref _waiting);
+                if (waiting == 0)
+                    return false;
             }
-            finally
-            {
-                Interlocked.Decrement(ref _waiting);
-            }
+            while (Interlocked.CompareExchange(ref _waiting, waiting - 1, waiting) != waiting);
+            _answers.Add(line);
+            return true;
         }
 
         private static int Main(string[] args)
@@ -95,19 +106,29 @@ namespace GreenglassHost
                 Console.Error.WriteLine(ex.Message);
                 return 2;
             }
+            // The plug-in's isolated storage lives with the host's folders.
+            if (Environment.GetEnvironmentVariable("SILVERLIGHT_ISOLATED_STORAGE") == null)
+                Environment.SetEnvironmentVariable("SILVERLIGHT_ISOLATED_STORAGE", Path.Combine(options.Root, "IsolatedStorage"));
             var server = new HostServer(options);
             server.Ended += () => Environment.Exit(0);
-            server.Serve();
-            Print("[host] listening on 127.0.0.1 port " + server.Port);
+            if (options.Serve)
+            {
+                server.Serve();
+                Print("[host] listening on 127.0.0.1 port " + server.Port);
+            }
+            else
+            {
+                Print("[host] not serving; the plug-in is given port " + server.Port + ", where nothing listens");
+                server.Stop();
+            }
+            if (options.PlugIn)
+                PlugInConsole.Start(server.Port);
 
             string line;
             while ((line = Console.In.ReadLine()) != null)
             {
-                if (Volatile.Read(ref _waiting) > 0)
-                {
-                    _answers.Add(line);
+                if (Answer(line))
                     continue;
-                }
                 try
                 {
                     Execute(server, line.Trim());
@@ -127,6 +148,11 @@ namespace GreenglassHost
             var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
                 return;
+            if (PlugInConsole.IsCommand(words[0]))
+            {
+                PlugInConsole.Execute(words, () => Volatile.Read(ref _waiting) > 0);
+                return;
+            }
             switch (words[0])
             {
                 case "close": server.Close(); break;

@@ -52,7 +52,23 @@ namespace Divelements.SandRibbon
     /// <summary>A menu entry; its Content may hold a popup with a sub-menu.</summary>
     public class MenuItem : Button
     {
-        public object Content { get; set; }
+        private object _content;
+
+        public object Content
+        {
+            get { return _content; }
+            set
+            {
+                Disown(_content);
+                _content = value;
+                Adopt(value);
+            }
+        }
+
+        internal override System.Collections.Generic.IEnumerable<UIElement> VisualChildren
+        {
+            get { return _content is UIElement e ? new[] { e } : new UIElement[0]; }
+        }
     }
 
     public class Menu : ItemsControl

@@ -124,11 +124,8 @@ namespace System.Windows
 
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
-            var plugIn = Silverlight.Hosting.PlugIn.Output;
-            plugIn.WriteLine("[MessageBox] " + caption);
-            plugIn.WriteLine(messageBoxText);
-            plugIn.WriteLine(button == MessageBoxButton.OK ? "[answer: ok]" : "[answer: ok | cancel]");
-            var answer = Silverlight.Hosting.PlugIn.ReadAnswer();
+            var answer = Silverlight.Hosting.PlugIn.Ask("[MessageBox] " + caption + "\n" + messageBoxText + "\n" +
+                (button == MessageBoxButton.OK ? "[answer: ok]" : "[answer: ok | cancel]"));
             if (button == MessageBoxButton.OKCancel && (answer == null || answer.Trim().Equals("cancel", StringComparison.OrdinalIgnoreCase)))
                 return MessageBoxResult.Cancel;
             return MessageBoxResult.OK;
@@ -175,10 +172,14 @@ namespace Silverlight.Hosting
     public static class PlugIn
     {
         /// <summary>Where modal boxes and dialogs print.</summary>
-        public static TextWriter Output { get; set; } = Console.Out;
+        public static TextWriter Output { get; set; } = TextWriter.Synchronized(Console.Out);
 
-        /// <summary>Reads the user's next answer line (null when input ended).</summary>
-        public static Func<string> ReadAnswer { get; set; } = Console.ReadLine;
+        /// <summary>Shows the prompt and reads the user's answer line (null when input ended).</summary>
+        public static Func<string, string> Ask { get; set; } = prompt =>
+        {
+            Output.WriteLine(prompt);
+            return Console.ReadLine();
+        };
 
         /// <summary>Called with an exception nothing handled; the default prints it.</summary>
         public static Action<Exception> Failed { get; set; }

@@ -509,17 +509,10 @@ namespace System.Windows.Controls
     /// </summary>
     public class ItemsControl : Control
     {
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(ItemsControl), new PropertyMetadata(null, (d, e) =>
-        {
-            var control = (ItemsControl)d;
-            if (e.OldValue is INotifyCollectionChanged oldSource)
-                oldSource.CollectionChanged -= control.SourceChanged;
-            if (e.NewValue is INotifyCollectionChanged newSource)
-                newSource.CollectionChanged += control.SourceChanged;
-            control.RefreshContainers();
-        }));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(ItemsControl), new PropertyMetadata(null, (d, e) => ((ItemsControl)d).RefreshContainers()));
 
         private readonly ItemCollection _items = new ItemCollection();
+        private INotifyCollectionChanged _followedSource;
         private readonly Dictionary<object, UIElement> _containers = new Dictionary<object, UIElement>();
 
         public ItemsControl()
@@ -568,8 +561,21 @@ namespace System.Windows.Controls
             return item != null && _containers.TryGetValue(item, out container) ? container : null;
         }
 
+        /// <summary>
+        /// Makes the containers match the items, following the changes of the items' source
+        /// (which a binding may give at any time).
+        /// </summary>
         internal void RefreshContainers()
         {
+            var source = ItemsSource as INotifyCollectionChanged;
+            if (source != _followedSource)
+            {
+                if (_followedSource != null)
+                    _followedSource.CollectionChanged -= SourceChanged;
+                if (source != null)
+                    source.CollectionChanged += SourceChanged;
+                _followedSource = source;
+            }
             var items = ItemsView.Cast<object>().ToList();
             foreach (var stale in _containers.Keys.Where(k => !items.Contains(k)).ToList())
             {
@@ -581,17 +587,23 @@ namespace System.Windows.Controls
                 if (item == null || _containers.ContainsKey(item))
                     continue;
                 var container = IsItemItsOwnContainerOverride(item) ? (UIElement)item : (UIElement)GetContainerForItemOverride();
-                if (container != item && container is FrameworkElement fe)
-                    fe.DataContext = item;
                 _containers[item] = container;
-                PrepareContainerForItemOverride(container, item);
+                if (container != item)
+                {
+                    ((FrameworkElement)container).DataContext = item;
+                    PrepareContainerForItemOverride(container, item);
+                }
                 Adopt(container);
             }
         }
 
         internal override IEnumerable<UIElement> VisualChildren
         {
-            get { return ItemsView.Cast<object>().Select(ContainerFromItem).Where(c => c != null).ToList(); }
+            get
+            {
+                RefreshContainers();
+                return ItemsView.Cast<object>().Select(ContainerFromItem).Where(c => c != null).ToList();
+            }
         }
     }
 
@@ -672,11 +684,13 @@ namespace System.Windows.Controls
                 _isOpen = value;
                 if (value)
                 {
+                    OpenMenus.Add(this);
                     FrameworkElement.RaiseLoadedTree(this);
                     Opened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
                 }
                 else
                 {
+                    OpenMenus.Remove(this);
                     Closed?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
                 }
             }
@@ -684,6 +698,9 @@ namespace System.Windows.Controls
 
         public event RoutedEventHandler Opened;
         public event RoutedEventHandler Closed;
+
+        /// <summary>Context menus shown above the page.</summary>
+        internal static readonly List<ContextMenu> OpenMenus = new List<ContextMenu>();
 
         protected override DependencyObject GetContainerForItemOverride() { return new MenuItem(); }
     }

@@ -245,12 +245,14 @@ namespace System.Windows.Data
         public object ConverterParameter { get; set; }
         public string ElementName { get; set; }
 
-        private object ResolveSource(DependencyObject target)
+        private object ResolveSource(DependencyObject target, bool dataContextTarget = false)
         {
             if (Source != null)
                 return Source;
             if (ElementName != null && target is FrameworkElement fe)
                 return fe.FindName(ElementName);
+            if (dataContextTarget)
+                return target.InheritanceParent == null ? null : target.InheritanceParent.GetValue(FrameworkElement.DataContextProperty);
             return target.GetValue(FrameworkElement.DataContextProperty);
         }
 
@@ -264,16 +266,17 @@ namespace System.Windows.Data
 
         internal object Evaluate(DependencyObject target, DependencyProperty dp)
         {
-            object value = ResolveSource(target);
+            object value = ResolveSource(target, dp == FrameworkElement.DataContextProperty);
             if (Path != null && Path.Parameter is DependencyProperty sourceDp)
                 value = value is DependencyObject d ? d.GetValue(sourceDp) : null;
             else
                 foreach (var step in Steps(Path))
                 {
-                    if (value == null)
-                        break;
-                    var property = value.GetType().GetProperty(step, BindingFlags.Public | BindingFlags.Instance);
-                    value = property == null ? null : property.GetValue(value);
+                    // A path that does not resolve leaves the target at its default value.
+                    var property = value == null ? null : value.GetType().GetProperty(step, BindingFlags.Public | BindingFlags.Instance);
+                    if (property == null)
+                        return dp.DefaultValue;
+                    value = property.GetValue(value);
                 }
             if (Converter != null)
                 value = Converter.Convert(value, dp.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);

@@ -23,6 +23,9 @@ namespace System.Windows.Threading
 
         private void Run()
         {
+            // As on Silverlight's UI thread, asynchronous completions (WebClient's among them)
+            // come back through the dispatcher.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(this));
             foreach (var work in _queue.GetConsumingEnumerable())
                 RunSafely(work);
         }
@@ -61,6 +64,48 @@ namespace System.Windows.Threading
 
     public sealed class DispatcherOperation
     {
+    }
+
+    public sealed class DispatcherSynchronizationContext : SynchronizationContext
+    {
+        private readonly Dispatcher _dispatcher;
+
+        public DispatcherSynchronizationContext(Dispatcher dispatcher)
+        {
+            _dispatcher = dispatcher;
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            _dispatcher.BeginInvoke(() => d(state));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (_dispatcher.CheckAccess())
+            {
+                d(state);
+                return;
+            }
+            var done = new ManualResetEventSlim();
+            _dispatcher.BeginInvoke(() =>
+            {
+                try
+                {
+                    d(state);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            });
+            done.Wait();
+        }
+
+        public override SynchronizationContext CreateCopy()
+        {
+            return new DispatcherSynchronizationContext(_dispatcher);
+        }
     }
 
     public class DispatcherTimer

@@ -23,7 +23,7 @@ namespace JamManager.Tests
         public ConnectedHost()
         {
             Device = Path.Combine(Root, "Pedal");
-            _host = TestPrograms.StartHost("--root", Root, "--device", Device);
+            _host = TestPrograms.StartHost("--root", Root, "--device", Device, "--no-plugin");
             var port = TestPrograms.WaitForLine(_host, "listening on 127.0.0.1 port ").Split(' ').Last();
             PlugIn.Start(() => new Application(), new Dictionary<string, string> { { "port", port } });
             var manager = new TaskCompletionSource<DesktopIntegrationManager>();

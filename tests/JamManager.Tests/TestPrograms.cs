@@ -46,6 +46,17 @@ namespace JamManager.Tests
             return process;
         }
 
+        /// <summary>The next line the program prints, or null once it has ended.</summary>
+        internal static string NextLine(Process process)
+        {
+            string line;
+            var lines = _output[process];
+            while (!lines.TryTake(out line, 100))
+                if (process.HasExited && lines.Count == 0)
+                    return null;
+            return line;
+        }
+
         /// <summary>Waits for a printed line that contains the text, and returns it.</summary>
         public static string WaitForLine(Process process, string text, int seconds = 30)
         {
@@ -58,6 +69,12 @@ namespace JamManager.Tests
             throw new TimeoutException("The program did not print: " + text);
         }
 
+        /// <summary>The program as its user runs it: the host stand-in with the app, driven on its console.</summary>
+        public static AppSession StartApp(params string[] arguments)
+        {
+            return new AppSession(StartHost(arguments));
+        }
+
         public static void WaitUntil(Func<bool> condition, int seconds = 30)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
@@ -66,6 +83,109 @@ namespace JamManager.Tests
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
                 Thread.Sleep(50);
             }
+        }
+    }
+
+    /// <summary>
+    /// A running program: lines are typed on its console and what it prints is kept, so that a
+    /// test waits for a line wherever it comes.
+    /// </summary>
+    public sealed class AppSession : IDisposable
+    {
+        private readonly Process _process;
+        private readonly List<string> _transcript = new List<string>();
+
+        internal AppSession(Process process)
+        {
+            _process = process;
+            new Thread(() =>
+            {
+                string line;
+                try
+                {
+                    while ((line = TestPrograms.NextLine(process)) != null)
+                        lock (_transcript)
+                        {
+                            _transcript.Add(line);
+                            Monitor.PulseAll(_transcript);
+                        }
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public string Transcript
+        {
+            get { lock (_transcript) return string.Join("\n", _transcript); }
+        }
+
+        public bool HasExited
+        {
+            get { return _process.WaitForExit(30000); }
+        }
+
+        public void Send(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits until the program has printed a line with the text as often as asked, and returns the last such line.</summary>
+        public string WaitFor(string text, int occurrence = 1, int seconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            lock (_transcript)
+            {
+                while (true)
+                {
+                    var found = _transcript.Where(l => l.Contains(text)).ToList();
+                    if (found.Count >= occurrence)
+                        return found[occurrence - 1];
+                    var left = deadline - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero)
+                        throw new TimeoutException("The program did not print: " + text + "\n" + string.Join("\n", _transcript));
+                    Monitor.Wait(_transcript, left);
+                }
+            }
+        }
+
+        /// <summary>The screen as the show command prints it.</summary>
+        public string Show()
+        {
+            int shown;
+            lock (_transcript)
+                shown = _transcript.Count(l => l.EndsWith("[end]"));
+            Send("show");
+            WaitFor("[end]", shown + 1);
+            lock (_transcript)
+            {
+                var end = _transcript.FindLastIndex(l => l.EndsWith("[end]"));
+                var start = _transcript.FindLastIndex(end - 1, l => l.EndsWith("[end]"));
+                return string.Join("\n", _transcript.Skip(start + 1).Take(end - start));
+            }
+        }
+
+        /// <summary>Looks at the screen until it shows the text (the program may still be loading).</summary>
+        public string ShowUntil(string text, int seconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                var screen = Show();
+                if (screen.Contains(text))
+                    return screen;
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("The screen does not show: " + text + "\n" + screen);
+                Thread.Sleep(200);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+                _process.Kill();
         }
     }
 }

@@ -1,0 +1,342 @@
+// Stand-in for the host window that shows the plug-in: it runs the app through the Silverlight
+// stand-in on its UI thread, and takes the user's keyboard and mouse from the console, one command
+// a line (key, click, select, rows, type, edit, show).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using Silverlight.Hosting;
+
+namespace GreenglassHost
+{
+    internal static class PlugInConsole
+    {
+        private static readonly string[] Commands = { "key", "click", "select", "rows", "type", "edit", "show" };
+
+        /// <summary>Creates the app on the UI thread and raises its Startup with the port.</summary>
+        public static void Start(int port)
+        {
+            PlugIn.Ask = Program.Ask;
+            PlugIn.Start(() => new Valvavel.Device.JamMan.App(), new Dictionary<string, string> { { "port", port.ToString(CultureInfo.InvariantCulture) } });
+        }
+
+        public static bool IsCommand(string word)
+        {
+            return Commands.Contains(word);
+        }
+
+        /// <summary>
+        /// Runs the command on the UI thread and returns once it is done, or once the UI waits for
+        /// an answer (a message box), so that the next line can answer it.
+        /// </summary>
+        public static void Execute(string[] words, Func<bool> waitingForAnswer)
+        {
+            var done = new ManualResetEventSlim();
+            PlugIn.Invoke(() =>
+            {
+                try
+                {
+                    Run(words);
+                }
+                catch (Exception ex)
+                {
+                    Program.Print("[host] " + words[0] + ": " + ex.Message);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            });
+            while (!done.Wait(20) && !waitingForAnswer())
+            {
+            }
+        }
+
+        private static void Run(string[] words)
+        {
+            var rest = string.Join(" ", words.Skip(1));
+            switch (words[0])
+            {
+                case "key":
+                    PressKey(rest);
+                    break;
+                case "click":
+                    Click(Find(rest));
+                    break;
+                case "select":
+                    Select(rest);
+                    break;
+                case "rows":
+                    SelectRows(words[1], words.Length > 2 ? int.Parse(words[2]) : 0);
+                    break;
+                case "type":
+                    Type(Find(words[1]), string.Join(" ", words.Skip(2)));
+                    break;
+                case "edit":
+                    Edit(int.Parse(words[1]), words[2], string.Join(" ", words.Skip(3)));
+                    break;
+                case "show":
+                    Show();
+                    break;
+            }
+        }
+
+        #region Finding elements
+
+        /// <summary>What the user sees: open dialogs, open popups and menus, then the page.</summary>
+        private static IEnumerable<UIElement> Roots
+        {
+            get
+            {
+                foreach (var window in ChildWindow.OpenWindows.AsEnumerable().Reverse())
+                    yield return window;
+                foreach (var popup in Popup.OpenPopups.AsEnumerable().Reverse())
+                    yield return popup;
+                foreach (var menu in ContextMenu.OpenMenus.AsEnumerable().Reverse())
+                    yield return menu;
+                if (Application.Current != null && Application.Current.RootVisual != null)
+                    yield return Application.Current.RootVisual;
+            }
+        }
+
+        private static IEnumerable<UIElement> Visible(UIElement root)
+        {
+            if (root.Visibility != Visibility.Visible)
+                yield break;
+            yield return root;
+            foreach (var child in root.VisualChildren.ToArray())
+                foreach (var e in Visible(child))
+                    yield return e;
+        }
+
+        private static string Caption(UIElement e)
+        {
+            switch (e)
+            {
+                case Divelements.SandRibbon.Button ribbonButton:
+                    return ribbonButton.Text;
+                case HeaderedItemsControl headered when headered.Header is string header:
+                    return header;
+                case ContentControl content when content.Content is string text:
+                    return text;
+                case TextBlock block:
+                    return block.Text;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>The element with the name, else with the caption, where the user sees it first.</summary>
+        private static UIElement Find(string name)
+        {
+            var elements = Roots.SelectMany(Visible).ToList();
+            return elements.FirstOrDefault(e => e is FrameworkElement fe && fe.Name == name)
+                ?? elements.FirstOrDefault(e => Caption(e) == name && !(e is TextBlock))
+                ?? throw new InvalidOperationException("nothing named " + name);
+        }
+
+        private static void Focus(UIElement element)
+        {
+            for (var e = element; e != null; e = e.VisualParent)
+                if (e is Control control && control.Focus())
+                    return;
+        }
+
+        #endregion
+
+        #region Input
+
+        private static void PressKey(string gesture)
+        {
+            var parts = gesture.Split('+');
+            var modifiers = ModifierKeys.None;
+            foreach (var modifier in parts.Take(parts.Length - 1))
+                modifiers |= modifier.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? ModifierKeys.Control : (ModifierKeys)Enum.Parse(typeof(ModifierKeys), modifier, true);
+            var name = parts.Last();
+            var key = name.Length == 1 && char.IsDigit(name[0]) ? (Key)Enum.Parse(typeof(Key), "D" + name) : (Key)Enum.Parse(typeof(Key), name, true);
+            PlugIn.PressKey(key, modifiers);
+        }
+
+        private static void Click(UIElement element)
+        {
+            if (element is Control control && !control.IsEnabled)
+                throw new InvalidOperationException("it is disabled");
+            Focus(element);
+            switch (element)
+            {
+                case ButtonBase button:
+                    button.PerformClick();
+                    break;
+                case System.Windows.Controls.MenuItem menuItem:
+                    menuItem.PerformClick();
+                    break;
+                case Divelements.SandRibbon.Button ribbonButton:
+                    ribbonButton.PerformActivate();
+                    break;
+                default:
+                    throw new InvalidOperationException("it cannot be clicked");
+            }
+        }
+
+        /// <summary>Selects the tree item with the caption, as a click on it does.</summary>
+        private static void Select(string caption)
+        {
+            var item = Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == caption)
+                ?? throw new InvalidOperationException("no tree item " + caption);
+            Focus(item);
+            item.IsSelected = true;
+        }
+
+        private static string NodeCaption(TreeViewItem item)
+        {
+            var property = item.DataContext == null ? null : item.DataContext.GetType().GetProperty("Caption");
+            return property != null ? property.GetValue(item.DataContext) as string : item.Header as string;
+        }
+
+        /// <summary>The grid the user works in: the one with the focus, else the pane given (1, 2).</summary>
+        private static DataGrid Grid(int pane)
+        {
+            var grids = Roots.SelectMany(Visible).OfType<DataGrid>().ToList();
+            var focused = FocusManager.Focused;
+            if (pane == 0 && focused != null)
+            {
+                var withFocus = grids.FirstOrDefault(g => g.SelfAndDescendants().Contains(focused));
+                if (withFocus != null)
+                    return withFocus;
+            }
+            return grids.ElementAtOrDefault(Math.Max(pane, 1) - 1) ?? throw new InvalidOperationException("no list is shown");
+        }
+
+        /// <summary>Selects the rows (numbers from 1), as clicks with Ctrl do.</summary>
+        private static void SelectRows(string numbers, int pane)
+        {
+            var grid = Grid(pane);
+            Focus(grid);
+            grid.SetSelection(numbers.Split(',').Select(n => grid.Rows[int.Parse(n) - 1].DataContext).ToList());
+        }
+
+        private static void Type(UIElement element, string text)
+        {
+            Focus(element);
+            switch (element)
+            {
+                case TextBox box:
+                    box.Text = text;
+                    break;
+                case AutoCompleteBox autoComplete:
+                    autoComplete.Text = text;
+                    break;
+                case Selector selector:
+                    selector.SelectedItem = selector.ItemsView.Cast<object>().FirstOrDefault(i => i.ToString() == text);
+                    break;
+                case ToggleButton toggle:
+                    toggle.IsChecked = bool.Parse(text);
+                    break;
+                default:
+                    throw new InvalidOperationException("nothing can be typed into it");
+            }
+        }
+
+        /// <summary>Edits a cell of the grid through its editing element, then commits it.</summary>
+        private static void Edit(int rowNumber, string columnHeader, string value)
+        {
+            var grid = Grid(0);
+            var row = grid.Rows[rowNumber - 1];
+            var column = grid.Columns.FirstOrDefault(c => (c.Header as string) == columnHeader) ?? throw new InvalidOperationException("no column " + columnHeader);
+            Focus(grid);
+            grid.SetSelection(new[] { row.DataContext });
+            var editor = row.EditCell(column, true);
+            try
+            {
+                var input = editor.SelfAndDescendants().FirstOrDefault(e => e is TextBox || e is AutoCompleteBox || e is Selector || e is ToggleButton)
+                    ?? throw new InvalidOperationException("the cell cannot be edited");
+                Type(input, value);
+            }
+            finally
+            {
+                row.EditCell(column, false);
+            }
+        }
+
+        #endregion
+
+        #region Show
+
+        /// <summary>Prints what is on the screen: dialogs, the page's elements with their texts, tree items and rows.</summary>
+        private static void Show()
+        {
+            var text = new StringBuilder();
+            foreach (var root in Roots)
+                Print(root, 0, text);
+            text.Append("[end]");
+            Program.Print(text.ToString());
+        }
+
+        private static void Print(UIElement element, int depth, StringBuilder text)
+        {
+            if (element.Visibility != Visibility.Visible)
+                return;
+            var line = Describe(element);
+            if (line != null)
+            {
+                text.Append(' ', depth * 2).AppendLine(line);
+                depth++;
+            }
+            if (element is DataGridRow || (element is ButtonBase && line != null))
+                return;
+            var header = element is TreeViewItem item ? item.HeaderElement : null;
+            foreach (var child in element.VisualChildren.ToArray())
+                if (child != header)
+                    Print(child, depth, text);
+        }
+
+        private static string Describe(UIElement element)
+        {
+            var name = element is FrameworkElement fe && !string.IsNullOrEmpty(fe.Name) ? " " + fe.Name : string.Empty;
+            var disabled = element is Control c && !c.IsEnabled ? " (disabled)" : string.Empty;
+            switch (element)
+            {
+                case ChildWindow window:
+                    return "[dialog" + name + "] " + window.Title;
+                case TreeViewItem item:
+                    return "[tree] " + NodeCaption(item) + (item.IsSelected ? " (selected)" : string.Empty);
+                case DataGrid grid:
+                    return "[list" + name + "] " + string.Join(" | ", grid.Columns.Where(col => col.Visibility == Visibility.Visible).Select(col => col.Header));
+                case DataGridRow row:
+                    var cells = row.Cells.Where(cell => cell.Column.Visibility == Visibility.Visible).Select(cell => CellText(cell));
+                    var selected = row.Owner.SelectedItems.Contains(row.DataContext) ? " (selected)" : string.Empty;
+                    return "[row " + (row.GetIndex() + 1) + "] " + string.Join(" | ", cells) + selected;
+                case Divelements.SandRibbon.Button ribbonButton:
+                    return "[button" + name + "] " + ribbonButton.Text + disabled;
+                case ButtonBase button:
+                    var check = button is ToggleButton toggle && toggle.IsChecked == true ? " (checked)" : string.Empty;
+                    return "[button" + name + "] " + (button.Content as string ?? string.Empty) + check + disabled;
+                case TextBox box:
+                    return "[textbox" + name + "] " + box.Text;
+                case TextBlock block when !string.IsNullOrEmpty(block.Text):
+                    return "[text" + name + "] " + block.Text;
+                case MediaElement media:
+                    return "[media" + name + "] " + media.CurrentState;
+                case ProgressBar bar:
+                    return "[progress" + name + "] " + bar.Value.ToString(CultureInfo.InvariantCulture) + " of " + bar.Maximum.ToString(CultureInfo.InvariantCulture);
+                default:
+                    return null;
+            }
+        }
+
+        private static string CellText(DataGridCell cell)
+        {
+            var texts = cell.SelfAndDescendants().OfType<TextBlock>().Select(b => b.Text)
+                .Concat(cell.SelfAndDescendants().OfType<System.Windows.Controls.Image>().Where(i => i.Source != null).Select(i => i.Source.ToString()));
+            return string.Join(" ", texts.Where(t => !string.IsNullOrEmpty(t)));
+        }
+
+        #endregion
+    }
+}
