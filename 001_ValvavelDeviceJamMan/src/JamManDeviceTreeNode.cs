@@ -111,7 +111,7 @@ namespace Valvavel.Device.JamMan
                     var audioSampleRate = (int)DeviceEndPoint.SystemProperties[(PropertyID)PropertyIDPrivate.MemorySampleRate];
                     var audioChannels = (int)DeviceEndPoint.SystemProperties[(PropertyID)PropertyIDPrivate.MemoryChannels];
 
-                    return new AudioFormat(audioChannels, audioSampleBits, audioSampleRate);
+                    return new AudioFormat(audioChannels, audioSampleRate, audioSampleBits);
                 }
                 else
                     return new AudioFormat(1, 44100, 16);

@@ -720,6 +720,7 @@ namespace Valvavel.Device.JamMan
                         string[] subfolderNames = folderContents.SubfolderNames;
 
                         var phraseFolderEnum = subfolderNames.GetEnumerator();
+                        bool defaultPhraseRemoved = false;
 
                         Action phraseLoadAction = null;
 
@@ -737,11 +738,15 @@ namespace Valvavel.Device.JamMan
                                     {
                                         try
                                         {
-                                            // The list is cleared before each insert, so only the
-                                            // most recently loaded phrase is kept, at its parsed
-                                            // index.
-                                            patch.Phrases.Clear();
-                                            patch.Phrases.Insert(index, phrase);
+                                            // The new patch's default phrase gives way to the
+                                            // first loaded one; each phrase goes to its parsed
+                                            // index among those loaded.
+                                            if (!defaultPhraseRemoved)
+                                            {
+                                                patch.Phrases.Clear();
+                                                defaultPhraseRemoved = true;
+                                            }
+                                            patch.Phrases.Insert(Math.Min(index, patch.Phrases.Count), phrase);
 
                                             // Phrases load one after another: the next folder is
                                             // only read after the previous phrase has loaded.

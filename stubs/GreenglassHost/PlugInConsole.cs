@@ -17,7 +17,7 @@ namespace GreenglassHost
 {
     internal static class PlugInConsole
     {
-        private static readonly string[] Commands = { "key", "click", "select", "rows", "type", "edit", "show" };
+        private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "show" };
 
         /// <summary>Creates the app on the UI thread and raises its Startup with the port.</summary>
         public static void Start(int port)
@@ -71,6 +71,9 @@ namespace GreenglassHost
                     break;
                 case "select":
                     Select(rest);
+                    break;
+                case "open":
+                    Open(rest);
                     break;
                 case "rows":
                     SelectRows(words[1], words.Length > 2 ? int.Parse(words[2]) : 0);
@@ -191,6 +194,18 @@ namespace GreenglassHost
                 ?? throw new InvalidOperationException("no tree item " + caption);
             Focus(item);
             item.IsSelected = true;
+        }
+
+        /// <summary>Double-clicks the tree item with the caption: two presses on its header.</summary>
+        private static void Open(string caption)
+        {
+            var item = Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == caption)
+                ?? throw new InvalidOperationException("no tree item " + caption);
+            var header = item.HeaderElement.SelfAndDescendants().OfType<ButtonBase>().First();
+            header.RaiseRoutedEvent(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventArgs(new Point()));
+            Focus(item);
+            item.IsSelected = true;
+            header.RaiseRoutedEvent(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventArgs(new Point()));
         }
 
         private static string NodeCaption(TreeViewItem item)
@@ -332,8 +347,9 @@ namespace GreenglassHost
 
         private static string CellText(DataGridCell cell)
         {
-            var texts = cell.SelfAndDescendants().OfType<TextBlock>().Select(b => b.Text)
-                .Concat(cell.SelfAndDescendants().OfType<System.Windows.Controls.Image>().Where(i => i.Source != null).Select(i => i.Source.ToString()));
+            var shown = Visible(cell).ToList();
+            var texts = shown.OfType<TextBlock>().Select(b => b.Text)
+                .Concat(shown.OfType<System.Windows.Controls.Image>().Where(i => i.Source != null).Select(i => i.Source.ToString()));
             return string.Join(" ", texts.Where(t => !string.IsNullOrEmpty(t)));
         }
 

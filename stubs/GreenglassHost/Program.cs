@@ -20,6 +20,7 @@ namespace GreenglassHost
         public bool CardIn = true;
         public bool Serve = true;
         public bool PlugIn = true;
+        public string Feed;
         public int Channels = 2;
         public int SampleRate = 44100;
         public int Bits = 16;
@@ -39,6 +40,7 @@ namespace GreenglassHost
                     case "--card": o.CardIn = next() == "in"; break;
                     case "--no-serve": o.Serve = false; break;
                     case "--no-plugin": o.PlugIn = false; break;
+                    case "--feed": o.Feed = Path.GetFullPath(next()); break;
                     case "--format":
                         var f = next().Split(',').Select(Number).ToArray();
                         o.Channels = f[0];
@@ -49,7 +51,7 @@ namespace GreenglassHost
                 }
             }
             if (o.Root == null)
-                throw new ArgumentException("usage: GreenglassHost --root <folder> [--device <folder>] [--product N] [--firmware 0xNNNN] [--card in|out] [--format ch,rate,bits] [--no-serve] [--no-plugin]");
+                throw new ArgumentException("usage: GreenglassHost --root <folder> [--device <folder>] [--product N] [--firmware 0xNNNN] [--card in|out] [--format ch,rate,bits] [--no-serve] [--no-plugin] [--feed <folder>]");
             Directory.CreateDirectory(o.Root);
             return o;
         }
@@ -122,7 +124,12 @@ namespace GreenglassHost
                 server.Stop();
             }
             if (options.PlugIn)
+            {
+                // The plug-in's web requests go to the update feed stand-in.
+                var feed = new UpdateFeed(options.Feed);
+                Environment.SetEnvironmentVariable("http_proxy", feed.ProxyAddress);
                 PlugInConsole.Start(server.Port);
+            }
 
             string line;
             while ((line = Console.In.ReadLine()) != null)

@@ -280,7 +280,8 @@ namespace System.Windows.Data
                 }
             if (Converter != null)
                 value = Converter.Convert(value, dp.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);
-            return value;
+            // As the binding engine does, the value is converted to the target property's type.
+            return Markup.XamlValues.Convert(value, dp.PropertyType);
         }
 
         internal void WriteBack(DependencyObject target, object value)

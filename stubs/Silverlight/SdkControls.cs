@@ -319,9 +319,25 @@ namespace System.Windows.Controls
         private UIElement _details;
         internal DataGrid Owner;
 
+        private Visibility _detailsVisibility = Visibility.Collapsed;
+
         public object Header { get; set; }
-        public Visibility DetailsVisibility { get; set; } = Visibility.Collapsed;
         public IReadOnlyList<DataGridCell> Cells { get { return _cells; } }
+
+        /// <summary>The row details are built (and loaded) when they are first shown.</summary>
+        public Visibility DetailsVisibility
+        {
+            get { return _detailsVisibility; }
+            set
+            {
+                _detailsVisibility = value;
+                if (value == Visibility.Visible && _details == null && Owner != null && Owner.RowDetailsTemplate != null)
+                {
+                    _details = (UIElement)Owner.RowDetailsTemplate.LoadContent();
+                    Adopt(_details);
+                }
+            }
+        }
 
         public int GetIndex()
         {
@@ -336,11 +352,6 @@ namespace System.Windows.Controls
                 var cell = new DataGridCell { Column = column, Content = column.CreateCell(false) };
                 _cells.Add(cell);
                 Adopt(cell);
-            }
-            if (grid.RowDetailsTemplate != null)
-            {
-                _details = (UIElement)grid.RowDetailsTemplate.LoadContent();
-                Adopt(_details);
             }
         }
 
@@ -359,7 +370,7 @@ namespace System.Windows.Controls
             get
             {
                 IEnumerable<UIElement> children = _cells;
-                return _details == null ? children : children.Concat(new[] { _details });
+                return _details == null || _detailsVisibility != Visibility.Visible ? children : children.Concat(new[] { _details });
             }
         }
     }

@@ -16,11 +16,6 @@ namespace JamManager.Tests
             using (var app = TestPrograms.StartApp("--root", root, "--device", Path.Combine(root, "Pedal")))
             {
                 app.WaitFor("[host] command ShowMainWindow");
-                app.WaitFor("[MessageBox] Update Detection Failed");
-                app.Send("ok");
-                app.WaitFor("[MessageBox] Update Detection Failed", 2);
-                app.Send("ok");
-
                 var screen = app.ShowUntil("    [tree] Internal");
                 Assert.Contains("[tree] JamLists", screen);
                 Assert.Contains("[tree] Devices\n  [tree] JamMan (JamMan Stereo)\n    [tree] Internal", screen);

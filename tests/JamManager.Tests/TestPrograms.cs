@@ -167,17 +167,28 @@ namespace JamManager.Tests
             }
         }
 
-        /// <summary>Looks at the screen until it shows the text (the program may still be loading).</summary>
+        /// <summary>Looks at the screen until it shows the text (the program may still be working).</summary>
         public string ShowUntil(string text, int seconds = 30)
+        {
+            return ShowUntil(screen => screen.Contains(text), "the screen does not show: " + text, seconds);
+        }
+
+        /// <summary>Looks at the screen until it no longer shows the text.</summary>
+        public string ShowUntilGone(string text, int seconds = 30)
+        {
+            return ShowUntil(screen => !screen.Contains(text), "the screen still shows: " + text, seconds);
+        }
+
+        private string ShowUntil(Func<string, bool> condition, string failure, int seconds)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
                 var screen = Show();
-                if (screen.Contains(text))
+                if (condition(screen))
                     return screen;
                 if (DateTime.UtcNow > deadline)
-                    throw new TimeoutException("The screen does not show: " + text + "\n" + screen);
+                    throw new TimeoutException(failure + "\n" + screen);
                 Thread.Sleep(200);
             }
         }
