@@ -229,9 +229,11 @@ namespace Valvavel.Device.JamMan
         public void BeginEditPatchName(Patch patch)
         {
             _dataGrid.Focus();
+            // The grid shows the loops' view models, so the loop's own row is the one selected.
+            var patchViewModel = ViewModel.PatchViewModels.First(p => p.Model == patch);
             // Scrolls to the first column so the cell being edited is visible.
-            _dataGrid.ScrollIntoView(patch, _dataGrid.Columns[0]);
-            _dataGrid.SelectedItem = patch;
+            _dataGrid.ScrollIntoView(patchViewModel, _dataGrid.Columns[0]);
+            _dataGrid.SelectedItem = patchViewModel;
             _dataGrid.BeginEdit();
         }
 

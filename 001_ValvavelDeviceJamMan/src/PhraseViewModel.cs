@@ -60,9 +60,7 @@ namespace Valvavel.Device.JamMan
             get { return _model.OriginalAudioFileName; }
             set 
             { 
-                // The command is given the name "AudioFileName", not the C# property name, so the
-                // string must match what the setter action expects.
-                SetPropertyAsCommand("AudioFileName", value); 
+                SetPropertyAsCommand("OriginalAudioFileName", value); 
             }
         }
 

@@ -43,6 +43,9 @@ namespace GreenglassHost
                 try
                 {
                     Run(words);
+                    // The window lays itself out again after the input.
+                    foreach (var root in Roots.ToList())
+                        FrameworkElement.RaiseLayoutUpdated(root);
                 }
                 catch (Exception ex)
                 {
@@ -135,13 +138,23 @@ namespace GreenglassHost
             }
         }
 
-        /// <summary>The element with the name, else with the caption, where the user sees it first.</summary>
+        /// <summary>
+        /// The element with the name, else with the caption, where the user sees it first;
+        /// "name#n" is the n-th of them (as in the n-th row shown).
+        /// </summary>
         private static UIElement Find(string name)
         {
+            var nth = 1;
+            var mark = name.LastIndexOf('#');
+            if (mark > 0 && int.TryParse(name.Substring(mark + 1), out nth))
+                name = name.Substring(0, mark);
+            else
+                nth = 1;
             var elements = Roots.SelectMany(Visible).ToList();
-            return elements.FirstOrDefault(e => e is FrameworkElement fe && fe.Name == name)
-                ?? elements.FirstOrDefault(e => Caption(e) == name && !(e is TextBlock))
-                ?? throw new InvalidOperationException("nothing named " + name);
+            var named = elements.Where(e => e is FrameworkElement fe && fe.Name == name).ToList();
+            if (named.Count == 0)
+                named = elements.Where(e => Caption(e) == name && !(e is TextBlock)).ToList();
+            return named.ElementAtOrDefault(nth - 1) ?? throw new InvalidOperationException("nothing named " + name);
         }
 
         private static void Focus(UIElement element)
@@ -303,8 +316,15 @@ namespace GreenglassHost
                 text.Append(' ', depth * 2).AppendLine(line);
                 depth++;
             }
-            if (element is DataGridRow || (element is ButtonBase && line != null))
+            if (element is ButtonBase && line != null)
                 return;
+            if (element is DataGridRow row)
+            {
+                // The cells are on the row's line; the row details follow it.
+                foreach (var details in row.VisualChildren.Where(c => !(c is DataGridCell)))
+                    Print(details, depth, text);
+                return;
+            }
             var header = element is TreeViewItem item ? item.HeaderElement : null;
             foreach (var child in element.VisualChildren.ToArray())
                 if (child != header)
@@ -320,7 +340,9 @@ namespace GreenglassHost
                 case ChildWindow window:
                     return "[dialog" + name + "] " + window.Title;
                 case TreeViewItem item:
-                    return "[tree] " + NodeCaption(item) + (item.IsSelected ? " (selected)" : string.Empty);
+                    var renaming = item.HeaderElement == null ? null : Visible(item.HeaderElement).OfType<TextBox>().FirstOrDefault();
+                    return "[tree] " + NodeCaption(item) + (item.IsSelected ? " (selected)" : string.Empty) +
+                        (renaming != null ? " (renaming: " + renaming.Text + ")" : string.Empty);
                 case DataGrid grid:
                     return "[list" + name + "] " + string.Join(" | ", grid.Columns.Where(col => col.Visibility == Visibility.Visible).Select(col => col.Header));
                 case DataGridRow row:
@@ -331,9 +353,13 @@ namespace GreenglassHost
                     return "[button" + name + "] " + ribbonButton.Text + disabled;
                 case ButtonBase button:
                     var check = button is ToggleButton toggle && toggle.IsChecked == true ? " (checked)" : string.Empty;
+                    if (button is CheckBox)
+                        return "[checkbox" + name + "] " + button.Content + check + disabled;
                     return "[button" + name + "] " + (button.Content as string ?? string.Empty) + check + disabled;
                 case TextBox box:
                     return "[textbox" + name + "] " + box.Text;
+                case AutoCompleteBox autoComplete:
+                    return "[textbox" + name + "] " + autoComplete.Text;
                 case TextBlock block when !string.IsNullOrEmpty(block.Text):
                     return "[text" + name + "] " + block.Text;
                 case MediaElement media:
@@ -348,7 +374,7 @@ namespace GreenglassHost
         private static string CellText(DataGridCell cell)
         {
             var shown = Visible(cell).ToList();
-            var texts = shown.OfType<TextBlock>().Select(b => b.Text)
+            var texts = shown.Select(e => e is TextBox box ? "[" + box.Text + "]" : e is TextBlock block ? block.Text : null)
                 .Concat(shown.OfType<System.Windows.Controls.Image>().Where(i => i.Source != null).Select(i => i.Source.ToString()));
             return string.Join(" ", texts.Where(t => !string.IsNullOrEmpty(t)));
         }

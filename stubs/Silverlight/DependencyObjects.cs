@@ -244,6 +244,8 @@ namespace System.Windows.Data
         public IValueConverter Converter { get; set; }
         public object ConverterParameter { get; set; }
         public string ElementName { get; set; }
+        public bool ValidatesOnExceptions { get; set; }
+        public bool NotifyOnValidationError { get; set; }
 
         private object ResolveSource(DependencyObject target, bool dataContextTarget = false)
         {
@@ -293,9 +295,21 @@ namespace System.Windows.Data
             if (source == null || steps.Length == 0)
                 return;
             var property = source.GetType().GetProperty(steps[steps.Length - 1]);
-            if (Converter != null)
-                value = Converter.ConvertBack(value, property.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);
-            property.SetValue(source, Markup.XamlValues.Convert(value, property.PropertyType));
+            try
+            {
+                if (Converter != null)
+                    value = Converter.ConvertBack(value, property.PropertyType, ConverterParameter, CultureInfo.CurrentCulture);
+                property.SetValue(source, Markup.XamlValues.Convert(value, property.PropertyType));
+            }
+            catch (Exception ex)
+            {
+                // The source refuses the value and keeps its own: the binding engine reports it as
+                // a validation error where the binding asks for that, and drops it otherwise.
+                while (ex is TargetInvocationException && ex.InnerException != null)
+                    ex = ex.InnerException;
+                if (ValidatesOnExceptions)
+                    Silverlight.Hosting.PlugIn.Output.WriteLine("[Validation] " + ex.Message);
+            }
         }
     }
 

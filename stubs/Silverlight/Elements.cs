@@ -199,8 +199,13 @@ namespace System.Windows
         internal void Disown(object child)
         {
             var element = child as UIElement;
-            if (element != null && element.VisualParent == this)
-                element.VisualParent = null;
+            if (element == null || element.VisualParent != this)
+                return;
+            // The focus leaves an element taken out of the tree.
+            for (var e = FocusManager.Focused; e != null; e = e.VisualParent)
+                if (e == element)
+                    FocusManager.Focused = null;
+            element.VisualParent = null;
         }
     }
 
@@ -297,6 +302,13 @@ namespace System.Windows
                     fe.IsLoaded = true;
                     fe.Loaded?.Invoke(fe, new RoutedEventArgs { OriginalSource = fe });
                 }
+        }
+
+        /// <summary>A layout pass over the element and everything below it: LayoutUpdated is raised on each.</summary>
+        internal static void RaiseLayoutUpdated(UIElement root)
+        {
+            foreach (var fe in root.SelfAndDescendants().OfType<FrameworkElement>().Where(e => e.IsLoaded).ToArray())
+                fe.LayoutUpdated?.Invoke(fe, EventArgs.Empty);
         }
 
         internal static void RaiseUnloadedTree(UIElement root)

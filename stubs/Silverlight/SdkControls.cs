@@ -446,6 +446,9 @@ namespace System.Windows.Controls
         /// <summary>Sets the selected items (in order), as clicks with Ctrl or Shift do.</summary>
         public void SetSelection(IEnumerable<object> items)
         {
+            // Items the grid does not show cannot be selected.
+            var shown = ItemsView.Cast<object>().ToList();
+            items = items.Where(shown.Contains).ToList();
             var removed = _selectedItems.Except(items).ToList();
             var added = items.Except(_selectedItems).ToList();
             _selecting = true;
@@ -504,6 +507,13 @@ namespace System.Windows.Controls
             row.EditCell(column, true);
             Silverlight.Hosting.PlugIn.Output.WriteLine("[DataGrid] editing row " + (row.GetIndex() + 1) + " column " + column.Header);
             return true;
+        }
+
+        /// <summary>F2 edits the current cell, as on the real grid.</summary>
+        protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.F2)
+                e.Handled = BeginEdit();
         }
 
         public bool CommitEdit() { return true; }

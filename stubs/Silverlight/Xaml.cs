@@ -511,6 +511,8 @@ namespace System.Windows.Markup
                         case "ConverterParameter": binding.ConverterParameter = Resolve(value, typeof(object), target); break;
                         case "ElementName": binding.ElementName = value; break;
                         case "Source": binding.Source = Resolve(value, typeof(object), target); break;
+                        case "ValidatesOnExceptions": binding.ValidatesOnExceptions = bool.Parse(value); break;
+                        case "NotifyOnValidationError": binding.NotifyOnValidationError = bool.Parse(value); break;
                     }
                 }
                 return binding;

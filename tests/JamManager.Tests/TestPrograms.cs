@@ -121,6 +121,14 @@ namespace JamManager.Tests
             get { lock (_transcript) return string.Join("\n", _transcript); }
         }
 
+        /// <summary>Waits until the file holds the text (the program writes it in the background).</summary>
+        public static string WaitForFile(string path, string text, int seconds = 30)
+        {
+            string content = null;
+            TestPrograms.WaitUntil(() => File.Exists(path) && (content = File.ReadAllText(path)).Contains(text), seconds);
+            return content;
+        }
+
         public bool HasExited
         {
             get { return _process.WaitForExit(30000); }
@@ -179,7 +187,7 @@ namespace JamManager.Tests
             return ShowUntil(screen => !screen.Contains(text), "the screen still shows: " + text, seconds);
         }
 
-        private string ShowUntil(Func<string, bool> condition, string failure, int seconds)
+        public string ShowUntil(Func<string, bool> condition, string failure, int seconds = 30)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (true)

@@ -292,11 +292,10 @@ namespace Valvavel.WebApp.Framework.Greenglass {
 		#region Synchronous Methods
 
 		/// <summary>
-		/// The access value must match exactly, so a stream opened with ReadWrite reports neither
-		/// CanRead nor CanWrite.
+		/// A stream opened with ReadWrite can both read and write.
 		/// </summary>
 		public bool CanRead {
-			get { return _access == FileAccess.Read; }
+			get { return (_access & FileAccess.Read) != 0; }
 		}
 
 		public bool CanSeek {
@@ -304,7 +303,7 @@ namespace Valvavel.WebApp.Framework.Greenglass {
 		}
 
 		public bool CanWrite {
-			get { return _access == FileAccess.Write; }
+			get { return (_access & FileAccess.Write) != 0; }
 		}
 
 		public long Length {
