@@ -29,7 +29,7 @@ namespace Valvavel.Device.JamMan
     {
       // Unchanged patches, and reference lists when asked to ignore them, keep their files in
       // place; entries carry a null cache path.
-      if ((ignoreIfReference && PatchContainer is JamListViewModel) || patch.ShallowModifiedStatus == ModifiedStates.Unmodified) {
+      if ((ignoreIfReference && PatchContainer is JamListViewModel) || patch.ShallowModifiedStatus == ModifiedStates.DefaultEmpty) {
         var relevantFiles = from p in patch.GetActualPhraseAudioFilePaths () select new FileCacheInfo { OriginalPath = p.Path, LocalCachePath = null };
         successHandler (relevantFiles.ToArray ());
         return;

@@ -56,6 +56,7 @@ namespace GreenglassHost
         {
             _options = options;
             _host = new EndPointFiles(0, null, HostProperties(options.Root));
+            PlaceAudioTool((string)_host.Properties[PropertyID.CurrentAppPath]);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
@@ -64,6 +65,19 @@ namespace GreenglassHost
 
         /// <summary>Raised when the client has asked to disconnect or has gone.</summary>
         public event Action Ended;
+
+        /// <summary>
+        /// Puts the audio tool where the app looks for it in the host's application folder
+        /// (on this platform "Contents/Resources/Norm.app" below it): a launcher of the tool built beside the host.
+        /// </summary>
+        private static void PlaceAudioTool(string appFolder)
+        {
+            var folder = Path.Combine(appFolder, "Contents", "Resources");
+            Directory.CreateDirectory(folder);
+            var launcher = Path.Combine(folder, "Norm.app");
+            File.WriteAllText(launcher, "#!/bin/sh\nexec dotnet \"" + Path.Combine(AppContext.BaseDirectory, "Norm.dll") + "\" \"$@\"\n");
+            File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute);
+        }
 
         private static Dictionary<PropertyID, object> HostProperties(string root)
         {
@@ -362,8 +376,7 @@ namespace GreenglassHost
                         var fileName = r.ReadString();
                         var arguments = ReadStrings(r);
                         r.ReadBoolean();
-                        var process = Launch(fileName, arguments, endPoint);
-                        Send(MessageID.ProcessLaunchResponse, serial, endPoint.Handle, w => w.Write(process));
+                        Launch(fileName, arguments, endPoint, serial);
                         return true;
                     }
                 case MessageID.EndPointDisconnectRequest:
@@ -410,20 +423,22 @@ namespace GreenglassHost
         }
 
         /// <summary>
-        /// Starts the program and reports its end; a web address is printed (no browser runs
-        /// here) and nothing is started.
+        /// Starts the program, answers with its handle and then reports its end; a web address is
+        /// printed (no browser runs here) and nothing is started (handle 0).
         /// </summary>
-        private long Launch(string fileName, string[] arguments, EndPointFiles endPoint)
+        private void Launch(string fileName, string[] arguments, EndPointFiles endPoint, uint serial)
         {
             if (fileName.StartsWith("http://") || fileName.StartsWith("https://"))
             {
                 Program.Print("[host] open " + fileName);
-                return 0;
+                Send(MessageID.ProcessLaunchResponse, serial, endPoint.Handle, w => w.Write(0L));
+                return;
             }
             var start = new ProcessStartInfo(fileName, string.Join(" ", arguments ?? new string[0])) { UseShellExecute = false };
             var process = Process.Start(start);
             var handle = Interlocked.Increment(ref _nextHandle);
             Program.Print("[host] launched " + fileName);
+            Send(MessageID.ProcessLaunchResponse, serial, endPoint.Handle, w => w.Write(handle));
             new Thread(() =>
             {
                 process.WaitForExit();
@@ -433,7 +448,6 @@ namespace GreenglassHost
                     w.Write(process.ExitCode);
                 });
             }) { IsBackground = true }.Start();
-            return handle;
         }
 
         /// <summary>

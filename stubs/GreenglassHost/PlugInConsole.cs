@@ -157,6 +157,34 @@ namespace GreenglassHost
             return named.ElementAtOrDefault(nth - 1) ?? throw new InvalidOperationException("nothing named " + name);
         }
 
+        /// <summary>
+        /// The point in the window over the element named ("row:n" is row n of the loop list
+        /// with the focus), where desktop files are dropped.
+        /// </summary>
+        public static Point PointOf(string target)
+        {
+            var point = new Point();
+            var done = new ManualResetEventSlim();
+            PlugIn.Invoke(() =>
+            {
+                try
+                {
+                    var element = target.StartsWith("row:") ? Grid(0).Rows[int.Parse(target.Substring(4)) - 1] : Find(target);
+                    point = element.RootOrigin;
+                }
+                catch (Exception ex)
+                {
+                    Program.Print("[host] drop: " + ex.Message);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            });
+            done.Wait();
+            return point;
+        }
+
         private static void Focus(UIElement element)
         {
             for (var e = element; e != null; e = e.VisualParent)
@@ -183,7 +211,9 @@ namespace GreenglassHost
         {
             if (element is Control control && !control.IsEnabled)
                 throw new InvalidOperationException("it is disabled");
-            Focus(element);
+            // Ribbon buttons do not take the keyboard focus.
+            if (!(element is Divelements.SandRibbon.Button))
+                Focus(element);
             switch (element)
             {
                 case ButtonBase button:

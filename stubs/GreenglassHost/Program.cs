@@ -138,7 +138,7 @@ namespace GreenglassHost
                     continue;
                 try
                 {
-                    Execute(server, line.Trim());
+                    Execute(server, line.Trim(), options.PlugIn);
                 }
                 catch (Exception ex)
                 {
@@ -150,7 +150,7 @@ namespace GreenglassHost
             return 0;
         }
 
-        private static void Execute(HostServer server, string line)
+        private static void Execute(HostServer server, string line, bool plugIn)
         {
             var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
@@ -166,7 +166,15 @@ namespace GreenglassHost
                 case "unplug": server.Unplug(); break;
                 case "plug": server.Plug(); break;
                 case "card": server.Card(words[1] == "in"); break;
-                case "drop": server.Drop(int.Parse(words[1]), int.Parse(words[2]), words.Skip(3).ToArray()); break;
+                case "drop":
+                    if (plugIn)
+                    {
+                        var point = PlugInConsole.PointOf(words[1]);
+                        server.Drop((int)point.X, (int)point.Y, words.Skip(2).ToArray());
+                    }
+                    else
+                        server.Drop(int.Parse(words[1]), int.Parse(words[2]), words.Skip(3).ToArray());
+                    break;
                 default: Print("[host] unknown command: " + words[0]); break;
             }
         }

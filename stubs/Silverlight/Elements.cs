@@ -77,10 +77,43 @@ namespace System.Windows
 
         public Size DesiredSize { get { return new Size(); } }
 
-        /// <summary>This element's top-left corner in root coordinates (no layout: the origin).</summary>
+        /// <summary>
+        /// With no layout, each element gets synthetic bounds for hit testing: numbered depth first
+        /// from its top-level root, element k with n elements in its subtree covers the square from
+        /// (k, k) to (k + n - 0.5, k + n - 0.5). The point (k, k) thus hits element k and its
+        /// ancestors only.
+        /// </summary>
         internal virtual Point RootOrigin
         {
-            get { return new Point(0, 0); }
+            get
+            {
+                var top = this;
+                while (top.VisualParent != null)
+                    top = top.VisualParent;
+                var index = 0;
+                foreach (var e in top.SelfAndDescendants())
+                {
+                    if (e == this)
+                        break;
+                    index++;
+                }
+                return new Point(index, index);
+            }
+        }
+
+        /// <summary>The side of this element's synthetic bounds (see RootOrigin).</summary>
+        internal double SyntheticSize
+        {
+            get { return SelfAndDescendants().Count() - 0.5; }
+        }
+
+        internal Rect SyntheticBounds
+        {
+            get
+            {
+                var origin = RootOrigin;
+                return new Rect(origin.X, origin.Y, SyntheticSize, SyntheticSize);
+            }
         }
 
         public void AddHandler(RoutedEvent routedEvent, Delegate handler, bool handledEventsToo)

@@ -204,12 +204,9 @@ namespace System.Windows.Media
         {
             if (element.Visibility != Visibility.Visible)
                 return;
-            if (element is FrameworkElement fe)
-            {
-                var origin = fe.RootOrigin;
-                if (new Rect(origin.X, origin.Y, fe.ActualWidth, fe.ActualHeight).Contains(point))
-                    hits.Add(element);
-            }
+            if (!element.SyntheticBounds.Contains(point))
+                return;
+            hits.Add(element);
             foreach (var child in element.VisualChildren.ToArray())
                 Collect(child, point, hits);
         }

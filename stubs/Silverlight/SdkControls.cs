@@ -582,6 +582,7 @@ namespace System.Windows.Controls
     {
         private MediaElementState _state = MediaElementState.Closed;
         private MediaStreamSource _source;
+        private bool _playWhenOpened;
         private DispatcherTimer _timer;
 
         public Uri Source
@@ -626,8 +627,8 @@ namespace System.Windows.Controls
                 NaturalDuration = new Duration(duration);
                 Position = TimeSpan.Zero;
                 MediaOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
-                if (AutoPlay)
-                    Play();
+                if (AutoPlay || _playWhenOpened)
+                    StartPlaying();
                 else
                     SetState(MediaElementState.Stopped);
             }), ex => Dispatcher.BeginInvoke(() =>
@@ -643,6 +644,14 @@ namespace System.Windows.Controls
         {
             if (_source == null)
                 return;
+            // Asked to play while opening, it plays once open.
+            _playWhenOpened = _state == MediaElementState.Opening;
+            if (!_playWhenOpened)
+                StartPlaying();
+        }
+
+        private void StartPlaying()
+        {
             SetState(MediaElementState.Playing);
             _source.ReadSamples();
             StopTimer();

@@ -22,14 +22,8 @@ namespace System.Windows.Controls.Primitives
         /// <summary>The element's bounds in the other element's coordinates, or null.</summary>
         public static Rect? GetBoundsRelativeTo(this FrameworkElement element, UIElement otherElement)
         {
-            try
-            {
-                return element.TransformToVisual(otherElement).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
-            }
-            catch (ArgumentException)
-            {
-                return null;
-            }
+            var size = element.SyntheticSize;
+            return element.TransformToVisual(otherElement).TransformBounds(new Rect(0, 0, size, size));
         }
     }
 }

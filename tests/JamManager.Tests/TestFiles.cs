@@ -31,8 +31,39 @@ namespace JamManager.Tests
             }
         }
 
+        /// <summary>What a WAV file holds: its format, length and peak level (0..1).</summary>
+        public static (int Channels, int Rate, int Bits, double Seconds, double Peak) ReadWav(string path)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(path)))
+            {
+                reader.ReadBytes(12);
+                int channels = 0, rate = 0, bits = 0;
+                while (true)
+                {
+                    var id = Encoding.ASCII.GetString(reader.ReadBytes(4));
+                    var size = reader.ReadInt32();
+                    if (id == "fmt ")
+                    {
+                        var format = reader.ReadBytes(size);
+                        channels = BitConverter.ToInt16(format, 2);
+                        rate = BitConverter.ToInt32(format, 4);
+                        bits = BitConverter.ToInt16(format, 14);
+                    }
+                    else if (id == "data")
+                    {
+                        var peak = 0.0;
+                        for (int i = 0; i < size / 2; i++)
+                            peak = Math.Max(peak, Math.Abs(reader.ReadInt16() / 32768.0));
+                        return (channels, rate, bits, size / (double)(channels * rate * bits / 8), peak);
+                    }
+                    else
+                        reader.ReadBytes(size);
+                }
+            }
+        }
+
         /// <summary>A loop in the pedal's format: PatchNN/patch.xml and PhraseA/phrase.xml with phrase.wav.</summary>
-        public static void WritePedalLoop(string bankFolder, int number, string name, double seconds)
+        public static void WritePedalLoop(string bankFolder, int number, string name, double seconds, int channels = 2, int rate = 44100)
         {
             var folder = Path.Combine(bankFolder, "Patch" + number.ToString("00"));
             Directory.CreateDirectory(Path.Combine(folder, "PhraseA"));
@@ -48,7 +79,7 @@ namespace JamManager.Tests
                 "<JamManPhrase xmlns=\"http://schemas.velmevik.com/JamMan/Phrase\">" +
                 "<BeatsPerMeasure>4</BeatsPerMeasure><BeatsPerMinute>120</BeatsPerMinute><IsReversed>0</IsReversed><IsLoop>1</IsLoop>" +
                 "<SettingsVersion>0</SettingsVersion><AudioVersion>0</AudioVersion><ID>" + Guid.NewGuid() + "</ID></JamManPhrase>");
-            WriteWav(Path.Combine(folder, "PhraseA", "phrase.wav"), seconds);
+            WriteWav(Path.Combine(folder, "PhraseA", "phrase.wav"), seconds, channels, rate);
         }
     }
 }
