@@ -471,7 +471,7 @@ namespace Valvavel.Device.JamMan
             {
                 var row = GetDataGridRowFromPoint(point);
                 var destVM = (PatchViewModel)row.DataContext;
-                var phrase = (Phrase)data;
+                var phrase = ((IEnumerable<Phrase>)data).First();
                 destVM.Model.Phrases[0] = phrase;
                 return;
             }

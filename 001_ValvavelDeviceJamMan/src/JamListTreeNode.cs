@@ -71,8 +71,8 @@ namespace Valvavel.Device.JamMan
         }
 
         /// <summary>
-        /// Non-JamList sources and copying a list onto itself are rejected. Otherwise the model is
-        /// replaced by a copy of the source.
+        /// Non-JamList sources and copying a list onto itself are rejected. Otherwise each slot
+        /// takes the source's loop in the same slot (the same library loop, not a copy).
         /// </summary>
         public void CopyFromListAsync(IPatchContainer sourceList, Action successHandler, Action<Exception> failureHandler)
         {
@@ -85,12 +85,11 @@ namespace Valvavel.Device.JamMan
                 throw new ArgumentException("Source and destination cannot be the same");
             }
 
-            var copy = (JamList)DeepCopier.Copy(sourceList);
-            _model = copy;
-
-            // Caption is raised too because it reads the new model's name.
-            OnPropertyChanged("Model");
-            OnPropertyChanged("Caption");
+            for (int i = 0; i < sourceList.Patches.Count; i++)
+            {
+                _model.Patches[i] = sourceList.Patches[i];
+            }
+            successHandler();
         }
 
         public string Caption

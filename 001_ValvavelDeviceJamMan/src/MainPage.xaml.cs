@@ -423,7 +423,7 @@ namespace Valvavel.Device.JamMan
         public void InitateSyncToLibrary()
 		{
 			// show the sync dialog
-			var treeNode = _treePanel.SelectedItem as JamManBankTreeNode;
+			var treeNode = _treePanel.SelectedItem as JamManBankTreeNode ?? ((JamManDeviceTreeNode)_treePanel.SelectedItem).PatchBanks.First();
 			var viewModel = new SyncViewModel(treeNode.ModelAsJamManBank, _librarian.LocalLibrary.ModelAsLibrary);
 			
 			var dlg = new SyncDialog();
@@ -601,7 +601,7 @@ namespace Valvavel.Device.JamMan
 		
 		private void CopyJamListToDevice(JamListTreeNode sourceJamList, JamManBankTreeNode targetBank)
 		{
-			sourceJamList.GetPatchListViewModel(false).CopyPatchesWithWarningAsync(targetBank.ModelAsJamManBank,
+			sourceJamList.GetPatchListViewModel(true).CopyPatchesWithWarningAsync(targetBank.ModelAsJamManBank,
 				() => {},
 				(ex) =>
 					{

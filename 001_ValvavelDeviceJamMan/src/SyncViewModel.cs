@@ -45,8 +45,8 @@ namespace Valvavel.Device.JamMan
 		}
 
 		/// <summary>
-		/// Yields only patches whose deep status is not Unmodified; the index passed is the device
-		/// slot, not the position in the result.
+		/// Yields only the filled patches whose deep status is not Unmodified; the index passed is
+		/// the device slot, not the position in the result.
 		/// </summary>
 		private IEnumerable<PatchCorrelationViewModel> GetPatchCorrelations()
 		{
@@ -54,7 +54,7 @@ namespace Valvavel.Device.JamMan
 			{
 				var jmp = (JamManPatch)_bank.Patches[i];
 
-				if (jmp.DeepModifiedStatus != ModifiedStates.Unmodified)
+				if (jmp.DeepModifiedStatus != ModifiedStates.Unmodified && jmp.DeepModifiedStatus != ModifiedStates.DefaultEmpty)
 				{
 					var correlation = jmp.CreateLibraryPatchCorrelation();
 					yield return new PatchCorrelationViewModel(this, correlation, i);

@@ -11,13 +11,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using Silverlight.Hosting;
 
 namespace GreenglassHost
 {
     internal static class PlugInConsole
     {
-        private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "show" };
+        private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "drag", "show" };
 
         /// <summary>Creates the app on the UI thread and raises its Startup with the port.</summary>
         public static void Start(int port)
@@ -49,6 +50,8 @@ namespace GreenglassHost
                 }
                 catch (Exception ex)
                 {
+                    while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null)
+                        ex = ex.InnerException;
                     Program.Print("[host] " + words[0] + ": " + ex.Message);
                 }
                 finally
@@ -85,7 +88,11 @@ namespace GreenglassHost
                     Type(Find(words[1]), string.Join(" ", words.Skip(2)));
                     break;
                 case "edit":
-                    Edit(int.Parse(words[1]), words[2], string.Join(" ", words.Skip(3)));
+                    Edit(int.Parse(words[1]), string.Join(" ", words.Skip(2)));
+                    break;
+                case "drag":
+                    var onto = rest.IndexOf(" onto ", StringComparison.Ordinal);
+                    Drag(Target(rest.Substring(0, onto)), Target(rest.Substring(onto + 6)));
                     break;
                 case "show":
                     Show();
@@ -169,8 +176,7 @@ namespace GreenglassHost
             {
                 try
                 {
-                    var element = target.StartsWith("row:") ? Grid(0).Rows[int.Parse(target.Substring(4)) - 1] : Find(target);
-                    point = element.RootOrigin;
+                    point = Target(target).RootOrigin;
                 }
                 catch (Exception ex)
                 {
@@ -183,6 +189,39 @@ namespace GreenglassHost
             });
             done.Wait();
             return point;
+        }
+
+        /// <summary>
+        /// An element to point at: "row:n" (row n of the loop list with the focus, "row:n@p" of
+        /// pane p), "tree:caption" (a tree item), else a name or caption.
+        /// </summary>
+        private static UIElement Target(string target)
+        {
+            if (target.StartsWith("tree:"))
+                return Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == target.Substring(5))
+                    ?? throw new InvalidOperationException("no tree item " + target.Substring(5));
+            if (!target.StartsWith("row:"))
+                return Find(target);
+            var parts = target.Substring(4).Split('@');
+            return Grid(parts.Length > 1 ? int.Parse(parts[1]) : 0).Rows[int.Parse(parts[0]) - 1];
+        }
+
+        /// <summary>
+        /// Drags with the mouse from one element to another: the button goes down over the first,
+        /// the mouse moves to the second (where the drag begins and the target is found) and the
+        /// button comes up there.
+        /// </summary>
+        private static void Drag(UIElement source, UIElement target)
+        {
+            var from = source.RootOrigin;
+            var to = target.RootOrigin;
+            var root = Application.Current.RootVisual;
+            var pressed = VisualTreeHelper.FindElementsInHostCoordinates(from, root).First();
+            pressed.RaiseRoutedEvent(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventArgs(from));
+            pressed.RaiseRoutedEvent(UIElement.MouseMoveEvent, new MouseEventArgs(to));
+            var captured = UIElement.MouseCaptured ?? VisualTreeHelper.FindElementsInHostCoordinates(to, root).First();
+            captured.RaiseRoutedEvent(UIElement.MouseMoveEvent, new MouseEventArgs(to));
+            captured.RaiseRoutedEvent(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventArgs(to));
         }
 
         private static void Focus(UIElement element)
@@ -257,10 +296,13 @@ namespace GreenglassHost
             return property != null ? property.GetValue(item.DataContext) as string : item.Header as string;
         }
 
-        /// <summary>The grid the user works in: the one with the focus, else the pane given (1, 2).</summary>
+        /// <summary>The grid the user works in: an open dialog's, the one with the focus, else the pane given (1, 2).</summary>
         private static DataGrid Grid(int pane)
         {
             var grids = Roots.SelectMany(Visible).OfType<DataGrid>().ToList();
+            var dialogGrid = ChildWindow.OpenWindows.Count == 0 ? null : Visible(ChildWindow.OpenWindows.Last()).OfType<DataGrid>().FirstOrDefault();
+            if (dialogGrid != null)
+                return dialogGrid;
             var focused = FocusManager.Focused;
             if (pane == 0 && focused != null)
             {
@@ -301,12 +343,14 @@ namespace GreenglassHost
             }
         }
 
-        /// <summary>Edits a cell of the grid through its editing element, then commits it.</summary>
-        private static void Edit(int rowNumber, string columnHeader, string value)
+        /// <summary>Edits a cell of the grid ("column value", the column named by its header) through its editing element, then commits it.</summary>
+        private static void Edit(int rowNumber, string columnAndValue)
         {
             var grid = Grid(0);
             var row = grid.Rows[rowNumber - 1];
-            var column = grid.Columns.FirstOrDefault(c => (c.Header as string) == columnHeader) ?? throw new InvalidOperationException("no column " + columnHeader);
+            var column = grid.Columns.Where(c => c.Header is string h && columnAndValue.StartsWith(h + " "))
+                .OrderByDescending(c => ((string)c.Header).Length).FirstOrDefault() ?? throw new InvalidOperationException("no column for " + columnAndValue);
+            var value = columnAndValue.Substring(((string)column.Header).Length + 1);
             Focus(grid);
             grid.SetSelection(new[] { row.DataContext });
             var editor = row.EditCell(column, true);

@@ -386,15 +386,7 @@ namespace System.Windows.Controls
 
     public class DataGrid : Control
     {
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(DataGrid), new PropertyMetadata(null, (d, e) =>
-        {
-            var grid = (DataGrid)d;
-            if (e.OldValue is INotifyCollectionChanged oldSource)
-                oldSource.CollectionChanged -= grid.SourceChanged;
-            if (e.NewValue is INotifyCollectionChanged newSource)
-                newSource.CollectionChanged += grid.SourceChanged;
-            grid.RefreshRows();
-        }));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(DataGrid), new PropertyMetadata(null, (d, e) => ((DataGrid)d).RefreshRows()));
 
         public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register("SelectedItem", typeof(object), typeof(DataGrid), new PropertyMetadata(null, (d, e) =>
         {
@@ -405,6 +397,7 @@ namespace System.Windows.Controls
         }));
 
         private readonly List<DataGridRow> _rows = new List<DataGridRow>();
+        private IEnumerable _shownSource;
         private readonly ObservableCollection<object> _selectedItems = new ObservableCollection<object>();
         private bool _selecting;
 
@@ -440,8 +433,16 @@ namespace System.Windows.Controls
 
         internal IEnumerable ItemsView { get { return ItemsSource ?? new object[0]; } }
 
-        /// <summary>The rows, in the order of the items.</summary>
-        public IReadOnlyList<DataGridRow> Rows { get { return _rows; } }
+        /// <summary>The rows, in the order of the items (a binding may give the items at any time).</summary>
+        public IReadOnlyList<DataGridRow> Rows
+        {
+            get
+            {
+                if (ItemsSource != _shownSource)
+                    RefreshRows();
+                return _rows;
+            }
+        }
 
         /// <summary>Sets the selected items (in order), as clicks with Ctrl or Shift do.</summary>
         public void SetSelection(IEnumerable<object> items)
@@ -467,6 +468,11 @@ namespace System.Windows.Controls
 
         private void RefreshRows()
         {
+            if (_shownSource is INotifyCollectionChanged oldSource)
+                oldSource.CollectionChanged -= SourceChanged;
+            _shownSource = ItemsSource;
+            if (_shownSource is INotifyCollectionChanged newSource)
+                newSource.CollectionChanged += SourceChanged;
             var items = ItemsView.Cast<object>().ToList();
             foreach (var row in _rows.Where(r => !items.Contains(r.DataContext)).ToList())
             {
@@ -519,7 +525,7 @@ namespace System.Windows.Controls
         public bool CommitEdit() { return true; }
         public bool CancelEdit() { return true; }
 
-        internal override IEnumerable<UIElement> VisualChildren { get { return _rows; } }
+        internal override IEnumerable<UIElement> VisualChildren { get { return Rows; } }
     }
 
     public class DataGridBeginningEditEventArgs : EventArgs

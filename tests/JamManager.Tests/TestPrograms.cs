@@ -134,6 +134,13 @@ namespace JamManager.Tests
             get { return _process.WaitForExit(30000); }
         }
 
+        /// <summary>How many lines the program has printed with the text.</summary>
+        public int Count(string text)
+        {
+            lock (_transcript)
+                return _transcript.Count(l => l.Contains(text));
+        }
+
         public void Send(string line)
         {
             _process.StandardInput.WriteLine(line);
