@@ -724,10 +724,10 @@ namespace Valvavel.Device.JamMan
                                     // close dialog
                                     // close this instance
 
-                                    if (!string.IsNullOrEmpty(updateRevision.PreInstructions))
+                                    if (!string.IsNullOrEmpty(updateRevision.PostInstructions))
                                     {
                                         MessageBox.Show(
-                                            updateRevision.PreInstructions,
+                                            updateRevision.PostInstructions,
                                             "Important",
                                             MessageBoxButton.OK);
                                     }

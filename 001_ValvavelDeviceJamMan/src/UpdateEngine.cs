@@ -123,7 +123,11 @@ namespace Valvavel.Device.JamMan
 
 			    if (e.Error != null) { failureHandler(e.Error); return; }
 
-			    Stream sourceStream = e.Result;
+			    // The response is read whole first, as the plug-in's WebClient buffered it, so that the
+			    // progress can use its Position and Length.
+			    Stream sourceStream = new MemoryStream();
+			    e.Result.CopyTo(sourceStream);
+			    sourceStream.Position = 0;
 			    string targetFilePath = targetFolderPath.FileSystem.CombinePaths(
 			        targetFolderPath.Path,
 			        revision.ImageFileUrl.AbsolutePath.Split('/').Last());
@@ -135,7 +139,8 @@ namespace Valvavel.Device.JamMan
 			    {
 			        sourceStream.Close();
 			        if (targetStream == null) { failureHandler(ex); return; }
-			        targetStream.Close(targetStream_ => successHandler(targetFilePath),
+			        // A failed write fails the download; a cancelled one reports no file.
+			        targetStream.Close(targetStream_ => { if (ex != null) failureHandler(ex); else successHandler(completed ? targetFilePath : null); },
 			            (targetStream_, ex_) => failureHandler(ex ?? ex_),
 			            Deployment.Current.Dispatcher);
 			    };

@@ -112,6 +112,7 @@ namespace GreenglassHost
         {
             var o = _options;
             Directory.CreateDirectory(Path.Combine(o.Device, "Internal"));
+            Directory.CreateDirectory(Path.Combine(o.Device, "Update"));
             return new Dictionary<PropertyID, object>
             {
                 { PropertyID.FamilyID, o.Family },
@@ -435,6 +436,9 @@ namespace GreenglassHost
                 return;
             }
             var start = new ProcessStartInfo(fileName, string.Join(" ", arguments ?? new string[0])) { UseShellExecute = false };
+            // A downloaded file that is not executable is opened as the shell would: run as a script.
+            if (File.Exists(fileName) && (File.GetUnixFileMode(fileName) & UnixFileMode.UserExecute) == 0)
+                start = new ProcessStartInfo("/bin/sh", "\"" + fileName + "\" " + start.Arguments) { UseShellExecute = false };
             var process = Process.Start(start);
             var handle = Interlocked.Increment(ref _nextHandle);
             Program.Print("[host] launched " + fileName);
