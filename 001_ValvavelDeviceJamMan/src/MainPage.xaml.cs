@@ -423,7 +423,7 @@ namespace Valvavel.Device.JamMan
         public void InitateSyncToLibrary()
 		{
 			// show the sync dialog
-			var treeNode = _treePanel.SelectedItem as JamManBankTreeNode ?? ((JamManDeviceTreeNode)_treePanel.SelectedItem).PatchBanks.First();
+			var treeNode = _treePanel.SelectedItem as JamManBankTreeNode;
 			var viewModel = new SyncViewModel(treeNode.ModelAsJamManBank, _librarian.LocalLibrary.ModelAsLibrary);
 			
 			var dlg = new SyncDialog();

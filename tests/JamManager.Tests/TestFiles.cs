@@ -62,6 +62,19 @@ namespace JamManager.Tests
             }
         }
 
+        /// <summary>Whether the file is (already wholly written as) a WAV file of that length.</summary>
+        public static bool HasWav(string path, double seconds)
+        {
+            try
+            {
+                return Math.Abs(ReadWav(path).Seconds - seconds) < 0.01;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>A loop in the pedal's format: PatchNN/patch.xml and PhraseA/phrase.xml with phrase.wav.</summary>
         public static void WritePedalLoop(string bankFolder, int number, string name, double seconds, int channels = 2, int rate = 44100)
         {

@@ -114,7 +114,7 @@ namespace JamManager.Tests
         }
 
         [Fact]
-        public void LoopsAreCopiedAndPastedBetweenTheLibraryAJamListAndABank()
+        public void LoopsAreCopiedCutAndPastedBetweenTheLibraryAJamListAndABank()
         {
             string root;
             using (var app = StartWithJamList(out root))
@@ -127,7 +127,7 @@ namespace JamManager.Tests
                 app.Send("key Ctrl+V");
                 app.ShowUntil("[row 1] 1 | tone");
                 AppSession.WaitForFile(Path.Combine(Slot(root, 1), "patch.xml"), "<PatchName>tone</PatchName>", 60);
-                Assert.Equal(2.0, TestFiles.ReadWav(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav")).Seconds, 2);
+                TestPrograms.WaitUntil(() => TestFiles.HasWav(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav"), 2.0));
                 Assert.Single(Directory.GetFiles(Path.Combine(root, "Temp", "JamManager")));
                 app.Send("key Ctrl+Z");
                 app.ShowUntil("[row 1] 1 | Groove");
@@ -139,6 +139,18 @@ namespace JamManager.Tests
                 app.Send("rows 3 2");
                 app.Send("key Ctrl+V");
                 app.ShowUntil("[row 3] 3 | voice");
+
+                app.Send("select Internal");
+                app.Send("rows 1");
+                app.Send("key Ctrl+X");
+                app.ShowUntilGone("| Groove |");
+                TestPrograms.WaitUntil(() => !File.Exists(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav")));
+                app.Send("select Library");
+                app.Send("rows 1");
+                app.Send("key Ctrl+V");
+                app.WaitFor("[MessageBox] Paste a Loop");
+                app.Send("ok");
+                app.ShowUntil("[row 3] Groove | 00:01.0");
             }
         }
 
