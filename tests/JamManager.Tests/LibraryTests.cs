@@ -128,7 +128,9 @@ namespace JamManager.Tests
                 Assert.DoesNotContain("| [Groove] |", row);
 
                 var folder = Path.Combine(root, "Pedal", "Internal", "Patch01");
-                var patch = AppSession.WaitForFile(Path.Combine(folder, "patch.xml"), "<Tags>warm, slow</Tags>");
+                var patchFile = Path.Combine(folder, "patch.xml");
+                TestPrograms.WaitUntil(() => !File.ReadAllText(patchFile).Contains("<PatchName>Groove</PatchName>"));
+                var patch = AppSession.WaitForFile(patchFile, "<Tags>warm, slow</Tags>");
                 foreach (var element in new[] { "<Description>Fresh</Description>", "<Genre>Jazz</Genre>", "<Artist>Trio</Artist>", "<Rating>0.8</Rating>",
                     "<RhythmType>Sticks</RhythmType>", "<Tags>warm, slow</Tags>", "<StopMode>StopAtEndOfLoop</StopMode>" })
                     Assert.Contains(element, patch);
