@@ -112,7 +112,7 @@ namespace JamManager.Tests
                 app.Send("rows 1");
                 app.Send("click _attenuate6dBBtn");
                 app.WaitFor("[Dialog] Processing Audio closed", 4);
-                TestPrograms.WaitUntil(() => TestFiles.ReadWav(pedalAudio).Peak < 0.26);
+                TestPrograms.WaitUntil(() => TestFiles.HasWav(pedalAudio, 1.0) && TestFiles.ReadWav(pedalAudio).Peak < 0.26);
             }
         }
 
