@@ -18,7 +18,7 @@ namespace GreenglassHost
 {
     internal static class PlugInConsole
     {
-        private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "drag", "show" };
+        private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "drag", "rightclick", "show" };
 
         /// <summary>Creates the app on the UI thread and raises its Startup with the port.</summary>
         public static void Start(int port)
@@ -93,6 +93,9 @@ namespace GreenglassHost
                 case "drag":
                     var onto = rest.IndexOf(" onto ", StringComparison.Ordinal);
                     Drag(Target(rest.Substring(0, onto)), Target(rest.Substring(onto + 6)));
+                    break;
+                case "rightclick":
+                    RightClick(Target(rest));
                     break;
                 case "show":
                     Show();
@@ -222,6 +225,14 @@ namespace GreenglassHost
             var captured = UIElement.MouseCaptured ?? VisualTreeHelper.FindElementsInHostCoordinates(to, root).First();
             captured.RaiseRoutedEvent(UIElement.MouseMoveEvent, new MouseEventArgs(to));
             captured.RaiseRoutedEvent(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventArgs(to));
+        }
+
+        /// <summary>Presses the right mouse button over the element (a context menu may open).</summary>
+        private static void RightClick(UIElement target)
+        {
+            var point = target.RootOrigin;
+            var pressed = VisualTreeHelper.FindElementsInHostCoordinates(point, Application.Current.RootVisual).First();
+            pressed.RaiseRoutedEvent(UIElement.MouseRightButtonDownEvent, new MouseButtonEventArgs(point));
         }
 
         private static void Focus(UIElement element)

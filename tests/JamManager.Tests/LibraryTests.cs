@@ -55,7 +55,14 @@ namespace JamManager.Tests
                 app.Send("key Enter");
                 var screen = app.ShowUntil("[tree] Gig Set");
                 Assert.DoesNotContain("renaming", screen);
-                Assert.Equal("Gig Set", Assert.Single(CloseAndReadLibrary(app, root).JamLists).Name);
+
+                app.Send("rightclick tree:Gig Set");
+                app.Send("click Rename");
+                app.ShowUntil("[tree] Gig Set (selected) (renaming: Gig Set)");
+                app.Send("type renameTextBox Late Set");
+                app.Send("key Enter");
+                app.ShowUntil("[tree] Late Set");
+                Assert.Equal("Late Set", Assert.Single(CloseAndReadLibrary(app, root).JamLists).Name);
             }
         }
 
