@@ -461,6 +461,9 @@ namespace GreenglassHost
         private void FileDialog(bool open)
         {
             var caption = _host.Properties.TryGetValue(PropertyID.FileDialogCaption, out var c) ? c : string.Empty;
+            // The dialog window takes a moment to open, as on the desktop; the plug-in meanwhile
+            // takes the command's answer and starts listening for the dialog's result.
+            Thread.Sleep(250);
             var answer = (Program.Ask((open ? "[OpenFileDialog] " : "[SaveFileDialog] ") + caption + "\n" +
                 (open ? "[answer: file paths separated by |, or empty to cancel]" : "[answer: file path, or empty to cancel]")) ?? string.Empty).Trim();
             string names = answer;
