@@ -7,8 +7,8 @@ using Valvavel.WebApp.Framework.Greenglass;
 namespace Valvavel.Device.JamMan
 {
     /// <summary>
-    /// Tree node for a set list. CopyFromListAsync can replace the model, so members read _model on
-    /// each call.
+    /// Tree node for a set list. CopyFromListAsync puts the source list's loops into this node's
+    /// own model, slot by slot; the model itself is never replaced.
     /// </summary>
     public class JamListTreeNode : IPatchContainerTreeNode, INotifyPropertyChanged
     {

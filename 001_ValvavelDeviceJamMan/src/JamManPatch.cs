@@ -703,11 +703,13 @@ namespace Valvavel.Device.JamMan
                 if (patchIndex < 0 || patchIndex >= 99)
                 {
                     failureHandler(patchIndex, new IndexOutOfRangeException("The parsed patch index is out of range"));
+                    return;
                 }
             }
             catch (Exception e)
             {
                 failureHandler(patchIndex, e);
+                return;
             }
 
             FileSystemPath patchSettingsPath = folderPath.AppendPath(DeviceSettingsFileName);

@@ -84,7 +84,7 @@ namespace Valvavel.Device.JamMan
 						    
 							OpenContentViewForTreeNode(_currentPatchListTreeNode, ContentViewPane.Primary);
 				
-							BeginApplicationUpdateCheck();
+							BeginApplicationUpdateCheck(true);
 						};
 				},
 					(ex)=>{throw ex;}	// crash
@@ -638,9 +638,10 @@ namespace Valvavel.Device.JamMan
 		}
 
 		/// <summary>
-		/// Starts update check routine.
+		/// Starts update check routine. With checkDate false the stored next-check date is not
+		/// waited for, as the retry after a failed download does.
 		/// </summary>
-		public void BeginApplicationUpdateCheck()
+		public void BeginApplicationUpdateCheck(bool checkDate)
 		{
 			// cache once, we can't change this without restarting anyway
 			HostEndPoint endPoint = DesktopIntegrationManager.Instance.HostEndPoint;
@@ -649,7 +650,7 @@ namespace Valvavel.Device.JamMan
 				return;
 
 			// check that we haven't already checked recently
-			if (DateTime.Now < AppSettings.Instance.GetNextUpdateCheckDate(endPoint))
+			if (checkDate && DateTime.Now < AppSettings.Instance.GetNextUpdateCheckDate(endPoint))
 				return;
 
 		    string fullName = Assembly.GetExecutingAssembly().FullName;
@@ -766,7 +767,7 @@ namespace Valvavel.Device.JamMan
                                 if (MessageBox.Show(message, "Download Failed", MessageBoxButton.OKCancel) ==
                                     MessageBoxResult.OK)
                                 {
-                                    BeginApplicationUpdateCheck();
+                                    BeginApplicationUpdateCheck(false);
                                 }
                             }
                     );

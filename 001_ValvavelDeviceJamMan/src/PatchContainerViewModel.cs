@@ -378,8 +378,9 @@ namespace Valvavel.Device.JamMan
 							dlg.Close();
 						completionHandler();
 					};
+					// An empty loop was already saved (its folder deleted) by the bank when it took the slot.
 					var devicePatch = newPatch as JamManPatch;
-					if (devicePatch != null && devicePatch.Owner != null)
+					if (devicePatch != null && devicePatch.Owner != null && devicePatch.DeepModifiedStatus != ModifiedStates.DefaultEmpty)
 						devicePatch.TrySavePatchSettingsAsync(true, done, failureHandler);
 					else
 						done();

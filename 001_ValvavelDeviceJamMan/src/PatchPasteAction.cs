@@ -60,9 +60,9 @@ namespace Valvavel.Device.JamMan
         {
             get
             {
-                    // Paste is only possible when the clipboard holds the multi-loop format
-                    // written by copy and cut.
-                    if (Valvavel.WebApp.Framework.Clipboard.ContainsData("Valvavel.Device.JamMan.Patch-Multi"))
+                    // Paste is only possible at a current loop, when the clipboard holds the
+                    // multi-loop format written by copy and cut.
+                    if (PatchContainer.CurrentPatch != null && Valvavel.WebApp.Framework.Clipboard.ContainsData("Valvavel.Device.JamMan.Patch-Multi"))
                     {
                         var cachedPatchInfo = (IList<PatchTransferInfo>)Valvavel.WebApp.Framework.Clipboard.GetData("Valvavel.Device.JamMan.Patch-Multi");
                         // The first ancestor is the hierarchy root. The source container is looked
@@ -234,7 +234,7 @@ namespace Valvavel.Device.JamMan
                         newPatch = new Patch();
 
                     dlg.Show();
-                    newPatch.IntegrateFromAsync(originalPatch, IntegrationAction.CopyProperties, () =>
+                    newPatch.IntegrateFromAsync(originalPatch, IntegrationAction.CopyPropertiesAsUnique, () =>
                     {
                         replace(sourcePatchCacheInfo, cont);
                     }, ex =>

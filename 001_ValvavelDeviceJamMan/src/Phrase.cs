@@ -279,10 +279,9 @@ namespace Valvavel.Device.JamMan
 			    this.RepeatMode = source.RepeatMode;
 			    this.HasAudio = source.HasAudio;
 
-				// if this phrase isn't modified relative to the source it doesn't have to be saved.
-				if (source.ModifiedStatus == ModifiedStates.Unmodified) {
-					// This runs after the ID was assigned above, so an unmodified source always
-					// leaves this phrase with an empty ID whatever the action was.
+				// if this phrase isn't modified relative to the source it doesn't have to be saved;
+				// a unique copy keeps the ID assigned above.
+				if (source.ModifiedStatus == ModifiedStates.Unmodified && action != IntegrationAction.CopyAllAsUnique && action != IntegrationAction.CopyPropertiesAsUnique) {
 					ID = Guid.Empty;
 				}
 

@@ -27,8 +27,8 @@ namespace Valvavel.Device.JamMan
 
     public void MoveAudioFilesToLocalCache ( Patch patch, bool ignoreIfReference, Action<IList<FileCacheInfo>> successHandler, Action<Exception> failureHandler)
     {
-      // Unchanged patches, and reference lists when asked to ignore them, keep their files in
-      // place; entries carry a null cache path.
+      // Empty loops (DefaultEmpty), and reference lists when asked to ignore them, keep their
+      // files in place; entries carry a null cache path.
       if ((ignoreIfReference && PatchContainer is JamListViewModel) || patch.ShallowModifiedStatus == ModifiedStates.DefaultEmpty) {
         var relevantFiles = from p in patch.GetActualPhraseAudioFilePaths () select new FileCacheInfo { OriginalPath = p.Path, LocalCachePath = null };
         successHandler (relevantFiles.ToArray ());

@@ -12,6 +12,7 @@ namespace Valvavel.WebApp.Framework
 		/// </summary>
 		ControlEnabled,
 
+		/// <summary>The same as ControlEnabled: an unavailable command's element shows disabled.</summary>
 		DisabledGraphic = ControlEnabled,
 
 		/// <summary>

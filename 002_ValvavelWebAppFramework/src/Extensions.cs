@@ -43,7 +43,7 @@ namespace Valvavel.WebApp.Framework
         {
             var text = new StringBuilder(message);
             if (ex != null)
-                text.Append(ex.Message);
+                text.Append("\n\n").Append(ex.Message);
             if (!string.IsNullOrEmpty(suggestion))
                 text.Append("\n\n").Append(suggestion);
             return text.ToString();

@@ -93,6 +93,7 @@ namespace JamManager.Tests
                 app.ShowUntil("| 00:01.0 | Imported");
                 var audio = Directory.GetFiles(PhraseData(root)).Single();
                 app.Send("rows 1");
+                app.ShowUntil("[button _normalizeBtn] Normalize \"tone\" to -0.3dBFS");
                 app.Send("click _normalizeBtn");
                 app.WaitFor("[Dialog] Processing Audio closed");
                 Assert.InRange(TestFiles.ReadWav(audio).Peak, 0.955, 0.97);

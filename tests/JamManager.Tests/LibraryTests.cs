@@ -38,7 +38,12 @@ namespace JamManager.Tests
             {
                 app.Send("key Ctrl+J");
                 app.ShowUntil("[tree] New JamList (renaming: New JamList)");
-                var jamList = Assert.Single(CloseAndReadLibrary(app, root).JamLists);
+                app.Send("key Enter");
+                app.Send("click _newJamListBtn");
+                app.ShowUntil(screen => Count(screen, "[tree] New JamList") == 2, "no second JamList");
+                var jamLists = CloseAndReadLibrary(app, root).JamLists;
+                Assert.Equal(2, jamLists.Count);
+                var jamList = jamLists[0];
                 Assert.Equal("New JamList", jamList.Name);
                 Assert.Equal(99, jamList.Patches.Count);
             }
@@ -102,6 +107,8 @@ namespace JamManager.Tests
                 app.WaitFor("[DataGrid] editing row 1 column Name");
                 app.Send("key Ctrl+Z");
                 app.ShowUntilGone("[row 1]");
+                app.Send("click _newLoopBtn");
+                app.ShowUntil("[row 1] [Loop] |");
             }
         }
 
@@ -158,9 +165,14 @@ namespace JamManager.Tests
                 app.Send("rows 1");
                 app.Send("edit 1 Description First");
                 app.Send("edit 1 Description Second");
+                app.ShowUntil("[button _undoBtn] Undo Edit Loop Property\n");
                 app.Send("key Ctrl+Z");
                 app.ShowUntil("| First |");
                 app.Send("key Ctrl+Z");
+                app.ShowUntil("| First |");
+                app.Send("click _redoBtn");
+                app.ShowUntil("| Second |");
+                app.Send("click _undoBtn");
                 app.ShowUntil("| First |");
                 app.Send("key Ctrl+Y");
                 app.ShowUntil("| Second |");

@@ -26,11 +26,17 @@ namespace JamManager.Tests
         {
             string root;
             var pedal = NewPedal(out root);
+            TestFiles.WritePedalLoop(Path.Combine(pedal, "Internal"), 5, "Misnamed", 1.0);
+            Directory.Move(Path.Combine(pedal, "Internal", "Patch05"), Path.Combine(pedal, "Internal", "PatchXY"));
             using (var app = TestPrograms.StartApp("--root", root, "--device", pedal))
             {
+                app.WaitFor("[MessageBox] Loop Load Failed");
+                app.Send("ok");
                 app.ShowUntil("    [tree] External (SD Card)");
                 app.Send("select Internal");
                 var screen = app.ShowUntil("[row 99]");
+                Assert.Equal(1, app.Count("[MessageBox] Loop Load Failed"));
+                Assert.Single(screen.Split('\n'), l => l.Contains("[tree] Internal"));
                 Assert.Contains("| Groove |", Row(screen, 1));
                 Assert.Contains("00:02.0", Row(screen, 1));
                 Assert.Contains("| Loop3 |", Row(screen, 3));

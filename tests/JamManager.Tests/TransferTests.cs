@@ -52,6 +52,16 @@ namespace JamManager.Tests
                 Assert.Contains("  [row 2] 2 |  |", screen);
                 app.Send("key Ctrl+Z");
                 app.ShowUntilGone("  [row 4] 4 | voice |");
+
+                app.Send("open Internal");
+                app.Send("rows 1,2 1");
+                app.Send("drag row:1@1 onto row:5@2");
+                TestPrograms.WaitUntil(() => TestFiles.HasWav(Path.Combine(Slot(root, 6), "PhraseA", "phrase.wav"), 1.0));
+                app.ShowUntilGone("[dialog]");
+                app.Send("key Ctrl+Z");
+                TestPrograms.WaitUntil(() => !Directory.Exists(Slot(root, 5)) && !Directory.Exists(Slot(root, 6)));
+                screen = app.ShowUntilGone("[dialog]");
+                Assert.Contains("  [row 6] 6 |  |", screen);
             }
         }
 
@@ -145,12 +155,26 @@ namespace JamManager.Tests
                 app.Send("key Ctrl+X");
                 app.ShowUntilGone("| Groove |");
                 TestPrograms.WaitUntil(() => !File.Exists(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav")));
+                app.Send("rows 2");
+                app.Send("key Ctrl+V");
                 app.Send("select Library");
                 app.Send("rows 1");
                 app.Send("key Ctrl+V");
                 app.WaitFor("[MessageBox] Paste a Loop");
                 app.Send("ok");
                 app.ShowUntil("[row 3] Groove | 00:01.0");
+                app.Send("key Ctrl+V");
+                app.WaitFor("[MessageBox] Paste a Loop", 2);
+                app.Send("ok");
+                app.ShowUntil("[row 4] Groove 2 | 00:01.0");
+                app.Send("key Ctrl+C");
+                app.Send("key Ctrl+V");
+                app.WaitFor("[MessageBox] Paste a Loop", 3);
+                app.Send("ok");
+                app.ShowUntil("[row 5] tone 2 | 00:02.0");
+                var phraseData = Path.Combine(root, "AppData", "Valvavel", "JamManager", "PhraseData");
+                TestPrograms.WaitUntil(() => Directory.GetFiles(phraseData).Length == 5);
+                Assert.DoesNotContain("Unhandled Exception", app.Transcript);
             }
         }
 

@@ -41,9 +41,17 @@ namespace JamManager.Tests
         {
             var root = Directory.CreateTempSubdirectory("update").FullName;
             var feed = Feed(root, Revision("0", "0", "9.0.0.0", "Setup.sh", "Follow the installer."), "Setup.sh");
+            var setup = Path.Combine(feed, "Setup.sh");
+            File.Move(setup, setup + ".held");
             using (var app = Start(root, feed))
             {
                 app.WaitFor("[MessageBox] Software Update Available");
+                app.Send("ok");
+                app.WaitFor("Would you like to reattempt the download?");
+                Assert.Contains("[MessageBox] Download Failed\nThe software update could not be retrieved from the server\n\nThe remote server returned an error: (404) Not Found.", app.Transcript);
+                File.Move(setup + ".held", setup);
+                app.Send("ok");
+                app.WaitFor("[MessageBox] Software Update Available", 2);
                 app.Send("ok");
                 app.WaitFor("Follow the installer.");
                 app.Send("ok");

@@ -11,6 +11,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		/// Specifies a drag enters notification for a specified point
 		/// </summary>
 		Enter,
+		/// <summary>The same as Enter: a drag from the desktop starts over the window.</summary>
 		Start = Enter,
 		/// <summary>
 		/// Specifies a drag exited notification for a specified point

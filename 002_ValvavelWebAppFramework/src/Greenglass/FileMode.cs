@@ -11,13 +11,17 @@ namespace Valvavel.WebApp.Framework.Greenglass
 		/// overwritten (and truncated to zero length file).
 		/// </summary>
 		CreateOrTruncate = 0x00000000,
+		/// <summary>The same as CreateOrTruncate.</summary>
 		Create = CreateOrTruncate,
+		/// <summary>The same as CreateOrTruncate.</summary>
 		CreateNew = CreateOrTruncate,
 		/// <summary>
 		/// The file is to be opened, and should fail if the file doesn't already exist.
 		/// </summary>
 		OpenExisting = 0x00000001,
+		/// <summary>The same as OpenExisting.</summary>
 		Open = OpenExisting,
+		/// <summary>The same as OpenExisting.</summary>
 		Extant = OpenExisting
 	}
 }

@@ -10,6 +10,7 @@ namespace Valvavel.Device.Greenglass
 		/// </summary>
 		ShowMainWindow = 0x0000,
 
+		/// <summary>The same as ShowMainWindow: the app is ready to be shown.</summary>
 		HostReady = ShowMainWindow,
 
 		/// <summary>

@@ -30,8 +30,10 @@ namespace Valvavel.Device.Greenglass
 		/// </summary>
 		DeviceID = 2,
 
+		/// <summary>The same as FamilyID.</summary>
 		EndPointFormatCode = FamilyID,
 
+		/// <summary>The same as DeviceID.</summary>
 		EndPointFormatVersion = DeviceID,
 
 		/// <summary>
@@ -168,6 +170,7 @@ namespace Valvavel.Device.Greenglass
 		/// </summary>
 		TempFolderPath = 0x8008,
 
+		/// <summary>The same as TempFolderPath.</summary>
 		TemporaryFolder = TempFolderPath,
 
 		/// <summary>
