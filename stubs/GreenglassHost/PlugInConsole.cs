@@ -20,6 +20,14 @@ namespace GreenglassHost
     {
         private static readonly string[] Commands = { "key", "click", "select", "open", "rows", "type", "edit", "drag", "rightclick", "show" };
 
+        /// <summary>The console's own complaint about a line (an unknown name, a bad number); the app never saw it.</summary>
+        private sealed class LineException : Exception
+        {
+            public LineException(string message) : base(message)
+            {
+            }
+        }
+
         /// <summary>Creates the app on the UI thread and raises its Startup with the port.</summary>
         public static void Start(int port)
         {
@@ -34,7 +42,8 @@ namespace GreenglassHost
 
         /// <summary>
         /// Runs the command on the UI thread and returns once it is done, or once the UI waits for
-        /// an answer (a message box), so that the next line can answer it.
+        /// an answer (a message box), so that the next line can answer it. What the app's handlers
+        /// throw goes to the plug-in's unhandled-exception path, as the dispatcher's work does.
         /// </summary>
         public static void Execute(string[] words, Func<bool> waitingForAnswer)
         {
@@ -48,11 +57,15 @@ namespace GreenglassHost
                     foreach (var root in Roots.ToList())
                         FrameworkElement.RaiseLayoutUpdated(root);
                 }
+                catch (LineException ex)
+                {
+                    Program.Print("[host] " + words[0] + ": " + ex.Message);
+                }
                 catch (Exception ex)
                 {
                     while (ex is System.Reflection.TargetInvocationException && ex.InnerException != null)
                         ex = ex.InnerException;
-                    Program.Print("[host] " + words[0] + ": " + ex.Message);
+                    Application.ReportUnhandledException(ex);
                 }
                 finally
                 {
@@ -67,6 +80,8 @@ namespace GreenglassHost
         private static void Run(string[] words)
         {
             var rest = string.Join(" ", words.Skip(1));
+            if (words.Length < 2 && words[0] != "show")
+                throw new LineException("what to " + words[0] + "?");
             switch (words[0])
             {
                 case "key":
@@ -82,16 +97,18 @@ namespace GreenglassHost
                     Open(rest);
                     break;
                 case "rows":
-                    SelectRows(words[1], words.Length > 2 ? int.Parse(words[2]) : 0);
+                    SelectRows(words[1], words.Length > 2 ? Number(words[2]) : 0);
                     break;
                 case "type":
                     Type(Find(words[1]), string.Join(" ", words.Skip(2)));
                     break;
                 case "edit":
-                    Edit(int.Parse(words[1]), string.Join(" ", words.Skip(2)));
+                    Edit(words[1], string.Join(" ", words.Skip(2)));
                     break;
                 case "drag":
                     var onto = rest.IndexOf(" onto ", StringComparison.Ordinal);
+                    if (onto < 0)
+                        throw new LineException("drag <source> onto <target>");
                     Drag(Target(rest.Substring(0, onto)), Target(rest.Substring(onto + 6)));
                     break;
                 case "rightclick":
@@ -164,7 +181,7 @@ namespace GreenglassHost
             var named = elements.Where(e => e is FrameworkElement fe && fe.Name == name).ToList();
             if (named.Count == 0)
                 named = elements.Where(e => Caption(e) == name && !(e is TextBlock)).ToList();
-            return named.ElementAtOrDefault(nth - 1) ?? throw new InvalidOperationException("nothing named " + name);
+            return named.ElementAtOrDefault(nth - 1) ?? throw new LineException("nothing named " + name);
         }
 
         /// <summary>
@@ -202,11 +219,28 @@ namespace GreenglassHost
         {
             if (target.StartsWith("tree:"))
                 return Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == target.Substring(5))
-                    ?? throw new InvalidOperationException("no tree item " + target.Substring(5));
+                    ?? throw new LineException("no tree item " + target.Substring(5));
             if (!target.StartsWith("row:"))
                 return Find(target);
             var parts = target.Substring(4).Split('@');
-            return Grid(parts.Length > 1 ? int.Parse(parts[1]) : 0).Rows[int.Parse(parts[0]) - 1];
+            return Row(Grid(parts.Length > 1 ? Number(parts[1]) : 0), parts[0]);
+        }
+
+        private static int Number(string text)
+        {
+            int number;
+            if (!int.TryParse(text, out number))
+                throw new LineException("not a number: " + text);
+            return number;
+        }
+
+        /// <summary>Row n (from 1) of the grid.</summary>
+        private static DataGridRow Row(DataGrid grid, string number)
+        {
+            var n = Number(number);
+            if (n < 1 || n > grid.Rows.Count)
+                throw new LineException("no row " + number);
+            return grid.Rows[n - 1];
         }
 
         /// <summary>
@@ -216,6 +250,7 @@ namespace GreenglassHost
         /// </summary>
         private static void Drag(UIElement source, UIElement target)
         {
+            Press(source);
             var from = source.RootOrigin;
             var to = target.RootOrigin;
             var root = Application.Current.RootVisual;
@@ -230,9 +265,18 @@ namespace GreenglassHost
         /// <summary>Presses the right mouse button over the element (a context menu may open).</summary>
         private static void RightClick(UIElement target)
         {
+            Press(target);
             var point = target.RootOrigin;
             var pressed = VisualTreeHelper.FindElementsInHostCoordinates(point, Application.Current.RootVisual).First();
             pressed.RaiseRoutedEvent(UIElement.MouseRightButtonDownEvent, new MouseButtonEventArgs(point));
+        }
+
+        /// <summary>A press of the mouse on the element closes the open context menus it is not in.</summary>
+        private static void Press(UIElement element)
+        {
+            foreach (var menu in ContextMenu.OpenMenus.ToList())
+                if (!menu.SelfAndDescendants().Contains(element))
+                    menu.IsOpen = false;
         }
 
         private static void Focus(UIElement element)
@@ -251,16 +295,26 @@ namespace GreenglassHost
             var parts = gesture.Split('+');
             var modifiers = ModifierKeys.None;
             foreach (var modifier in parts.Take(parts.Length - 1))
-                modifiers |= modifier.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? ModifierKeys.Control : (ModifierKeys)Enum.Parse(typeof(ModifierKeys), modifier, true);
+                modifiers |= modifier.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? ModifierKeys.Control : KeyNamed<ModifierKeys>(modifier);
             var name = parts.Last();
-            var key = name.Length == 1 && char.IsDigit(name[0]) ? (Key)Enum.Parse(typeof(Key), "D" + name) : (Key)Enum.Parse(typeof(Key), name, true);
+            var key = KeyNamed<Key>(name.Length == 1 && char.IsDigit(name[0]) ? "D" + name : name);
             PlugIn.PressKey(key, modifiers);
+        }
+
+        private static T KeyNamed<T>(string name) where T : struct
+        {
+            T key;
+            if (!Enum.TryParse(name, true, out key))
+                throw new LineException("no key " + name);
+            return key;
         }
 
         private static void Click(UIElement element)
         {
-            if (element is Control control && !control.IsEnabled)
-                throw new InvalidOperationException("it is disabled");
+            Press(element);
+            for (var e = element; e != null; e = e.VisualParent)
+                if (e is Control control && !control.IsEnabled)
+                    throw new LineException("it is disabled");
             // Ribbon buttons do not take the keyboard focus.
             if (!(element is Divelements.SandRibbon.Button))
                 Focus(element);
@@ -276,25 +330,30 @@ namespace GreenglassHost
                     ribbonButton.PerformActivate();
                     break;
                 default:
-                    throw new InvalidOperationException("it cannot be clicked");
+                    throw new LineException("it cannot be clicked");
             }
         }
 
-        /// <summary>Selects the tree item with the caption, as a click on it does.</summary>
+        /// <summary>Clicks the tree item with the caption: a press and release on its header, which selects it.</summary>
         private static void Select(string caption)
         {
             var item = Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == caption)
-                ?? throw new InvalidOperationException("no tree item " + caption);
+                ?? throw new LineException("no tree item " + caption);
+            var header = item.HeaderElement.SelfAndDescendants().OfType<ButtonBase>().First();
+            Press(header);
+            header.RaiseRoutedEvent(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventArgs(header.RootOrigin));
             Focus(item);
             item.IsSelected = true;
+            header.RaiseRoutedEvent(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventArgs(header.RootOrigin));
         }
 
         /// <summary>Double-clicks the tree item with the caption: two presses on its header.</summary>
         private static void Open(string caption)
         {
             var item = Roots.SelectMany(Visible).OfType<TreeViewItem>().FirstOrDefault(t => NodeCaption(t) == caption)
-                ?? throw new InvalidOperationException("no tree item " + caption);
+                ?? throw new LineException("no tree item " + caption);
             var header = item.HeaderElement.SelfAndDescendants().OfType<ButtonBase>().First();
+            Press(header);
             header.RaiseRoutedEvent(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventArgs(new Point()));
             Focus(item);
             item.IsSelected = true;
@@ -321,15 +380,17 @@ namespace GreenglassHost
                 if (withFocus != null)
                     return withFocus;
             }
-            return grids.ElementAtOrDefault(Math.Max(pane, 1) - 1) ?? throw new InvalidOperationException("no list is shown");
+            return grids.ElementAtOrDefault(Math.Max(pane, 1) - 1) ?? throw new LineException("no list is shown");
         }
 
         /// <summary>Selects the rows (numbers from 1), as clicks with Ctrl do.</summary>
         private static void SelectRows(string numbers, int pane)
         {
             var grid = Grid(pane);
+            var rows = numbers.Split(',').Select(n => Row(grid, n)).ToList();
+            Press(grid);
             Focus(grid);
-            grid.SetSelection(numbers.Split(',').Select(n => grid.Rows[int.Parse(n) - 1].DataContext).ToList());
+            grid.SetSelection(rows.Select(row => row.DataContext).ToList());
         }
 
         private static void Type(UIElement element, string text)
@@ -347,28 +408,32 @@ namespace GreenglassHost
                     selector.SelectedItem = selector.ItemsView.Cast<object>().FirstOrDefault(i => i.ToString() == text);
                     break;
                 case ToggleButton toggle:
-                    toggle.IsChecked = bool.Parse(text);
+                    bool isChecked;
+                    if (!bool.TryParse(text, out isChecked))
+                        throw new LineException("true or false, not " + text);
+                    toggle.IsChecked = isChecked;
                     break;
                 default:
-                    throw new InvalidOperationException("nothing can be typed into it");
+                    throw new LineException("nothing can be typed into it");
             }
         }
 
         /// <summary>Edits a cell of the grid ("column value", the column named by its header) through its editing element, then commits it.</summary>
-        private static void Edit(int rowNumber, string columnAndValue)
+        private static void Edit(string rowNumber, string columnAndValue)
         {
             var grid = Grid(0);
-            var row = grid.Rows[rowNumber - 1];
+            var row = Row(grid, rowNumber);
             var column = grid.Columns.Where(c => c.Header is string h && columnAndValue.StartsWith(h + " "))
-                .OrderByDescending(c => ((string)c.Header).Length).FirstOrDefault() ?? throw new InvalidOperationException("no column for " + columnAndValue);
+                .OrderByDescending(c => ((string)c.Header).Length).FirstOrDefault() ?? throw new LineException("no column for " + columnAndValue);
             var value = columnAndValue.Substring(((string)column.Header).Length + 1);
+            Press(grid);
             Focus(grid);
             grid.SetSelection(new[] { row.DataContext });
             var editor = row.EditCell(column, true);
             try
             {
                 var input = editor.SelfAndDescendants().FirstOrDefault(e => e is TextBox || e is AutoCompleteBox || e is Selector || e is ToggleButton)
-                    ?? throw new InvalidOperationException("the cell cannot be edited");
+                    ?? throw new LineException("the cell cannot be edited");
                 Type(input, value);
             }
             finally
@@ -424,6 +489,10 @@ namespace GreenglassHost
             {
                 case ChildWindow window:
                     return "[dialog" + name + "] " + window.Title;
+                case ContextMenu _:
+                    return "[menu]";
+                case System.Windows.Controls.MenuItem menuItem:
+                    return "[item] " + menuItem.Header + disabled;
                 case TreeViewItem item:
                     var renaming = item.HeaderElement == null ? null : Visible(item.HeaderElement).OfType<TextBox>().FirstOrDefault();
                     return "[tree] " + NodeCaption(item) + (item.IsSelected ? " (selected)" : string.Empty) +

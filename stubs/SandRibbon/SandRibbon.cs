@@ -1,5 +1,5 @@
 // Stand-in for the commercial ribbon control library: the members the app calls and the elements
-// its main page uses. Its licence activation takes the app's placeholder key and checks nothing.
+// its main page uses. There is no licence server here: the activation accepts no key.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,8 +15,10 @@ namespace Divelements.SandRibbon
     /// <summary>The ribbon: its tabs are its items.</summary>
     public class Ribbon : ItemsControl
     {
+        /// <summary>Always refuses: the ribbon stays not activated, and says so.</summary>
         public static void ActivateProduct(string licenseKey)
         {
+            Silverlight.Hosting.PlugIn.Output.WriteLine("[ribbon] not activated: the licence key is not valid");
         }
     }
 
@@ -37,7 +39,6 @@ namespace Divelements.SandRibbon
 
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
         public string SmallImage { get; set; }
-        public string LargeImage { get; set; }
 
         public event ActivateEventHandler Activate;
 

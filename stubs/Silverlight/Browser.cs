@@ -56,9 +56,6 @@ namespace System.Windows.Browser
         {
             get { return OperatingSystem.IsWindows() ? "Win32" : OperatingSystem.IsMacOS() ? "MacIntel" : "Linux x86_64"; }
         }
-        public string Name { get { return "Desktop host"; } }
-        public Version BrowserVersion { get { return new Version(1, 0); } }
-        public string UserAgent { get { return "Desktop host"; } }
     }
 
     public sealed class HtmlWindow

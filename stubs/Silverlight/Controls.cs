@@ -272,12 +272,9 @@ namespace System.Windows.Controls
 
         public string Text { get { return (string)GetValue(TextProperty) ?? string.Empty; } set { SetValue(TextProperty, value); } }
         public bool IsReadOnly { get; set; }
-        public bool AcceptsReturn { get; set; }
         public TextWrapping TextWrapping { get; set; }
-        public int MaxLength { get; set; }
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
-        public string SelectedText { get { return Text.Substring(SelectionStart, SelectionLength); } }
         public TextAlignment TextAlignment { get; set; }
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
 
@@ -453,7 +450,6 @@ namespace System.Windows.Controls
 
     public class HyperlinkButton : ButtonBase
     {
-        public Uri NavigateUri { get; set; }
         public string TargetName { get; set; }
     }
 
@@ -667,13 +663,17 @@ namespace System.Windows.Controls
         public static void SetToolTip(DependencyObject element, object value) { element.SetValue(ToolTipProperty, value); }
     }
 
-    /// <summary>Toolkit context menu: shown in a popup when IsOpen is set.</summary>
+    /// <summary>
+    /// Toolkit context menu: shown in a popup when IsOpen is set. Closing it gives the focus back
+    /// to the element that had it when the menu opened.
+    /// </summary>
     public class ContextMenu : ItemsControl
     {
         public double HorizontalOffset { get; set; }
         public double VerticalOffset { get; set; }
 
         private bool _isOpen;
+        private UIElement _focusedBeforeOpen;
         public bool IsOpen
         {
             get { return _isOpen; }
@@ -684,6 +684,7 @@ namespace System.Windows.Controls
                 _isOpen = value;
                 if (value)
                 {
+                    _focusedBeforeOpen = Input.FocusManager.Focused;
                     OpenMenus.Add(this);
                     FrameworkElement.RaiseLoadedTree(this);
                     Opened?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
@@ -691,6 +692,8 @@ namespace System.Windows.Controls
                 else
                 {
                     OpenMenus.Remove(this);
+                    if (_focusedBeforeOpen is Control focused)
+                        focused.Focus();
                     Closed?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
                 }
             }
@@ -764,13 +767,6 @@ namespace System.Windows.Shapes
     {
         public double RadiusX { get; set; }
         public double RadiusY { get; set; }
-    }
-    public sealed class Line : Shape
-    {
-        public double X1 { get; set; }
-        public double Y1 { get; set; }
-        public double X2 { get; set; }
-        public double Y2 { get; set; }
     }
     public sealed class Path : Shape
     {

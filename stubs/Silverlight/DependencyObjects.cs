@@ -159,6 +159,17 @@ namespace System.Windows
             Changed(dp, old, GetValue(dp));
         }
 
+        /// <summary>The properties whose bindings write back to their source.</summary>
+        internal IEnumerable<DependencyProperty> TwoWayProperties
+        {
+            get
+            {
+                foreach (var pair in _bindings)
+                    if (pair.Value.Mode == BindingMode.TwoWay)
+                        yield return pair.Key;
+            }
+        }
+
         internal Binding GetBindingCore(DependencyProperty dp)
         {
             Binding binding;

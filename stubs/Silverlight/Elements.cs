@@ -80,8 +80,8 @@ namespace System.Windows
         /// <summary>
         /// With no layout, each element gets synthetic bounds for hit testing: numbered depth first
         /// from its top-level root, element k with n elements in its subtree covers the square from
-        /// (k, k) to (k + n - 0.5, k + n - 0.5). The point (k, k) thus hits element k and its
-        /// ancestors only.
+        /// (10k, 10k) to (10(k + n) - 5, 10(k + n) - 5). The point (10k, 10k) thus hits element k
+        /// and its ancestors only, and neighbours lie more than a drag threshold apart.
         /// </summary>
         internal virtual Point RootOrigin
         {
@@ -97,14 +97,16 @@ namespace System.Windows
                         break;
                     index++;
                 }
-                return new Point(index, index);
+                return new Point(index * SyntheticSpacing, index * SyntheticSpacing);
             }
         }
+
+        private const double SyntheticSpacing = 10;
 
         /// <summary>The side of this element's synthetic bounds (see RootOrigin).</summary>
         internal double SyntheticSize
         {
-            get { return SelfAndDescendants().Count() - 0.5; }
+            get { return (SelfAndDescendants().Count() - 0.5) * SyntheticSpacing; }
         }
 
         internal Rect SyntheticBounds

@@ -38,8 +38,6 @@ namespace System.Windows.Media
         public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
         public static Color LightGray { get { return Color.FromArgb(255, 211, 211, 211); } }
         public static Color DarkGray { get { return Color.FromArgb(255, 169, 169, 169); } }
-        public static Color Orange { get { return Color.FromArgb(255, 255, 165, 0); } }
-        public static Color Yellow { get { return Color.FromArgb(255, 255, 255, 0); } }
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
     }
 
@@ -251,8 +249,6 @@ namespace System.Windows.Media.Animation
     public abstract class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
-        public TimeSpan? BeginTime { get; set; }
-        public bool AutoReverse { get; set; }
         public event EventHandler Completed;
         internal void RaiseCompleted() { Completed?.Invoke(this, EventArgs.Empty); }
         internal virtual void ApplyFinalValue() { }

@@ -258,7 +258,6 @@ namespace System.Windows.Controls
         public Visibility Visibility { get; set; }
         public bool IsReadOnly { get; set; }
         public DataGridLength Width { get; set; }
-        public bool CanUserSort { get; set; }
         public string SortMemberPath { get; set; }
 
         /// <summary>Builds the cell's element for the row item.</summary>
@@ -359,9 +358,13 @@ namespace System.Windows.Controls
         public FrameworkElement EditCell(DataGridColumn column, bool editing)
         {
             var cell = _cells.First(c => c.Column == column);
+            if (editing && Owner != null)
+                Owner.CommitEdit();
             cell.Content = column.CreateCell(editing);
             if (IsLoaded)
                 FrameworkElement.RaiseLoadedTree(cell);
+            if (Owner != null)
+                Owner.SetEditingCell(editing ? cell : null);
             return (FrameworkElement)cell.Content;
         }
 
@@ -398,6 +401,8 @@ namespace System.Windows.Controls
 
         private readonly List<DataGridRow> _rows = new List<DataGridRow>();
         private IEnumerable _shownSource;
+        private DataGridCell _editingCell;
+        private List<Action> _restoreUneditedValues;
         private readonly ObservableCollection<object> _selectedItems = new ObservableCollection<object>();
         private bool _selecting;
 
@@ -515,15 +520,54 @@ namespace System.Windows.Controls
             return true;
         }
 
-        /// <summary>F2 edits the current cell, as on the real grid.</summary>
+        /// <summary>F2 edits the current cell, Enter commits the edit and Escape cancels it, as on the real grid.</summary>
         protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == System.Windows.Input.Key.F2)
                 e.Handled = BeginEdit();
+            else if (_editingCell != null && e.Key == System.Windows.Input.Key.Enter)
+                e.Handled = CommitEdit();
+            else if (_editingCell != null && e.Key == System.Windows.Input.Key.Escape)
+                e.Handled = CancelEdit();
         }
 
-        public bool CommitEdit() { return true; }
-        public bool CancelEdit() { return true; }
+        /// <summary>The cell in editing mode, with the values its editing element shows as the edit begins.</summary>
+        internal void SetEditingCell(DataGridCell cell)
+        {
+            _editingCell = cell;
+            _restoreUneditedValues = new List<Action>();
+            if (cell != null && cell.Content is UIElement editor)
+                foreach (var element in editor.SelfAndDescendants())
+                    foreach (var dp in element.TwoWayProperties.ToList())
+                    {
+                        var value = element.GetValue(dp);
+                        _restoreUneditedValues.Add(() => element.SetValue(dp, value));
+                    }
+        }
+
+        /// <summary>
+        /// Ends the edit: the cell shows its value again, as the editing element wrote it; the focus
+        /// the editing element had goes to the grid.
+        /// </summary>
+        public bool CommitEdit()
+        {
+            if (_editingCell == null)
+                return true;
+            var hadFocus = _editingCell.SelfAndDescendants().Contains(System.Windows.Input.FocusManager.Focused);
+            ((DataGridRow)_editingCell.VisualParent).EditCell(_editingCell.Column, false);
+            if (hadFocus)
+                Focus();
+            return true;
+        }
+
+        /// <summary>Ends the edit with the values the cell had when it began.</summary>
+        public bool CancelEdit()
+        {
+            if (_editingCell != null)
+                foreach (var restore in _restoreUneditedValues)
+                    restore();
+            return CommitEdit();
+        }
 
         internal override IEnumerable<UIElement> VisualChildren { get { return Rows; } }
     }
@@ -541,8 +585,6 @@ namespace System.Windows.Controls
     }
 
     public delegate bool AutoCompleteFilterPredicate<T>(string search, T item);
-
-    public enum AutoCompleteFilterMode { None, StartsWith, Contains }
 
     /// <summary>A text box that offers the items matching what is typed.</summary>
     public class AutoCompleteBox : Control
@@ -565,8 +607,6 @@ namespace System.Windows.Controls
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
         public IEnumerable ItemsSource { get; set; }
         public AutoCompleteFilterPredicate<string> TextFilter { get; set; }
-        public AutoCompleteFilterMode FilterMode { get; set; }
-        public int MinimumPrefixLength { get; set; }
         public bool IsTextCompletionEnabled { get; set; }
 
         /// <summary>The items offered for the text typed.</summary>
@@ -604,7 +644,6 @@ namespace System.Windows.Controls
         public TimeSpan Position { get; set; }
         public Duration NaturalDuration { get; private set; }
         public bool AutoPlay { get; set; } = true;
-        public double Volume { get; set; } = 0.5;
         public MediaElementState CurrentState { get { return _state; } }
 
         public event RoutedEventHandler CurrentStateChanged;

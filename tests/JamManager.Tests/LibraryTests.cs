@@ -67,6 +67,10 @@ namespace JamManager.Tests
                 app.Send("type renameTextBox Late Set");
                 app.Send("key Enter");
                 app.ShowUntil("[tree] Late Set");
+                app.Send("select Late Set");
+                app.ShowUntil("[tree] Late Set (selected) (renaming: Late Set)");
+                app.Send("key Escape");
+                app.ShowUntil("[tree] Late Set (selected)\n");
                 Assert.Equal("Late Set", Assert.Single(CloseAndReadLibrary(app, root).JamLists).Name);
             }
         }
@@ -109,6 +113,9 @@ namespace JamManager.Tests
                 app.ShowUntilGone("[row 1]");
                 app.Send("click _newLoopBtn");
                 app.ShowUntil("[row 1] [Loop] |");
+                app.Send("type nameTextBox Intro");
+                app.Send("key Enter");
+                app.ShowUntil("[row 1] Intro |");
             }
         }
 

@@ -134,7 +134,9 @@ namespace JamManager.Tests
                 app.Send("key Ctrl+C");
                 app.Send("select Internal");
                 app.Send("rows 1");
+                var copied = app.Count("[Dialog] Copying Files closed");
                 app.Send("key Ctrl+V");
+                app.WaitFor("[Dialog] Copying Files closed", copied + 1, 60);
                 app.ShowUntil("[row 1] 1 | tone");
                 AppSession.WaitForFile(Path.Combine(Slot(root, 1), "patch.xml"), "<PatchName>tone</PatchName>", 60);
                 TestPrograms.WaitUntil(() => TestFiles.HasWav(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav"), 2.0));
