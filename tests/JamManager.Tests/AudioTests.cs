@@ -73,6 +73,7 @@ namespace JamManager.Tests
             using (var app = StartWithImport(out root, Tone(folder, "tone.wav", 1.0)))
             {
                 app.ShowUntil("[row 1] tone");
+                app.WaitFor("[Dialog] Saving Library closed");
                 app.Send("rows 1");
                 app.Send("click _exportAudioBtn");
                 app.WaitFor("[SaveFileDialog] Export Loop Audio");
@@ -91,6 +92,7 @@ namespace JamManager.Tests
             using (var app = StartWithImport(out root, Tone(folder, "tone.wav", 1.0, level: 0.25)))
             {
                 app.ShowUntil("| 00:01.0 | Imported");
+                app.WaitFor("[Dialog] Saving Library closed");
                 var audio = Directory.GetFiles(PhraseData(root)).Single();
                 app.Send("rows 1");
                 app.ShowUntil("[button _normalizeBtn] Normalize \"tone\" to -0.3dBFS");
@@ -109,6 +111,7 @@ namespace JamManager.Tests
                 Assert.InRange(TestFiles.ReadWav(audio).Peak, 0.67, 0.69);
 
                 var pedalAudio = Path.Combine(root, "Pedal", "Internal", "Patch01", "PhraseA", "phrase.wav");
+                app.ShowUntilGone("[dialog]");
                 app.Send("select Internal");
                 app.Send("rows 1");
                 app.Send("click _attenuate6dBBtn");
@@ -144,6 +147,7 @@ namespace JamManager.Tests
             using (var app = StartWithImport(out root, Tone(folder, "tone.wav", 3.0)))
             {
                 app.ShowUntil("[row 1] tone");
+                app.WaitFor("[Dialog] Saving Library closed");
                 app.Send("rows 1");
                 app.Send("click playButton#1");
                 app.WaitFor("[Media] Playing");

@@ -33,6 +33,7 @@ namespace JamManager.Tests
             app.Send("rows 1,2 1");
             app.Send("drag row:1@1 onto row:3@2");
             app.ShowUntil("  [row 4] 4 | voice |");
+            app.ShowUntilGone("[dialog]");
             return app;
         }
 
@@ -199,6 +200,7 @@ namespace JamManager.Tests
                 app.Send("key Ctrl+Z");
                 app.ShowUntil("[row 2] voice");
                 TestPrograms.WaitUntil(() => Directory.GetFiles(library).Length == 2);
+                app.ShowUntilGone("[dialog]");
 
                 app.Send("click _prefsBtn");
                 app.Send("click createUndoCheckBox");
