@@ -39,7 +39,7 @@ namespace Valvavel.Device.JamMan
 					if (fileNames != null && fileNames.Length > 0)
 						_importAction.Execute(fileNames.Select(name => host.FileSystem.CombinePaths(folder, name)).ToArray());
 				},
-				ex => MessageBox.Show(ex.FormatExceptionMessage("The file dialog could not be shown. "), "Import Failed", MessageBoxButton.OK),
+				ex => MessageBox.Show(ex.FormatExceptionMessage("The file dialog could not be shown."), "Import Failed", MessageBoxButton.OK),
 				Deployment.Current.Dispatcher);
 
 			// The import logs itself for undo.
@@ -90,7 +90,7 @@ namespace Valvavel.Device.JamMan
 					if (!string.IsNullOrEmpty(fileName))
 						_exportAction.Execute(fileName);
 				},
-				ex => MessageBox.Show(ex.FormatExceptionMessage("The file dialog could not be shown. "), "Export Failed", MessageBoxButton.OK),
+				ex => MessageBox.Show(ex.FormatExceptionMessage("The file dialog could not be shown."), "Export Failed", MessageBoxButton.OK),
 				Deployment.Current.Dispatcher);
 
 			return null;
