@@ -80,7 +80,7 @@ namespace Valvavel.Device.JamMan
 							UpdateDeviceMenus();
 							_librarian.View = _treePanel;
 							
-						    _previousPatchListTreeNode = _currentPatchListTreeNode = (IPatchContainerTreeNode) _librarian.SelectedNode;
+						    _previousPatchListTreeNode = _currentPatchListTreeNode = (IPatchContainerTreeNode) (_librarian.SelectedNode ?? _librarian.LocalLibrary);
 						    
 							OpenContentViewForTreeNode(_currentPatchListTreeNode, ContentViewPane.Primary);
 				

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace JamManager.Tests
@@ -86,10 +87,17 @@ namespace JamManager.Tests
             TestFiles.WritePedalLoop(Path.Combine(pedal, "SD"), 2, "Ballad", 1.0);
             using (var app = TestPrograms.StartApp("--root", root, "--device", pedal))
             {
-                app.ShowUntil("    [tree] External (SD Card)");
+                var screen = app.ShowUntil("    [tree] External (SD Card)");
+                Assert.Contains("[tree] Library (selected)", screen);
+                Assert.Contains("[list _dataGrid] Name | Length |", screen);
+                app.Send("select Internal");
+                Thread.Sleep(600); // longer than the host's double-click time: the open is a double-click of its own
+                app.Send("open Internal");
+                screen = app.ShowUntil("[button _closeBtn] Close");
+                Assert.Matches(@"(?s)\[list _dataGrid\] Name \| Length \|.*\[button _closeBtn\] Close.*\[list _dataGrid\] # \|", screen);
                 app.Send("select Internal");
                 app.Send("open External (SD Card)");
-                var screen = app.ShowUntil("Ballad");
+                screen = app.ShowUntil("Ballad");
                 Assert.Equal(2, screen.Split('\n').Count(l => l.Contains("[list _dataGrid]")));
                 Assert.Contains("[button _horizontalStackRadioBtn] Side by side (checked)", screen);
 
