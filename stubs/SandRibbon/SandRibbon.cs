@@ -38,7 +38,6 @@ namespace Divelements.SandRibbon
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(Button), new PropertyMetadata(string.Empty));
 
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
-        public string SmallImage { get; set; }
 
         public event ActivateEventHandler Activate;
 

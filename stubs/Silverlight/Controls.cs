@@ -573,7 +573,8 @@ namespace System.Windows.Controls
                 _followedSource = source;
             }
             var items = ItemsView.Cast<object>().ToList();
-            foreach (var stale in _containers.Keys.Where(k => !items.Contains(k)).ToList())
+            var staleItems = _containers.Keys.Where(k => !items.Contains(k)).ToList();
+            foreach (var stale in staleItems)
             {
                 Disown(_containers[stale]);
                 _containers.Remove(stale);
@@ -591,6 +592,13 @@ namespace System.Windows.Controls
                 }
                 Adopt(container);
             }
+            if (staleItems.Count > 0)
+                OnContainersRemoved();
+        }
+
+        /// <summary>Called after a refresh took away the containers of items no longer shown.</summary>
+        internal virtual void OnContainersRemoved()
+        {
         }
 
         internal override IEnumerable<UIElement> VisualChildren

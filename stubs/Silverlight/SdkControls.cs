@@ -124,6 +124,21 @@ namespace System.Windows.Controls
             Change(container, container.IsGenerated ? container.DataContext : container);
         }
 
+        /// <summary>Whether the selected container has left the tree.</summary>
+        internal bool LostSelection { get { return _selectedContainer != null && _selectedContainer.Tree != this; } }
+
+        /// <summary>Items that lose the selected container select their first item instead.</summary>
+        internal override void OnContainersRemoved()
+        {
+            if (!LostSelection)
+                return;
+            var first = ItemsView.Cast<object>().Select(ContainerFromItem).OfType<TreeViewItem>().FirstOrDefault();
+            if (first != null)
+                first.IsSelected = true;
+            else
+                Change(null, null);
+        }
+
         private void Change(TreeViewItem container, object item)
         {
             var oldItem = _selectedItem;
@@ -207,6 +222,14 @@ namespace System.Windows.Controls
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             ((TreeViewItem)element).PrepareFor(item, ItemTemplate);
+        }
+
+        /// <summary>An item whose items lose the selected container (or the branch holding it) selects itself.</summary>
+        internal override void OnContainersRemoved()
+        {
+            var tree = Tree;
+            if (tree != null && tree.LostSelection)
+                IsSelected = true;
         }
 
         /// <summary>The header as shown: an element, or the header template built for it.</summary>

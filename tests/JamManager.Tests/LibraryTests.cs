@@ -88,7 +88,8 @@ namespace JamManager.Tests
                 app.Send("key Ctrl+V");
                 app.ShowUntil(screen => Count(screen, "[tree] New JamList") == 2, "no pasted copy");
                 app.Send("key Delete");
-                app.ShowUntil(screen => Count(screen, "[tree] New JamList") == 1, "not deleted");
+                app.ShowUntil(screen => Count(screen, "[tree] New JamList") == 1 && screen.Contains("[tree] Library (selected)")
+                    && screen.Contains("[list _dataGrid] Name | Length |") && !screen.Contains("[list _dataGrid] # |"), "not deleted, or the Library not shown in its place");
                 app.Send("key Ctrl+Z");
                 app.ShowUntil(screen => Count(screen, "[tree] New JamList") == 2, "not restored");
             }
