@@ -74,12 +74,7 @@ namespace System.Windows.Controls
 
     public class ContentControl : Control
     {
-        public static readonly DependencyProperty ContentProperty = DependencyProperty.Register("Content", typeof(object), typeof(ContentControl), new PropertyMetadata(null, (d, e) =>
-        {
-            var control = (ContentControl)d;
-            control.Disown(e.OldValue);
-            control.Adopt(e.NewValue);
-        }));
+        public static readonly DependencyProperty ContentProperty = DependencyProperty.Register("Content", typeof(object), typeof(ContentControl), new PropertyMetadata(null, UIElement.Reparent));
 
         public object Content { get { return GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
         public DataTemplate ContentTemplate { get; set; }
@@ -92,12 +87,7 @@ namespace System.Windows.Controls
 
     public class UserControl : Control
     {
-        public static readonly DependencyProperty ContentProperty = DependencyProperty.Register("Content", typeof(UIElement), typeof(UserControl), new PropertyMetadata(null, (d, e) =>
-        {
-            var control = (UserControl)d;
-            control.Disown(e.OldValue);
-            control.Adopt(e.NewValue);
-        }));
+        public static readonly DependencyProperty ContentProperty = DependencyProperty.Register("Content", typeof(UIElement), typeof(UserControl), new PropertyMetadata(null, UIElement.Reparent));
 
         public UIElement Content { get { return (UIElement)GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
 
@@ -190,12 +180,7 @@ namespace System.Windows.Controls
 
     public class Border : FrameworkElement
     {
-        public static readonly DependencyProperty ChildProperty = DependencyProperty.Register("Child", typeof(UIElement), typeof(Border), new PropertyMetadata(null, (d, e) =>
-        {
-            var border = (Border)d;
-            border.Disown(e.OldValue);
-            border.Adopt(e.NewValue);
-        }));
+        public static readonly DependencyProperty ChildProperty = DependencyProperty.Register("Child", typeof(UIElement), typeof(Border), new PropertyMetadata(null, UIElement.Reparent));
 
         public UIElement Child { get { return (UIElement)GetValue(ChildProperty); } set { SetValue(ChildProperty, value); } }
         public Brush Background { get; set; }

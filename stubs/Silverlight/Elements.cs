@@ -242,6 +242,14 @@ namespace System.Windows
                     FocusManager.Focused = null;
             element.VisualParent = null;
         }
+
+        /// <summary>The change of a property that holds a child: the old one leaves, the new one is taken in.</summary>
+        internal static void Reparent(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var parent = (UIElement)d;
+            parent.Disown(e.OldValue);
+            parent.Adopt(e.NewValue);
+        }
     }
 
     public abstract class FrameworkElement : UIElement
