@@ -51,11 +51,11 @@ namespace Valvavel.Device.JamMan
       AppCommands.AddCustom(new Command("AttenuatePhraseAudio6dB", "Attenuate {0} by 6dB", '6'));
       AppCommands.AddCustom(new Command("MultiplyPhraseAudio2", "Multiply {0} by Two", '2'));
       AppCommands.AddCustom(new Command("MultiplyPhraseAudio3", "Multiply {0} by Three", '3'));
-      AppCommands.AddCustom(new Command("MultiplyPhraseAudio4", "Multiply {0} by Four", '3'));
-      AppCommands.AddCustom(new Command("MultiplyPhraseAudio5", "Multiply {0} by Five", '4'));
-      AppCommands.AddCustom(new Command("MultiplyPhraseAudio6", "Multiply {0} by Six", '5'));
-      AppCommands.AddCustom(new Command("MultiplyPhraseAudio7", "Multiply {0} by Seven", '6'));
-      AppCommands.AddCustom(new Command("MultiplyPhraseAudio8", "Multiply {0} by Eight", '7'));
+      AppCommands.AddCustom(new Command("MultiplyPhraseAudio4", "Multiply {0} by Four", '4'));
+      AppCommands.AddCustom(new Command("MultiplyPhraseAudio5", "Multiply {0} by Five", '5'));
+      AppCommands.AddCustom(new Command("MultiplyPhraseAudio6", "Multiply {0} by Six", '6'));
+      AppCommands.AddCustom(new Command("MultiplyPhraseAudio7", "Multiply {0} by Seven", '7'));
+      AppCommands.AddCustom(new Command("MultiplyPhraseAudio8", "Multiply {0} by Eight", '8'));
       AppCommands.AddCustom(new Command("SetPatchProperty", "Edit Loop Property"));
       AppCommands.AddCustom(new Command("SetPhraseProperty", "Edit Loop Property"));
     }

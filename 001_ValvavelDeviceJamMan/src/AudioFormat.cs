@@ -27,28 +27,25 @@ namespace Valvavel.Device.JamMan
 		
 		public override bool Equals(object obj)
 		{
-			if (obj == null)
-				throw new NullReferenceException("Equals and operator== perform value comparison. A valid object must be supplied.");
-		
-			AudioFormat that = (AudioFormat)obj;
-			return that.ChannelCount == this.ChannelCount &&
+			AudioFormat that = obj as AudioFormat;
+			return !ReferenceEquals(that, null) && that.ChannelCount == this.ChannelCount &&
 				that.SampleRate == this.SampleRate &&
 				that.BitsPerSample == this.BitsPerSample;
 		}
 		
 		public static bool operator == (AudioFormat a, AudioFormat b)
 		{
-			return a.Equals(b);
+			return Equals(a, b);
 		}
 
 		public static bool operator != (AudioFormat a, AudioFormat b)
 		{
-			return !(a.Equals(b));
+			return !Equals(a, b);
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return (ChannelCount * 397 ^ SampleRate) * 397 ^ BitsPerSample;
 		}
 		
 		public int ChannelCount { get; private set; }

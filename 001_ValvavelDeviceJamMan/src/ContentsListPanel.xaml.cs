@@ -470,6 +470,7 @@ namespace Valvavel.Device.JamMan
             else if (format == "Valvavel.Device.JamMan.Phrase")
             {
                 var row = GetDataGridRowFromPoint(point);
+                if (row == null) return;
                 var destVM = (PatchViewModel)row.DataContext;
                 var phrase = ((IEnumerable<Phrase>)data).First();
                 destVM.Model.Phrases[0] = phrase;

@@ -48,10 +48,13 @@ namespace Valvavel.Device.JamMan
         }
 
         /// <summary>
-        /// Throws if descendantIdPath is empty, since First() needs an element.
+        /// A null or empty descendantIdPath finds nothing.
         /// </summary>
         T IHierarchyMember.FindDescendantOrSelf<T>(IEnumerable<Guid> descendantIdPath, bool includeSelf)
         {
+            if (descendantIdPath == null || !descendantIdPath.Any())
+                return null;
+
             var lookingFor = descendantIdPath.First();
 
             if (includeSelf && (lookingFor == this.ID))

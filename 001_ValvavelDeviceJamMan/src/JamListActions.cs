@@ -175,7 +175,7 @@ namespace Valvavel.Device.JamMan
                 throw new ArgumentException();
 
             _library = library;
-            this.Command = AppCommands.Copy;
+            this.Command = AppCommands.Cut;
         }
 
         public override bool CanExecute

@@ -46,7 +46,9 @@ namespace Valvavel.Device.JamMan
                 {
                     if (createIfNecessary)
                     {
-                        _jamListViewModelRef = new WeakReference(new JamListViewModel(_model));
+                        var viewModel = new JamListViewModel(_model);
+                        _jamListViewModelRef = new WeakReference(viewModel);
+                        return viewModel;
                     }
                 }
 

@@ -47,7 +47,9 @@ namespace Valvavel.Device.JamMan
                 {
                     if (createIfNecessary)
                     {
-                        _patchBankViewModelRef = new WeakReference(new PatchContainerViewModel(_patchBank));
+                        var viewModel = new PatchContainerViewModel(_patchBank);
+                        _patchBankViewModelRef = new WeakReference(viewModel);
+                        return viewModel;
                     }
                 }
 

@@ -320,7 +320,7 @@ namespace Valvavel.Device.JamMan
 
         public bool IsRenamable
         {
-            get { return true; }
+            get { return false; }
         }
 
         public string Name

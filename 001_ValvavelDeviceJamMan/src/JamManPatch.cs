@@ -640,7 +640,7 @@ namespace Valvavel.Device.JamMan
                     // If the source had content, the integrated settings and phrases are saved. If
                     // the source was empty, this patch's device folder is deleted. A failed delete
                     // still counts as success.
-                    if (source.ShallowModifiedStatus != ModifiedStates.DefaultEmpty)
+                    if (source.DeepModifiedStatus != ModifiedStates.DefaultEmpty)
                     {
                         if (this.Owner != null)
                             TrySavePatchSettingsAsync(true, localSuccessHandler, failureHandler);

@@ -44,7 +44,9 @@ namespace Valvavel.Device.JamMan
 				{
 					if (createIfNecessary)
 					{
-						this._patchListViewModelRef = new WeakReference(new LocalLibraryViewModel(this._model));
+						var viewModel = new LocalLibraryViewModel(this._model);
+						this._patchListViewModelRef = new WeakReference(viewModel);
+						return viewModel;
 					}
 				}
 

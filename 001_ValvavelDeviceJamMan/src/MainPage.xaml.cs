@@ -284,6 +284,7 @@ namespace Valvavel.Device.JamMan
 		{
 			_secondaryContentBorder.Child = null;
 			_secondaryPatchesViewModel.View.CloseRequested -= new EventHandler(SecondaryContentView_CloseRequested);
+			_secondaryPatchesViewModel.View = null;
 			_secondaryPatchesViewModel = null;
 			_primaryPatchesViewModel.View.Focus();
 			UpdateContentSplitOrientation();
@@ -625,7 +626,7 @@ namespace Valvavel.Device.JamMan
 			HostEndPoint hostEndPoint = DesktopIntegrationManager.Instance.HostEndPoint;
 			
 			hostEndPoint.LaunchProcessAsync(helpUrl, null, true, (x) => {},
-				(ex) =>{},
+				(ex) => MessageBox.Show(ex.FormatExceptionMessage("Unable to show help."), "Help Failed", MessageBoxButton.OK),
 				Deployment.Current.Dispatcher);
 
 

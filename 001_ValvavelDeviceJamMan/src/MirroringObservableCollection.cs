@@ -65,6 +65,10 @@ namespace Valvavel.Device.JamMan
 
 					break;
 
+				case NotifyCollectionChangedAction.Move:
+					this.Move(e.OldStartingIndex, e.NewStartingIndex);
+					break;
+
 				case NotifyCollectionChangedAction.Reset:
 					// Only clears; items still in the source are not rebuilt on reset.
 					this.Clear();

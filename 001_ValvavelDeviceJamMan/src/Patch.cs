@@ -62,9 +62,9 @@ namespace Valvavel.Device.JamMan
 		public const int MinProgressLoopLengthTicks = 50000000;	// A few seconds of recording, so 0 progress is always visible.
 		/// <summary>
 		/// Shared instance built by the parameterless constructor, so it has one phrase and ID
-		/// Guid.Empty.
+		/// Guid.Empty, set again after the name, which gave it an ID.
 		/// </summary>
-		static public Patch DefaultPatch = new Patch { Name = "Default" }; 
+		static public Patch DefaultPatch = new Patch { Name = "Default", ID = Guid.Empty }; 
 
 		private Guid _id;
 		private string _name;

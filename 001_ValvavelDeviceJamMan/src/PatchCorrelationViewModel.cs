@@ -47,6 +47,7 @@ namespace Valvavel.Device.JamMan
 				this.OnPropertyChanged("ActionIsCreateNew");
 				this.OnPropertyChanged("ActionIsSync");
 				this.OnPropertyChanged("Action");
+				this.OnPropertyChanged("PatchNameIsReadOnly");
 			}
 		}
 

@@ -141,15 +141,14 @@ namespace Valvavel.Device.JamMan
                             },
                         ex =>
                         {
-                            // On backup failure, the patch is still removed from its owner, the
-                            // error is reported, and the loop continues. No undo entry is recorded
+                            // On backup failure, the patch is still removed from this container at
+                            // its logical index, the error is reported, and the loop continues. No undo entry is recorded
                             // for this patch.
                             try
                             {
                                 if (patch.Owner != null)
                                 {
-                                    var index = patch.Owner.Patches.IndexOf(patch);
-                                    PatchContainer.RemovePatchAt(index);
+                                    PatchContainer.RemovePatchAt(patchInfo.Item2);
                                 }
                             }
                             catch (Exception)

@@ -137,12 +137,17 @@ namespace Valvavel.Device.JamMan
             FileProgressDialog dlg = null;
             var pastedPatchInfo = new List<PatchTransferInfo>();
 
-            // Shared by every async step. It closes the progress dialog and reports the error. The
-            // remaining loops are not processed, because their continuation is never called.
+            // Shared by every async step. It closes the progress dialog, logs the loops already
+            // pasted so they can be undone, and reports the error. The remaining loops are not
+            // processed, because their continuation is never called.
             Action<Exception> failureHandler = ex =>
             {
                 if (dlg != null)
                     dlg.Close();
+
+                if (pastedPatchInfo.Count > 0)
+                    CommandRouter.Instance.ActionHistory.LogExecutedAction(this, CurrentCaption, pastedPatchInfo,
+                        new Tuple<IList<PatchTransferInfo>, int>(sourcePatchCacheInfos.Take(pastedPatchInfo.Count).ToList(), startPatchIndex), redoing);
 
                 MessageBox.Show(ex.FormatExceptionMessage("Unable to copy loop."), this.CurrentCaption + " Failed", MessageBoxButton.OK);
             };
@@ -208,8 +213,8 @@ namespace Valvavel.Device.JamMan
             dlg = new FileProgressDialog { ProgressIsIndeterminate = true, CancelMode = DialogCancelMode.Disallowed, Title = "Copying Files" };
 
             // The prompt comes after the dialog is created but before anything is shown or
-            // changed, so cancelling leaves no side effects.
-            if (this.PatchContainer is LocalLibraryViewModel)
+            // changed, so cancelling leaves no side effects. A redo replays without it.
+            if (!redoing && this.PatchContainer is LocalLibraryViewModel)
                 if (MessageBox.Show("Pasting these loops into your library will create unique copies. Do you want to proceed?", "Paste a Loop", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
                     return;
 
@@ -254,7 +259,11 @@ namespace Valvavel.Device.JamMan
                     if (newPatch == null)
                         newPatch = patch;
 
-                    replace( sourcePatchCacheInfo, cont);
+                    // A copied loop that no longer exists in its source is skipped.
+                    if (newPatch == null)
+                        cont();
+                    else
+                        replace( sourcePatchCacheInfo, cont);
                 }
                 else
                 {

@@ -196,7 +196,7 @@ namespace Valvavel.Device.JamMan
 				dlg.ProgressIsIndeterminate = true;
 			else
 			{
-				dlg.ProgressMax = patchMementos.Sum(pm => pm.ReplacementPatch.ProgressLength);
+				dlg.ProgressMax = patchMementos.Sum(pm => pm.OriginalPatch.ProgressLength);
 			}
 			dlg.CancelMode = DialogCancelMode.Disallowed;
 			dlg.Show();

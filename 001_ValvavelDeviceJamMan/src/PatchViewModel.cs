@@ -69,7 +69,7 @@ namespace Valvavel.Device.JamMan
 		public bool CanPlay
 		{
 			// Only the first phrase is checked, matching Play, which always plays Phrases[0].
-			get { return Phrases.Count > 0 && Phrases[0].Length > TimeSpan.MinValue; }
+			get { return Phrases.Count > 0 && Phrases[0].Length > TimeSpan.Zero; }
 		}
 
 		public void Play( MediaElement mediaElement )
@@ -78,8 +78,10 @@ namespace Valvavel.Device.JamMan
 			// Tagging the element with this patch lets IsPlaying on every other patch see it is
 			// not the owner.
 			mediaElement.Tag = this;
+			if (_mediaElement != null)
+				_mediaElement.CurrentStateChanged -= _mediaElement_CurrentStateChanged;
 			_mediaElement = mediaElement;
-			// Each call adds a handler; the handler removes it only once the element reports
+			// One handler is kept, from the latest call; it removes itself once the element reports
 			// Stopped, so state changes keep refreshing the transport properties until then.
 			_mediaElement.CurrentStateChanged += _mediaElement_CurrentStateChanged;
 		}

@@ -279,9 +279,9 @@ namespace Valvavel.Device.JamMan
 			    this.RepeatMode = source.RepeatMode;
 			    this.HasAudio = source.HasAudio;
 
-				// if this phrase isn't modified relative to the source it doesn't have to be saved;
-				// a unique copy keeps the ID assigned above.
-				if (source.ModifiedStatus == ModifiedStates.Unmodified && action != IntegrationAction.CopyAllAsUnique && action != IntegrationAction.CopyPropertiesAsUnique) {
+				// a default-empty source leaves the target with the empty ID, as Patch does; a unique
+				// copy keeps the ID assigned above.
+				if (source.ModifiedStatus == ModifiedStates.DefaultEmpty && action != IntegrationAction.CopyAllAsUnique && action != IntegrationAction.CopyPropertiesAsUnique) {
 					ID = Guid.Empty;
 				}
 
@@ -448,12 +448,11 @@ namespace Valvavel.Device.JamMan
 							new Action(() => {
 								//   process local temp to local temp
 								string localTargetFileName = createLocalTempWavFileName();
-								// In the remote-to-remote branch the local source temp file is not
-								// deleted after processing.
 								ProcessLocalAudioAsync(localSourceFileName, localTargetFileName, opts, 
 									new Action(() => {
-											//   move local target temp to remote target
-											FileSystem.MoveFileAsync(localFS, localTargetFileName, targetPath.FileSystem, targetPath.Path, true, successHandler, myErrorHandler, Deployment.Current.Dispatcher);
+											//   move local target temp to remote target, then delete local source temp
+											FileSystem.MoveFileAsync(localFS, localTargetFileName, targetPath.FileSystem, targetPath.Path, true,
+												() => localFS.DeleteFileAsync(localSourceFileName, successHandler, myErrorHandler, Deployment.Current.Dispatcher), myErrorHandler, Deployment.Current.Dispatcher);
 									}), failureHandler);
 							}), myErrorHandler, Deployment.Current.Dispatcher 
 						);
@@ -556,7 +555,7 @@ namespace Valvavel.Device.JamMan
 							hostEndPoint.ProcessTerminated -= processTerminatedHandler;
 							completionHandler();
 						}
-					}, errorHandler, Deployment.Current.Dispatcher);
+					}, ex => { hostEndPoint.ProcessTerminated -= processTerminatedHandler; errorHandler(ex); }, Deployment.Current.Dispatcher);
 			};
 
 			// before executing norm we must first check the length of the source audio to verify that the target length

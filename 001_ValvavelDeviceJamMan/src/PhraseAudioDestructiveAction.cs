@@ -89,9 +89,9 @@ namespace Valvavel.Device.JamMan
       iterateFiles = () => {
         if (fileCacheInfosEnum.MoveNext ()) {
           var info = fileCacheInfosEnum.Current;
-          // Entries with no original path were never moved, either placeholders or files left in
-          // place.
-          if (string.IsNullOrEmpty (info.OriginalPath)) {
+          // Entries with no original path or no cache path were never moved, either placeholders
+          // or files left in place.
+          if (string.IsNullOrEmpty (info.OriginalPath) || info.LocalCachePath == null) {
             iterateFiles ();
             return;
           }

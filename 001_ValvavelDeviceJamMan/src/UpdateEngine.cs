@@ -38,6 +38,7 @@ namespace Valvavel.Device.JamMan
 																(!r.IsPrerelease || includePrereleasedVersions) &&
 																r.Version > existingVersion
 															select r;
+				s.Close();
 				successHandler(upgradeRevision);
 			};
 			client.OpenReadCompleted += readHandler;
@@ -69,6 +70,7 @@ namespace Valvavel.Device.JamMan
                                                                 select r;
 					updateSet[endPoint] = upgradeRevision;
 				}
+				s.Close();
 				successHandler(updateSet);
 			};
 			client.OpenReadCompleted += readHandler;

@@ -25,10 +25,10 @@ namespace Valvavel.Device.JamMan
         {
             var fs = DesktopIntegrationManager.Instance.HostEndPoint.FileSystem;
 
-            // Closes the file before reporting either way. If closing fails, the read exception is
-            // reported in preference to the close exception when both exist.
+            // Closes the file before reporting either way. A read exception is reported in
+            // preference to the close exception when both exist.
             Action<IEnumerable<WordEntry>, AsyncFileStream, Exception> cleanup = (list, filestream, ex) =>
-                filestream.Close(fileStream => { successHandler(list); }, (fileStream, ex_) => { failureHandler(ex ?? ex_); }, Deployment.Current.Dispatcher);
+                filestream.Close(fileStream => { if (ex != null) failureHandler(ex); else successHandler(list); }, (fileStream, ex_) => { failureHandler(ex ?? ex_); }, Deployment.Current.Dispatcher);
 
             fs.OpenFileAsync(listFilePath, FileAccess.Read, Valvavel.WebApp.Framework.Greenglass.FileMode.Open, fileStream =>
                 {

@@ -43,9 +43,8 @@ namespace Valvavel.WebApp.Framework
 
         public override bool CanExecute
         {
-            // This is not null-checked, so a null canExecuteFxn passed to the constructor throws
-            // here on first read.
-            get { return _canExecuteFxn(_context); }
+            // Without a can-execute predicate the action can always execute.
+            get { return _canExecuteFxn == null || _canExecuteFxn(_context); }
         }
 
         protected override object ExecuteCore(ref object args)

@@ -333,6 +333,7 @@ namespace Valvavel.WebApp.Framework
                 // non-null.
                 if (_rootVisual != null)
                 {
+                    _rootVisual.RemoveHandler(UIElement.KeyDownEvent, new System.Windows.Input.KeyEventHandler(RootVisual_KeyDown));
                     _rootVisual.KeyDown -= RootVisual_KeyDown;
                 }
                 _rootVisual = value;

@@ -47,7 +47,7 @@ namespace Valvavel.WebApp.Framework {
 		/// Removes EventHandler from the bound event once; later calls do nothing.
 		/// </summary>
 		public void Dispose() {
-			if (!disposed) {
+			if (!disposed && Event != null) {
 				Event.RemoveEventHandler(Owner, EventHandler);
 				disposed = true;
 			}

@@ -37,7 +37,7 @@ namespace Valvavel.WebApp.Framework
         /// Created lazily on the first registration and stays null until then, so drag code that
         /// reads it assumes at least one target was registered.
         /// </summary>
-        static List<IDropTarget> _targets;
+        static List<IDropTarget> _targets = new List<IDropTarget>();
         static bool _watchForDragStart;
         /// <summary>
         /// At most one drag runs at a time; a non-null value blocks source_MouseMove from starting
@@ -426,10 +426,8 @@ namespace Valvavel.WebApp.Framework
                         EndDrag(false);
                     }
                 }
-
-                // This also runs after a successful drop, so a completed drop ends twice and the
-                // second call reports it to the source as canceled.
-                EndDrag(true);
+                else
+                    EndDrag(true);
             }
 
             #region Event Handlers

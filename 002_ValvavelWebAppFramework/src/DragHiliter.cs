@@ -92,6 +92,10 @@ namespace Valvavel.WebApp.Framework
             if (targetElements == null)
                 throw new ArgumentNullException();
 
+            // A hilite shown in another panel is taken down, so the canvas is built in this one.
+            if (_canvas != null && _ownerPanel != ownerPanel)
+                RemoveHilite(false);
+
             _ownerPanel = ownerPanel;
 
             if(_targetElements!=null)

@@ -7,18 +7,17 @@ namespace Valvavel.WebApp.Framework
     {
         /// <summary>
         /// Runs action on at most count items of source, stopping early if source runs out; a count
-        /// of zero or less still runs it once on the first item, because the check follows the
-        /// call.
+        /// of zero or less does nothing.
         /// </summary>
         public static void Times<T>(this int count, IEnumerable<T> source, Action<T> action)
         {
             int actionsTaken = 0;
             foreach (var item in source)
             {
+                if (actionsTaken >= count)
+                    break;
                 action(item);
                 actionsTaken++;
-                if (actionsTaken == count)
-                    break;
             }
         }
 

@@ -33,10 +33,16 @@ namespace Valvavel.WebApp.Framework
         protected override void OnCollectionChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
         {
             // Base handlers run before the Owner values change, so collection listeners still see
-            // the old owners.
+            // the old owners. Old items are let go before new ones are taken, so an item both
+            // removed and added (a move, or a replace with itself) keeps this owner.
             base.OnCollectionChanged(args);
-            // Clear raises Reset, which carries no OldItems, so items removed that way keep their
-            // Owner.
+            if (args.OldItems != null)
+            {
+                foreach (TItem vr in args.OldItems)
+                {
+                    vr.Owner = null;
+                }
+            }
             if (args.NewItems != null)
             {
                 foreach (TItem vr in args.NewItems)
@@ -44,12 +50,18 @@ namespace Valvavel.WebApp.Framework
                     vr.Owner = _owner;
                 }
             }
-            if (args.OldItems != null)
+        }
+
+        /// <summary>
+        /// Clear raises Reset, which carries no OldItems, so the cleared items are let go here.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            var removedItems = new System.Collections.Generic.List<TItem>(this);
+            base.ClearItems();
+            foreach (TItem vr in removedItems)
             {
-                foreach (TItem vr in args.OldItems)
-                {
-                    vr.Owner = null;
-                }
+                vr.Owner = null;
             }
         }
     }

@@ -58,11 +58,16 @@ namespace Valvavel.WebApp.Framework
         public static void Invoke<TException>(object target, MethodInfo method, params object[] inputArgs)
             where TException : Exception
         {
+            // The call is queued to this same dispatcher, so waiting on the UI thread would block
+            // it forever.
+            if (Deployment.Current.Dispatcher.CheckAccess())
+                throw new InvalidOperationException("Synchronous invocation of an asynchronous method is only available from a non-UI thread");
             // The target method must take its own inputs followed by a success Action, a failure
             // Action<TException> and the Dispatcher. For example, two inputs give an array of
             // five: [a, b, success, failure, dispatcher].
             AutoResetEvent waitHandle = new AutoResetEvent(false);
             TException ex = null;
+            Exception invokeException = null;
             Action successHandler = () =>
             {
                 waitHandle.Set();
@@ -80,12 +85,19 @@ namespace Valvavel.WebApp.Framework
             asyncArgs[inputArgs.Length + 2] = Deployment.Current.Dispatcher;
 
             // The method runs on the UI thread while this thread waits. From the UI thread the
-            // queued call could never run, so callers must be off it.
-            Deployment.Current.Dispatcher.BeginInvoke(() => method.Invoke(target, asyncArgs));
+            // queued call could never run, so callers must be off it. A method that is missing or
+            // throws ends the wait with its exception.
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                try { method.Invoke(target, asyncArgs); }
+                catch (Exception invokeException_) { invokeException = invokeException_; waitHandle.Set(); }
+            });
 
-            // This returns only when the method calls one of the two handlers. If neither is ever
-            // called, it waits indefinitely.
+            // This returns only when the method calls one of the two handlers or throws. If
+            // neither is ever called, it waits indefinitely.
             waitHandle.WaitOne();
+            if (invokeException != null)
+                throw invokeException;
             if (ex != null)
                 throw ex;
         }
@@ -97,10 +109,13 @@ namespace Valvavel.WebApp.Framework
             where TException : Exception
         {
             // Uses the same argument layout as the void overload, except that success is an
-            // Action<TResult> that delivers the result.
+            // Action<TResult> that delivers the result. Like it, it refuses the UI thread.
+            if (Deployment.Current.Dispatcher.CheckAccess())
+                throw new InvalidOperationException("Synchronous invocation of an asynchronous method is only available from a non-UI thread");
             ManualResetEvent waitHandle = new ManualResetEvent(false);
             TResult result = default(TResult);
             TException ex = null;
+            Exception invokeException = null;
             var successHandler = new Action<TResult>(result_ =>
             {
                 result = result_;
@@ -117,9 +132,15 @@ namespace Valvavel.WebApp.Framework
             asyncArgs[inputArgs.Length] = successHandler;
             asyncArgs[inputArgs.Length + 1] = failureHandler;
             asyncArgs[inputArgs.Length + 2] = Deployment.Current.Dispatcher;
-            Deployment.Current.Dispatcher.BeginInvoke(() => method.Invoke(target, asyncArgs));
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                try { method.Invoke(target, asyncArgs); }
+                catch (Exception invokeException_) { invokeException = invokeException_; waitHandle.Set(); }
+            });
 
             waitHandle.WaitOne();
+            if (invokeException != null)
+                throw invokeException;
             if (ex != null)
                 throw ex;
             return result;
@@ -140,13 +161,18 @@ namespace Valvavel.WebApp.Framework
             else
             {
                 ManualResetEvent waitHandle = new ManualResetEvent(false);
+                Exception actionException = null;
                 Deployment.Current.Dispatcher.BeginInvoke(
                     () =>
                     {
-                        action();
+                        try { action(); }
+                        catch (Exception actionException_) { actionException = actionException_; }
                         waitHandle.Set();
                     });
                 waitHandle.WaitOne();
+                // An exception of the action is thrown here, as it is when run inline.
+                if (actionException != null)
+                    throw actionException;
             }
         }
 

@@ -456,7 +456,8 @@ namespace GreenglassHost
 
         /// <summary>
         /// Shows the dialog on the console: the answer is the chosen file paths, separated by '|'
-        /// for an open dialog, or an empty line to cancel.
+        /// for an open dialog, or an empty line to cancel. An open dialog without multi-select
+        /// takes the first path only.
         /// </summary>
         private void FileDialog(bool open)
         {
@@ -470,6 +471,8 @@ namespace GreenglassHost
             if (open && answer.Length > 0)
             {
                 var paths = answer.Split('|').Select(p => p.Trim()).ToArray();
+                if (!(_host.Properties.TryGetValue(PropertyID.FileDialogAllowMultiselect, out var multiselect) && multiselect is int m && m != 0))
+                    paths = paths.Take(1).ToArray();
                 names = Path.GetDirectoryName(paths[0]) + "|" + string.Join("|", paths.Select(Path.GetFileName));
             }
             _host.Properties[PropertyID.FileDialogFileNames] = names;

@@ -106,6 +106,17 @@ namespace Valvavel.WebApp.Framework.Greenglass
 			{
 				sourceFS.CopyFile(sourcePath, targetPath, overwriteExisting, completionCallback, errorCallback, dispatcher);
 			}
+			else if (!overwriteExisting)
+			{
+				// An existing target is refused; otherwise the copy goes on as an overwriting one.
+				targetFS.GetFileInfo(targetPath, (AsyncFile targetFile) =>
+				{
+					if (targetFile.Exists)
+						errorCallback.Invoke(new AsyncFileException("The target file already exists"));
+					else
+						CopyFile(sourceFS, sourcePath, targetFS, targetPath, true, completionCallback, errorCallback, dispatcher);
+				}, errorCallback, dispatcher);
+			}
 			else
 			{
 				// The buffer is 8158 bytes, the smaller of the two constants; each read and write
@@ -143,15 +154,18 @@ namespace Valvavel.WebApp.Framework.Greenglass
 						}
 					}, (AsyncFileStream sourceStream_, AsyncFileException ex_) =>
 					{
-						errorCallback.Invoke(ex == null ? ex_ : ex);
+						if (targetStream != null)
+							targetStream.Close(targetStream_ => errorCallback.Invoke(ex == null ? ex_ : ex), (targetStream_, ex__) => errorCallback.Invoke(ex == null ? ex_ : ex), dispatcher);
+						else
+							errorCallback.Invoke(ex == null ? ex_ : ex);
 					}, dispatcher);
 				};
 
 				Action<AsyncFileStream, long, AsyncFileStream> copyAction = null;
 				// Each chunk is read, written, and only after the write completes is the next read
 				// issued, so at most one request per stream is in flight. The loop ends when the
-				// byte count taken from the source length at open time reaches zero or below, not
-				// when a read returns zero bytes. Example: a 20000-byte file takes reads of 8158,
+				// byte count taken from the source length at open time reaches zero or below, or when
+				// a read returns zero bytes because the source became shorter. Example: a 20000-byte file takes reads of 8158,
 				// 8158 and 3684 bytes.
 				copyAction = (AsyncFileStream sourceStream, long bytesRemaining, AsyncFileStream targetStream) =>
 				{
@@ -161,7 +175,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
 
 						targetStream.Write(data, offset, readCount, (AsyncFileStream targetStream_, int writeCount) =>
 						{
-							if (bytesRemaining > 0)
+							if (bytesRemaining > 0 && readCount > 0)
 							{
 								copyAction(sourceStream_, bytesRemaining, targetStream_);
 							}
@@ -187,8 +201,8 @@ namespace Valvavel.WebApp.Framework.Greenglass
 				{
 					sourceFS.OpenFile(sourcePath, FileAccess.Read, FileMode.OpenExisting, (AsyncFileStream sourceStream) =>
 					{
-						// CreateOrTruncate means an existing target is replaced regardless of
-						// overwriteExisting, which only the same-file-system path forwards.
+						// CreateOrTruncate replaces an existing target, which only an overwriting
+						// copy reaches.
 						targetFS.OpenFile(targetPath, FileAccess.Write, FileMode.CreateOrTruncate, (AsyncFileStream targetStream) =>
 						{
 							// Length is read once at open time; bytes appended to the source

@@ -540,6 +540,17 @@ namespace Valvavel.WebApp.Framework.Greenglass
                 sourceFS.CopyFileAsync(sourcePath, targetPath, overwriteExisting, 
                 completionCallback, errorCallback, dispatcher);
             }
+            else if (!overwriteExisting)
+            {
+                // An existing target is refused; otherwise the copy goes on as an overwriting one.
+                targetFS.GetFileInfoAsync(targetPath, (AsyncFile targetFile) =>
+                {
+                    if (targetFile.Exists)
+                        errorCallback(new AsyncFileException("The target file already exists"));
+                    else
+                        CopyFileAsync(sourceFS, sourcePath, targetFS, targetPath, true, completionCallback, errorCallback, dispatcher);
+                }, errorCallback, dispatcher);
+            }
             else
             {
                 // The chunk size is the smaller of the two constants, so each read asks for at
@@ -582,9 +593,12 @@ namespace Valvavel.WebApp.Framework.Greenglass
                         }
                     }, (AsyncFileStream sourceStream__, AsyncFileException ex_) => 
                     {
-                        // A failed close of the source skips closing the target. The copy
+                        // A failed close of the source still closes the target. The copy
                         // exception, if any, is still preferred over the close exception.
-                        errorCallback(ex ?? ex_);
+                        if (targetStream != null)
+                            targetStream.Close(targetStream__ => errorCallback(ex ?? ex_), (targetStream__, ex__) => errorCallback(ex ?? ex_), dispatcher);
+                        else
+                            errorCallback(ex ?? ex_);
                     }, dispatcher);
                 }; 
 
@@ -608,8 +622,9 @@ namespace Valvavel.WebApp.Framework.Greenglass
                         (AsyncFileStream targetStream_, int writeCount) =>
                         {
                             // At zero or below, the whole source length has been written and the
-                            // streams are closed with no exception.
-                            if (bytesRemaining > 0)
+                            // streams are closed with no exception; so they are when a read finds
+                            // the source shorter than at open.
+                            if (bytesRemaining > 0 && readCount > 0)
                             {
                                 copyAction(sourceStream_, bytesRemaining, targetStream_);
                             }
@@ -634,7 +649,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
                 string targetFolder = targetFS.GetFolderPath(targetPath);
                 // The steps run strictly in sequence: create the target folder without
                 // overwriting, open the source for reading, open or truncate the target for
-                // writing, then stream. A failure to create the folder or open the source goes
+                // writing (an existing one was refused above unless overwriting), then stream. A failure to create the folder or open the source goes
                 // straight to errorCallback, with no stream to close.
                 targetFS.CreateFolderAsync(targetFolder, false,
                 () => sourceFS.OpenFileAsync(sourcePath, System.IO.FileAccess.Read, FileMode.OpenExisting,

@@ -45,12 +45,13 @@ namespace Valvavel.WebApp.Framework.Greenglass
         public uint SerialNumber { get { return _serialNumber; } }
 
         /// <summary>
-        /// Takes the next value from a counter shared by all requests. uint arithmetic is unchecked
-        /// by default, so the counter wraps to 0 after uint.MaxValue.
+        /// Takes the next value from a counter shared by all requests, atomically, so requests
+        /// made on different threads never share a number. The counter wraps to 0 after
+        /// uint.MaxValue.
         /// </summary>
         public void Renew()
         {
-            _serialNumber = _nextSerialNumber++;
+            _serialNumber = System.Threading.Interlocked.Increment(ref _nextSerialNumber) - 1;
         }
 
         /// <summary>

@@ -221,7 +221,7 @@ namespace Valvavel.WebApp.Framework.Greenglass {
             var defaultExtensionRequest =new SetPropertyRequest { Property = PropertyID.FileDialogDefaultExtension, Value = defaultExtension };
             var filtersRequest = new SetPropertyRequest { Property = PropertyID.FileDialogFilter, Value = filters };
             var initialFolderRequest = new SetPropertyRequest { Property = PropertyID.FileDialogInitialFolder, Value = initialFolder };
-            var allowMultiSelectRequest = new SetPropertyRequest {Property = PropertyID.FileDialogAllowMultiselect, Value = allowMultiSelect ? 0 : 1};
+            var allowMultiSelectRequest = new SetPropertyRequest {Property = PropertyID.FileDialogAllowMultiselect, Value = allowMultiSelect ? 1 : 0};
             var openFileRequest = new IssueCommandRequest {Command = CommandID.ShowOpenFileDialog};
             // The list order is the send order, so every dialog setting reaches the host before
             // openFileRequest shows the dialog.

@@ -6,8 +6,8 @@ using System.Threading;
 namespace Valvavel.WebApp.Framework.Greenglass
 {
     /// <summary>
-    /// A blocking Stream over a socket: each Read or Write waits on an event until the async socket
-    /// call completes or the timeout, in milliseconds, passes.
+    /// A blocking Stream over a socket: each Read or Write waits on an event of its own until the
+    /// async socket call completes or the timeout, in milliseconds, passes.
     /// </summary>
     public class SocketStream : Stream
     {
@@ -16,30 +16,12 @@ namespace Valvavel.WebApp.Framework.Greenglass
 
         private Socket socket;
 
-        /// <summary>
-        /// These events are shared across calls, so only one synchronous read and one synchronous
-        /// write can be pending at a time.
-        /// </summary>
-        private AutoResetEvent readEvent;
-        private AutoResetEvent writeEvent;
-        private SocketAsyncEventArgs readArgs;
-        private SocketAsyncEventArgs writeArgs;
-
         private int readTimeout;
         private int writeTimeout;
 
         public SocketStream(Socket socket)
         {
             this.socket = socket;
-
-            readArgs = new SocketAsyncEventArgs();
-            readArgs.Completed += socketReadCompleted;
-
-            writeArgs = new SocketAsyncEventArgs();
-            writeArgs.Completed += socketWriteCompleted;
-
-            readEvent = new AutoResetEvent(false);
-            writeEvent = new AutoResetEvent(false);
 
             readTimeout = DefaultReadTimeout;
             writeTimeout = DefaultWriteTimeout;
@@ -124,23 +106,28 @@ namespace Valvavel.WebApp.Framework.Greenglass
         }
 
         /// <summary>
-        /// Returns the byte count without checking SocketError, and disposing closes the wait
+        /// Waits for the receive to complete and throws its socket error. Disposing closes the wait
         /// handle, so callers must not wait on it afterwards.
         /// </summary>
         public override int EndRead(IAsyncResult asyncResult)
         {
             var socketAsyncResult = (SocketAsyncResult)asyncResult;
+            socketAsyncResult.AsyncWaitHandle.WaitOne();
+            var socketError = socketAsyncResult.SocketArgs.SocketError;
             var bytesTransferred = socketAsyncResult.SocketArgs.BytesTransferred;
             
             socketAsyncResult.Dispose();
 
+            if (socketError != SocketError.Success)
+                throw new SocketException((int)socketError);
             return bytesTransferred;
         }
 
         public override int Read(byte[] buffer, int offset, int count)
         {
             var args = new SocketAsyncEventArgs();
-            args.Completed += socketReadCompleted;
+            var readEvent = new ManualResetEvent(false);
+            args.Completed += (sender, e) => readEvent.Set();
             args.SetBuffer(buffer, offset, count);
 
             // A receive that finishes synchronously raises no Completed, so it signals here.
@@ -162,15 +149,10 @@ namespace Valvavel.WebApp.Framework.Greenglass
             }
             else
             {
-                // On timeout the receive is still pending, and a later completion sets readEvent
-                // early for the next Read.
+                // On timeout the receive is still pending; its later completion sets only this
+                // call's event.
                 throw new TimeoutException("The socket read timed out");
             }
-        }
-
-        void socketReadCompleted(object sender, SocketAsyncEventArgs e)
-        {
-            readEvent.Set();
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -203,13 +185,19 @@ namespace Valvavel.WebApp.Framework.Greenglass
         public override void EndWrite(IAsyncResult asyncResult)
         {
             var socketAsyncResult = (SocketAsyncResult)asyncResult;
+            socketAsyncResult.AsyncWaitHandle.WaitOne();
+            var socketError = socketAsyncResult.SocketArgs.SocketError;
             socketAsyncResult.Dispose();
+
+            if (socketError != SocketError.Success)
+                throw new SocketException((int)socketError);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
             var args = new SocketAsyncEventArgs();
-            args.Completed += socketWriteCompleted;
+            var writeEvent = new ManualResetEvent(false);
+            args.Completed += (sender, e) => writeEvent.Set();
             args.SetBuffer(buffer, offset, count);
 
             // The same synchronous-completion case applies to sends.
@@ -235,11 +223,6 @@ namespace Valvavel.WebApp.Framework.Greenglass
             }
         }
 
-        void socketWriteCompleted(object sender, SocketAsyncEventArgs e)
-        {
-            writeEvent.Set();
-        }
-
         #endregion
 
         /// <summary>
@@ -249,7 +232,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
         private class SocketAsyncResult : IAsyncResult, IDisposable
         {
             private SocketAsyncEventArgs socketArgs;
-            private AutoResetEvent socketEvent;
+            private ManualResetEvent socketEvent;
             private AsyncCallback callback;
             private object state;
             private bool completed;
@@ -259,7 +242,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
                 socketArgs.Completed += socketEventCompleted;
 
                 this.socketArgs = socketArgs;
-                this.socketEvent = new AutoResetEvent(false);
+                this.socketEvent = new ManualResetEvent(false);
                 this.callback = callback;
                 this.state = state;
             }
