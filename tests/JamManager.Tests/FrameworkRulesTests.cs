@@ -38,6 +38,11 @@ namespace JamManager.Tests
             public void Activate() { Activated(this, EventArgs.Empty); }
         }
 
+        private sealed class Owned : IOwnable<object>
+        {
+            public object Owner { get; set; }
+        }
+
         private static Command NewCommand(string name, Key key)
         {
             var command = new Command(name, name, key, ModifierKeys.Control, '\0');
@@ -138,6 +143,23 @@ namespace JamManager.Tests
                 CommandRouter.Instance.UnregisterBackgroundTarget(target);
                 history.MaximumActionCount = 50;
             }
+        }
+
+        [Fact]
+        public void OwnedItemsKeepTheOwnerWhenMovedOrReplacedByThemselvesAndLoseItWhenCleared()
+        {
+            var owner = new object();
+            var first = new Owned();
+            var second = new Owned();
+            var items = new OwnerCollection<Owned, object>(owner) { first, second };
+            items.Move(0, 1);
+            items[0] = items[0];
+            Assert.Same(owner, first.Owner);
+            Assert.Same(owner, second.Owner);
+
+            items.Clear();
+            Assert.Null(first.Owner);
+            Assert.Null(second.Owner);
         }
     }
 }

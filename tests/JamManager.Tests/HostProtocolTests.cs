@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -127,6 +129,9 @@ namespace JamManager.Tests
             Call((done, fail) => FileSystem.CopyFileAsync(_host.HostFiles, source, pedal, "/Internal/Patch01/phrase.wav", true, done, fail, null));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_host.Device, "Internal", "Patch01", "phrase.wav")));
             Assert.True(File.Exists(source));
+            File.WriteAllBytes(source, new byte[] { 1, 2, 3 });
+            Assert.ThrowsAny<Exception>(() => Call((done, fail) => FileSystem.CopyFileAsync(_host.HostFiles, source, pedal, "/Internal/Patch01/phrase.wav", false, done, fail, null)));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_host.Device, "Internal", "Patch01", "phrase.wav")));
 
             Call((done, fail) => pedal.MoveFileAsync("/Internal/Patch01/phrase.wav", "/Internal/Patch01/moved.wav", false, done, fail, null));
             Assert.True(File.Exists(Path.Combine(_host.Device, "Internal", "Patch01", "moved.wav")));
@@ -134,6 +139,38 @@ namespace JamManager.Tests
 
             Call((done, fail) => pedal.DeleteFileAsync("/Internal/Patch01/moved.wav", done, fail, null));
             Assert.Empty(Directory.GetFiles(Path.Combine(_host.Device, "Internal", "Patch01")));
+        }
+
+        [Fact]
+        public void SocketReadsWaitForTheirOwnDataAndReportSocketErrors()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                client.Connect((IPEndPoint)listener.LocalEndpoint);
+                var peer = listener.AcceptSocket();
+                listener.Stop();
+                var stream = new SocketStream(client) { ReadTimeout = 200 };
+                var buffer = new byte[1];
+                Assert.Throws<TimeoutException>(() => stream.Read(buffer, 0, 1));
+                peer.Send(new byte[] { 1 }); // taken by the read that timed out
+                Thread.Sleep(200);
+                Task.Delay(200).ContinueWith(t => peer.Send(new byte[] { 2 }));
+                stream.ReadTimeout = 5000;
+                Assert.Equal(1, stream.Read(buffer, 0, 1));
+                Assert.Equal(2, buffer[0]);
+
+                var pending = stream.BeginRead(buffer, 0, 1, null, null);
+                Task.Delay(200).ContinueWith(t => peer.Send(new byte[] { 3 }));
+                Assert.Equal(1, stream.EndRead(pending));
+                Assert.Equal(3, buffer[0]);
+
+                pending = stream.BeginRead(buffer, 0, 1, null, null);
+                peer.LingerState = new LingerOption(true, 0);
+                peer.Close(); // a reset
+                Assert.Throws<SocketException>(() => stream.EndRead(pending));
+            }
         }
 
         [Fact]

@@ -141,6 +141,7 @@ namespace JamManager.Tests
                 app.ShowUntil("[row 1] 1 | tone");
                 AppSession.WaitForFile(Path.Combine(Slot(root, 1), "patch.xml"), "<PatchName>tone</PatchName>", 60);
                 TestPrograms.WaitUntil(() => TestFiles.HasWav(Path.Combine(Slot(root, 1), "PhraseA", "phrase.wav"), 2.0));
+                Assert.DoesNotContain("<ID>" + System.Guid.Empty + "</ID>", File.ReadAllText(Path.Combine(Slot(root, 1), "PhraseA", "phrase.xml")));
                 Assert.Single(Directory.GetFiles(Path.Combine(root, "Temp", "JamManager")));
                 app.Send("key Ctrl+Z");
                 app.ShowUntil("[row 1] 1 | Groove");
@@ -189,6 +190,8 @@ namespace JamManager.Tests
             {
                 var library = Path.Combine(root, "AppData", "Valvavel", "JamManager", "PhraseData");
                 app.Send("select Library");
+                app.Send("rows 1,2");
+                app.Send("key Ctrl+C");
                 app.Send("rows 1");
                 app.Send("key Delete");
                 app.WaitFor("[MessageBox] Referenced Loop");
@@ -213,6 +216,19 @@ namespace JamManager.Tests
                 app.WaitFor("[MessageBox] Undo Unavailable");
                 app.Send("ok");
                 app.ShowUntilGone("| voice |");
+
+                // The copied voice is gone: pasting both into the JamList pastes tone alone.
+                app.Send("open New JamList");
+                app.Send("rows 1 1");
+                app.Send("drag row:1@1 onto row:1@2");
+                app.ShowUntil("  [row 1] 1 | tone |");
+                app.ShowUntilGone("[dialog]");
+                app.Send("rows 1 2");
+                var pasted = app.Count("[Dialog] Copying Files closed");
+                app.Send("key Ctrl+V");
+                app.WaitFor("[Dialog] Copying Files closed", pasted + 1, 60);
+                Assert.DoesNotContain("  [row 2] 2 | tone |", app.ShowUntil("  [row 1] 1 | tone |"));
+                Assert.DoesNotContain("Unhandled Exception", app.Transcript);
             }
         }
     }
