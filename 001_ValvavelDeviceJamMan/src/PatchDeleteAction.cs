@@ -142,8 +142,8 @@ namespace Valvavel.Device.JamMan
                         ex =>
                         {
                             // On backup failure, the patch is still removed from this container at
-                            // its logical index, the error is reported, and the loop continues. No undo entry is recorded
-                            // for this patch.
+                            // its logical index, the error is reported, and the loop continues. No
+                            // undo entry is recorded for this patch.
                             try
                             {
                                 if (patch.Owner != null)

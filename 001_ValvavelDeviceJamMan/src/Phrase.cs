@@ -279,7 +279,7 @@ namespace Valvavel.Device.JamMan
 			    this.RepeatMode = source.RepeatMode;
 			    this.HasAudio = source.HasAudio;
 
-				// a default-empty source leaves the target with the empty ID, as Patch does; a unique
+				// A default-empty source leaves the target with the empty ID, as Patch does; a unique
 				// copy keeps the ID assigned above.
 				if (source.ModifiedStatus == ModifiedStates.DefaultEmpty && action != IntegrationAction.CopyAllAsUnique && action != IntegrationAction.CopyPropertiesAsUnique) {
 					ID = Guid.Empty;
@@ -633,7 +633,7 @@ namespace Valvavel.Device.JamMan
 		}
 
 		protected void EnsureHasValidID() {
-			// An empty ID is the marker for "does not need saving" set in IntegrateFromAsync, so a
+			// An empty ID is the marker of a default-empty phrase set in IntegrateFromAsync, so a
 			// fresh ID is assigned only when one is empty.
 			if (this.ID == Guid.Empty) {
 				this.ID = Guid.NewGuid();
