@@ -6,8 +6,8 @@ using System.Threading;
 namespace Valvavel.WebApp.Framework.Greenglass
 {
     /// <summary>
-    /// A blocking Stream over a socket: each Read or Write waits on an event of its own until the
-    /// async socket call completes or the timeout, in milliseconds, passes.
+    /// A blocking Stream over a socket: each Read or Write waits on an event until the async socket
+    /// call completes or the timeout, in milliseconds, passes.
     /// </summary>
     public class SocketStream : Stream
     {
@@ -16,12 +16,23 @@ namespace Valvavel.WebApp.Framework.Greenglass
 
         private Socket socket;
 
+        /// <summary>
+        /// These events are shared across calls, so only one synchronous read and one synchronous
+        /// write can be pending at a time. A call that times out leaves its event to its pending
+        /// operation and puts a new one here.
+        /// </summary>
+        private AutoResetEvent readEvent;
+        private AutoResetEvent writeEvent;
+
         private int readTimeout;
         private int writeTimeout;
 
         public SocketStream(Socket socket)
         {
             this.socket = socket;
+
+            readEvent = new AutoResetEvent(false);
+            writeEvent = new AutoResetEvent(false);
 
             readTimeout = DefaultReadTimeout;
             writeTimeout = DefaultWriteTimeout;
@@ -126,8 +137,8 @@ namespace Valvavel.WebApp.Framework.Greenglass
         public override int Read(byte[] buffer, int offset, int count)
         {
             var args = new SocketAsyncEventArgs();
-            var readEvent = new ManualResetEvent(false);
-            args.Completed += (sender, e) => readEvent.Set();
+            var completedEvent = readEvent;
+            args.Completed += (sender, e) => completedEvent.Set();
             args.SetBuffer(buffer, offset, count);
 
             // A receive that finishes synchronously raises no Completed, so it signals here.
@@ -149,8 +160,9 @@ namespace Valvavel.WebApp.Framework.Greenglass
             }
             else
             {
-                // On timeout the receive is still pending; its later completion sets only this
-                // call's event.
+                // On timeout the receive is still pending; its later completion sets the event left
+                // behind here, not the next Read's.
+                readEvent = new AutoResetEvent(false);
                 throw new TimeoutException("The socket read timed out");
             }
         }
@@ -196,8 +208,8 @@ namespace Valvavel.WebApp.Framework.Greenglass
         public override void Write(byte[] buffer, int offset, int count)
         {
             var args = new SocketAsyncEventArgs();
-            var writeEvent = new ManualResetEvent(false);
-            args.Completed += (sender, e) => writeEvent.Set();
+            var completedEvent = writeEvent;
+            args.Completed += (sender, e) => completedEvent.Set();
             args.SetBuffer(buffer, offset, count);
 
             // The same synchronous-completion case applies to sends.
@@ -219,6 +231,7 @@ namespace Valvavel.WebApp.Framework.Greenglass
             }
             else
             {
+                writeEvent = new AutoResetEvent(false);
                 throw new TimeoutException("The socket write timed out");
             }
         }
